@@ -1,0 +1,1 @@
+namespace Airships.Core{public struct ModelVertex{public readonly float X,Y,Z,NX,NY,NZ,U,V;public readonly int Slot;internal ModelVertex(float x,float y,float z,float nx,float ny,float nz,float u,float v,int slot){X=x;Y=y;Z=z;NX=nx;NY=ny;NZ=nz;U=u;V=v;Slot=slot;}}}
