@@ -116,7 +116,7 @@ internal sealed class AirshipCargoIndicators : MonoBehaviour
             // The larger of slot and payload fractions is the fill metric.
             var slotRatio = (float)inventory.NrOfItems() / definition.CargoSlots;
             // The payload limit is floored at 1 so the divisor is never zero.
-            var weightRatio = inventory.GetTotalWeight() / Mathf.Max(1f, definition.Spec.PayloadLimit);
+            var weightRatio = inventory.GetTotalWeight() / Mathf.Max(1f, (float)definition.Spec.PayloadLimit);
             FillRatio = Mathf.Clamp01(Mathf.Max(slotRatio, weightRatio));
         }
         // Rounding up shows at least one crate for any nonzero fill. For example, a fill of 0.3

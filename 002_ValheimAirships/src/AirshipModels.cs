@@ -78,7 +78,7 @@ internal static class AirshipModels
         // The caravan deck, rigging and interior come from their own geometry caches, which is why
         // ReleaseCache leaves them alone.
         if ((name == "caravan" || lod) && part.Name == "Static")
-        { asset.Meshes[i] = AirshipAnimalWellGeometry.PrepareDeck(model, lod).Mesh; return; }
+        { asset.Meshes[i] = AirshipAnimalWellGeometry.PrepareDeck(model, lod).Item1; return; }
         if ((name == "caravan" || lod) && part.Name == "Rigging")
         { asset.Meshes[i] = AirshipAnimalWellGeometry.PrepareRigging(model, lod); return; }
         if ((name == "caravan" || lod) && part.Name == "Interior")

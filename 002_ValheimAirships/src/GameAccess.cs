@@ -26,7 +26,7 @@ internal static class GameAccess
             f = current.GetField(field, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance
                 | BindingFlags.Static | BindingFlags.DeclaredOnly);
         // A field takes precedence over a property of the same name.
-        MemberInfo member = f ?? AccessTools.Property(type, field);
+        MemberInfo member = (MemberInfo)f ?? AccessTools.Property(type, field);
         // Failed lookups are never cached, so each call repeats the search and throws again.
         if (member == null) throw new MissingFieldException(type.FullName, field);
         byName.Add(field, member);
