@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 
@@ -53,6 +55,55 @@ namespace ValheimAirships
             // unset starts from the folded pose, so it visibly unfolds after placement.
             if (data.GetFloat(LadderPhaseKey, -1f) < 0f && !data.GetBool(LadderTargetKey))
                 data.Set(LadderPhaseKey, 1f);
+        }
+
+        /// <summary>
+        /// Builds the moving parts on the model's authored door and ladder nodes: a MA_COL_Moving_
+        /// box under each CaravanLayout.MovingBoxParents node, the fold handle beside the ladder
+        /// opening, and the two door leaves as their own use handles. Handles are indexed by action.
+        /// </summary>
+        internal static CaravanMovingParts Create(Transform model, Transform root, Dictionary<string, Transform> parts)
+        {
+            CaravanMovingParts moving = model.gameObject.AddComponent<CaravanMovingParts>();
+            moving.shipRoot = root;
+            moving.view = root.GetComponent<ZNetView>();
+            moving.body = root.GetComponent<Rigidbody>();
+            Transform boarding = root.Find("MA_BoardingLadder");
+            moving.boarding = boarding ? boarding.GetComponent<Ladder>() : null;
+            Transform[] nodes = new Transform[CaravanLayout.MovingBoxParents.Length];
+            BoxCollider[] boxes = new BoxCollider[nodes.Length];
+            for (int index = 0; index < nodes.Length; index++)
+            {
+                nodes[index] = parts[CaravanLayout.MovingBoxParents[index]];
+                GameObject box = new("MA_COL_Moving_" + CaravanLayout.MovingBoxParents[index]);
+                box.transform.SetParent(nodes[index], false);
+                box.layer = LayerMask.NameToLayer("piece");
+                boxes[index] = box.AddComponent<BoxCollider>();
+                boxes[index].center = CaravanLayout.MovingBoxCenters[index];
+                boxes[index].size = CaravanLayout.MovingBoxSizes[index];
+                // Apply turns the boxes on once the pose is loaded from a valid network view.
+                boxes[index].enabled = false;
+            }
+            // The first two entries are the doors, bow then aft; the other five are the ladder
+            // sections from the pivot at the deck down to the tip.
+            moving.doors = nodes.Take(2).ToArray(); moving.ladder = nodes.Skip(2).ToArray();
+            moving.doorBoxes = boxes.Take(2).ToArray(); moving.ladderBoxes = boxes.Skip(2).ToArray();
+            moving.lastSectionLength = CaravanLayout.MovingBoxSizes[nodes.Length - 1].y;
+            Transform fold = new GameObject("MA_LadderFoldHandle").transform;
+            fold.SetParent(model, false);
+            fold.localPosition = LadderControlPosition;
+            fold.gameObject.layer = LayerMask.NameToLayer("piece");
+            // A cube centred on the control whose bottom face sits at its foot.
+            BoxCollider hitArea = fold.gameObject.AddComponent<BoxCollider>();
+            hitArea.size = Vector3.one * 2f * (LadderControlPosition.y - LadderControlFoot.y);
+            hitArea.enabled = false;
+            moving.handles = new[] { fold, boxes[0].transform, boxes[1].transform };
+            for (int action = 0; action < moving.handles.Length; action++)
+            {
+                CaravanMovingHandle handle = moving.handles[action].gameObject.AddComponent<CaravanMovingHandle>();
+                handle.Owner = moving; handle.Action = action;
+            }
+            return moving;
         }
 
         private void Register()
