@@ -25,7 +25,7 @@ public static Envelope Evaluate(FlightSpec spec,double payload,FuelKind kind,dou
 double ratio=payload/spec.PayloadLimit,load=Clamp(ratio,0,1),power=Clamp(Math.Abs(throttle),0,1),lift=Clamp(climb,0,1),quality=FuelQuality(kind);
 // LoadRatio stays unclamped, but the other values use the clamped load. On the Skitalets with 1200
 // payload of coal, speed is 7×0.875 = 6.125 and ceiling is 135. At full throttle, energy is
-// 8×1×1.5 = 12, so reverse throttle costs the same.
+// 8×1×1.25 = 10, so reverse throttle costs the same.
 return new Envelope{LoadRatio=ratio,Overloaded=ratio>1,ForwardSpeed=spec.Speed*quality*(1-0.25*load),AscentSpeed=ratio>1?0:spec.Ascent*quality*(1-0.5*load),Ceiling=spec.Ceiling*(1-0.2*load),EnergyRate=spec.EnergyPerMinute*(0.4+0.6*power*power)*(1+0.5*load)*(1+0.25*lift)};}}
 public sealed class EnergyTank{public FuelKind Kind{get;private set;}public double Energy{get;private set;}public double OriginalWeight{get;private set;}
 /// <summary>
