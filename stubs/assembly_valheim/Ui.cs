@@ -1,0 +1,205 @@
+// A plain stand-in of the game's own classes holding only the members this mod calls, so that its
+// code runs; not the real game. This file: what the player sees and types into (HUD, messages,
+// menus, the camera) and the translation of "$token" texts.
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class Hud : MonoBehaviour
+{
+    public static Hud instance;
+    public GameObject m_rootObject;
+    public TMP_Text m_pieceDescription;
+    public GameObject[] m_requirementItems;
+    public GameObject m_shipHudRoot;
+    public Image m_shipRudderIcon;
+    public Image m_shipRudderIndicator;
+
+    /// <summary>The HUD builds its own panels: the piece card with four requirement cards, and the ship panel.</summary>
+    private void Awake()
+    {
+        instance = this;
+        m_rootObject = Panel("hudroot", transform);
+        m_pieceDescription = Panel("PieceDescription", m_rootObject.transform).AddComponent<TextMeshProUGUI>();
+        m_requirementItems = new GameObject[4];
+        for (int i = 0; i < m_requirementItems.Length; i++)
+        {
+            m_requirementItems[i] = Panel("Requirement" + i, m_rootObject.transform);
+            ((RectTransform)m_requirementItems[i].transform).anchoredPosition = new Vector2(70f * i, 0f);
+            Panel("res_amount", m_requirementItems[i].transform).AddComponent<TextMeshProUGUI>();
+        }
+        m_shipHudRoot = Panel("ShipHud", m_rootObject.transform);
+        m_shipHudRoot.SetActive(false);
+        m_shipRudderIcon = Panel("RudderIcon", m_shipHudRoot.transform).AddComponent<Image>();
+        m_shipRudderIndicator = Panel("RudderIndicator", m_shipHudRoot.transform).AddComponent<Image>();
+    }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    private static GameObject Panel(string name, Transform parent)
+    {
+        GameObject panel = new GameObject(name, typeof(RectTransform));
+        panel.transform.SetParent(parent, false);
+        return panel;
+    }
+
+    private void Update()
+    {
+        if (Player.m_localPlayer) UpdateShipHud(Player.m_localPlayer, Time.deltaTime);
+    }
+
+    public bool IsVisible() => m_rootObject.activeSelf;
+
+    /// <summary>Shows the selected piece's description and what it costs.</summary>
+    public void SetupPieceInfo(Piece piece)
+    {
+        m_pieceDescription.text = piece ? Localization.instance.Localize(piece.m_description) : "";
+        for (int i = 0; i < m_requirementItems.Length; i++)
+        {
+            Piece.Requirement requirement = piece && i < piece.m_resources.Length ? piece.m_resources[i] : null;
+            m_requirementItems[i].SetActive(requirement != null);
+            if (requirement != null) m_requirementItems[i].transform.Find("res_amount").GetComponent<TMP_Text>().text = requirement.m_amount.ToString();
+        }
+    }
+
+    private void UpdateShipHud(Player player, float dt) => m_shipHudRoot.SetActive(player.GetControlledShip());
+}
+
+public class MessageHud : MonoBehaviour
+{
+    public enum MessageType { TopLeft = 1, Center = 2 }
+    public static MessageHud instance;
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    /// <summary>What a player would read on screen goes to the console.</summary>
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
+    {
+        string shown = Localization.instance.Localize(text) + (amount > 1 ? " x" + amount : "");
+        System.Console.WriteLine("[Message " + type + "] " + shown);
+    }
+}
+
+public class Menu : MonoBehaviour
+{
+    private static bool s_visible;
+    public static bool IsVisible() => s_visible;
+}
+
+public class Terminal : MonoBehaviour { }
+
+public class Console : Terminal
+{
+    private static bool s_visible;
+    public static bool IsVisible() => s_visible;
+}
+
+public class Chat : Terminal
+{
+    public static Chat instance;
+    private bool m_focus;
+    private void Awake() => instance = this;
+    public bool HasFocus() => m_focus;
+}
+
+public class TextInput : MonoBehaviour
+{
+    private static bool s_visible;
+    public static bool IsVisible() => s_visible;
+}
+
+public class Minimap : MonoBehaviour
+{
+    private static bool s_open;
+    public static bool IsOpen() => s_open;
+}
+
+public static class ZCursor
+{
+    private static bool s_visible;
+    public static CursorLockMode LockState { get; set; }
+    public static void Show() => s_visible = true;
+}
+
+/// <summary>The third-person camera: it follows the local player's view and pulls in before obstacles.</summary>
+public class GameCamera : MonoBehaviour
+{
+    private static GameCamera m_instance;
+    public float m_minDistance = 1f;
+    public float m_maxDistance = 6f;
+    public float m_maxDistanceBoat = 6f;
+    public int m_blockCameraMask;
+    public bool m_smoothYTilt;
+    public float m_distance = 4f;
+    private bool m_freeFly;
+
+    public static GameCamera instance => m_instance;
+
+    private void Awake()
+    {
+        m_instance = this;
+        m_blockCameraMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
+    }
+
+    private void OnDestroy() { if (m_instance == this) m_instance = null; }
+
+    private void LateUpdate()
+    {
+        UpdateMouseCapture();
+        UpdateCamera(Time.deltaTime);
+    }
+
+    private void UpdateMouseCapture()
+    {
+        if (!InventoryGui.IsVisible() && !Menu.IsVisible()) ZCursor.LockState = CursorLockMode.Locked;
+    }
+
+    public void UpdateCamera(float dt)
+    {
+        Player player = Player.m_localPlayer;
+        if (!player || m_freeFly) return;
+        Transform attach = player.GetAttachCameraPoint();
+        Vector3 eye = attach ? attach.position + Vector3.up * 1.6f : (player.m_eye ? player.m_eye.position : player.transform.position + Vector3.up * 1.6f);
+        Vector3 look = player.GetLookDir();
+        float wanted = Mathf.Clamp(m_distance, m_minDistance, player.GetControlledShip() ? m_maxDistanceBoat : m_maxDistance);
+        RayTestPoint(eye, Vector3.up * 0.3f, -look, wanted, out float distance);
+        transform.position = eye - look * distance;
+        transform.rotation = Quaternion.LookRotation(look);
+    }
+
+    /// <summary>How far the camera can stand back from the point: the nearest of four obstruction tests.</summary>
+    public void RayTestPoint(Vector3 point, Vector3 offset, Vector3 dir, float maxDist, out float distance)
+    {
+        distance = maxDist;
+        Vector3 raised = point + offset;
+        if (Physics.SphereCast(point, 0.2f, dir, out RaycastHit hit, maxDist, m_blockCameraMask, QueryTriggerInteraction.Ignore)) distance = Mathf.Min(distance, hit.distance);
+        if (Physics.SphereCast(raised, 0.2f, dir, out hit, maxDist, m_blockCameraMask, QueryTriggerInteraction.Ignore)) distance = Mathf.Min(distance, hit.distance);
+        if (Physics.Raycast(point, dir, out hit, maxDist, m_blockCameraMask, QueryTriggerInteraction.Ignore)) distance = Mathf.Min(distance, hit.distance);
+        if (Physics.Raycast(raised, dir, out hit, maxDist, m_blockCameraMask, QueryTriggerInteraction.Ignore)) distance = Mathf.Min(distance, hit.distance);
+    }
+}
+
+/// <summary>Turns "$token" words into the current language's text; tokens without a translation stay as they are.</summary>
+public class Localization
+{
+    private static Localization s_instance;
+    private static readonly Regex s_token = new Regex(@"\$[A-Za-z0-9_]+");
+    private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
+
+    public static Localization instance => s_instance ?? (s_instance = new Localization());
+
+    public string GetSelectedLanguage() => "English";
+    public void AddWord(string key, string value) => m_translations[key] = value;
+
+    public string Localize(string text) => s_token.Replace(text, match => m_translations.TryGetValue(match.Value.Substring(1), out string word) ? word : match.Value);
+
+    public string Localize(string text, params string[] words)
+    {
+        string localized = Localize(text);
+        for (int i = 0; i < words.Length; i++) localized = localized.Replace("$" + (i + 1), Localize(words[i]));
+        return localized;
+    }
+}
