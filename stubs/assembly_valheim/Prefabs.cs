@@ -266,7 +266,9 @@ internal static class VanillaPrefabs
         GameObject chair = Prefab("piece_chair03", "piece");
         Buildable(chair, "$piece_chair03", 3, Piece.ComfortGroup.Chair);
         Body(chair, "seat", Vector3.up * 0.25f, new Vector3(0.7f, 0.5f, 0.7f), "darkwood");
-        Seat(chair, "sit", Vector3.up * 0.5f, "attach_chair").m_inShip = false;
+        Chair seat = chair.AddComponent<Chair>();
+        seat.m_name = "$piece_chair03";
+        seat.m_attachPoint = Child(chair, "attach", Vector3.up * 0.5f).transform;
         yield return chair;
         foreach ((string name, int comfort, Piece.ComfortGroup group, Vector3 size, string material) in new[]
                  {
