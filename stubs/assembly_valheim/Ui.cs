@@ -23,6 +23,8 @@ public class Hud : MonoBehaviour
         instance = this;
         m_rootObject = Panel("hudroot", transform);
         m_pieceDescription = Panel("PieceDescription", m_rootObject.transform).AddComponent<TextMeshProUGUI>();
+        m_pieceDescription.font = new TMP_FontAsset { name = "Norse" };
+        m_pieceDescription.fontSharedMaterial = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "Norse Material" };
         m_requirementItems = new GameObject[4];
         for (int i = 0; i < m_requirementItems.Length; i++)
         {
