@@ -65,18 +65,20 @@ public class Character : MonoBehaviour
     {
         m_lastGroundTouch += dt;
         int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
+        RaycastHit ground = default;
         foreach (RaycastHit hit in Physics.RaycastAll(transform.position + Vector3.up * 0.3f, Vector3.down, 0.5f, mask, QueryTriggerInteraction.Ignore))
+            if (!hit.collider.transform.IsChildOf(transform) && (!ground.collider || hit.distance < ground.distance)) ground = hit;
+        if (!ground.collider)
         {
-            if (hit.collider.transform.IsChildOf(transform)) continue;
-            m_lastGroundCollider = hit.collider;
-            m_lastGroundBody = hit.rigidbody;
-            m_lastGroundTouch = 0f;
-            m_fallTimer = 0f;
-            m_maxAirAltitude = transform.position.y;
+            m_fallTimer += dt;
+            m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, transform.position.y);
             return;
         }
-        m_fallTimer += dt;
-        m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, transform.position.y);
+        m_lastGroundCollider = ground.collider;
+        m_lastGroundBody = ground.rigidbody;
+        m_lastGroundTouch = 0f;
+        m_fallTimer = 0f;
+        m_maxAirAltitude = transform.position.y;
     }
 
     private void ResetGroundContact()
@@ -226,7 +228,7 @@ public class Player : Humanoid
         if (this == m_localPlayer && MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
 
-    // Attaching and steering: simple state here; moving with the attach point belongs to the player's update.
+    // Attaching to a seat or helm, and steering what the player is attached to.
     public IDoodadController GetDoodadController() => m_doodadController;
     public void StartDoodadControl(IDoodadController controller) => m_doodadController = controller;
     public void StopDoodadControl()
