@@ -254,7 +254,13 @@ internal static class VanillaPrefabs
         character.m_health = health;
         prefab.AddComponent<MonsterAI>();
         prefab.AddComponent<Tameable>();
-        Body(prefab, "Visual", capsule.center, new Vector3(radius * 2f, height, radius * 3f), name.ToLowerInvariant()).GetComponent<Collider>().enabled = false;
+        // The body is drawn skinned, as animals are; without bones it keeps the box's shape.
+        GameObject visual = Body(prefab, "Visual", capsule.center, new Vector3(radius * 2f, height, radius * 3f), name.ToLowerInvariant());
+        SkinnedMeshRenderer skin = visual.AddComponent<SkinnedMeshRenderer>();
+        skin.sharedMesh = visual.GetComponent<MeshFilter>().sharedMesh;
+        skin.sharedMaterial = visual.GetComponent<MeshRenderer>().sharedMaterial;
+        foreach (Component box in new Component[] { visual.GetComponent<Collider>(), visual.GetComponent<MeshRenderer>(), visual.GetComponent<MeshFilter>() })
+            UnityEngine.Object.DestroyImmediate(box);
         if (grown) { prefab.AddComponent<Growup>().m_grownPrefab = grown; return prefab; }
         prefab.AddComponent<Procreation>();
         return prefab;
