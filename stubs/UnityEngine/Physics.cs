@@ -137,13 +137,18 @@ namespace UnityEngine
             size = Vector3.zero;
         }
 
-        internal Box WorldBox() => BoxAt(transform.position, transform.rotation);
+        internal Box WorldBox()
+        {
+            transform.World(out Vector3 position, out Quaternion rotation, out Vector3 scale);
+            return BoxAt(position, rotation, scale);
+        }
 
         // The world box as it would be with the transform at the given pose.
-        internal Box BoxAt(Vector3 position, Quaternion rotation)
+        internal Box BoxAt(Vector3 position, Quaternion rotation) => BoxAt(position, rotation, transform.lossyScale);
+
+        private Box BoxAt(Vector3 position, Quaternion rotation, Vector3 scale)
         {
             LocalBox(out Vector3 center, out Vector3 size);
-            Vector3 scale = transform.lossyScale;
             Vector3 half = Vector3.Scale(size, scale) * 0.5f;
             return new Box(position + rotation * Vector3.Scale(center, scale), rotation, new Vector3(Math.Abs(half.x), Math.Abs(half.y), Math.Abs(half.z)));
         }
@@ -231,6 +236,7 @@ namespace UnityEngine
         }
 
         internal Box Grown(Vector3 by) => new Box(center, rotation, half + by);
+        internal Box Moved(Vector3 by) => new Box(center + by, rotation, half);
 
         internal IEnumerable<Vector3> Corners()
         {

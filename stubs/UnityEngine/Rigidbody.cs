@@ -129,10 +129,10 @@ namespace UnityEngine
         }
 
         private IEnumerable<Box> Colliders() =>
-            Scene.colliders.Where(collider => Physics.Usable(collider) && !collider.isTrigger && collider.attachedRigidbody == this).Select(collider => collider.WorldBox());
+            GetComponentsInChildren<Collider>().Where(collider => collider.enabled && !collider.isTrigger && collider.attachedRigidbody == this).Select(collider => collider.WorldBox());
 
         public Vector3 GetPointVelocity(Vector3 worldPoint) =>
-            velocity_ + Vector3.Cross(spin, worldPoint - transform.TransformPoint(Transform.Divide(centerOfMass, transform.lossyScale)));
+            velocity_ + Vector3.Cross(spin, worldPoint - (transform.position + transform.rotation * centerOfMass));
 
         // One fixed step: forces, gravity and damping change the velocities, which then move and turn
         // the body about its centre of mass.
@@ -165,41 +165,62 @@ namespace UnityEngine
         // OnCollisionEnter, then OnCollisionStay while the pair still touches.
         private static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
 
+        private sealed class Solid
+        {
+            internal Collider collider;
+            internal Rigidbody body;
+            internal Box box;
+            internal Bounds reach;
+
+            internal void Move(Vector3 by)
+            {
+                box = box.Moved(by);
+                reach.center += by;
+            }
+        }
+
         internal static void Contacts()
         {
-            var solids = Scene.colliders.Where(collider => Physics.Usable(collider) && !collider.isTrigger)
-                .Select(collider => (collider, body: collider.attachedRigidbody)).ToArray();
+            var solids = Scene.colliders.Where(collider => Physics.Usable(collider) && !collider.isTrigger).Select(collider =>
+            {
+                var solid = new Solid { collider = collider, body = collider.attachedRigidbody, box = collider.WorldBox() };
+                solid.reach = solid.box.Bounds();
+                solid.reach.Expand(Physics.ContactOffset * 2f);
+                return solid;
+            }).ToArray();
             var now = new HashSet<(Collider, Collider)>();
             var messages = new List<(Rigidbody body, string message, Collision collision)>();
             foreach (Rigidbody body in Scene.bodies.ToArray())
             {
                 if (!body || body.isKinematic || !body.detectCollisions || !body.gameObject.activeInHierarchy) continue;
-                foreach (var own in solids.Where(entry => entry.body == body))
-                    foreach (var other in solids.Where(entry => entry.body != body && Obstacle(entry.body, body)))
+                Solid[] own = solids.Where(solid => solid.body == body).ToArray();
+                if (own.Length == 0) continue;
+                Bounds whole = own[0].reach;
+                foreach (Solid part in own) whole.Encapsulate(part.reach);
+                Solid[] others = solids.Where(solid => solid.body != body && solid.reach.Intersects(whole) && Obstacle(solid.body, body)).ToArray();
+                foreach (Solid mine in own)
+                    foreach (Solid other in others)
                     {
-                        Box mine = own.collider.WorldBox(), theirs = other.collider.WorldBox();
-                        Bounds reach = mine.Bounds();
-                        reach.Expand(Physics.ContactOffset * 2f);
-                        if (!reach.Intersects(theirs.Bounds())) continue;
-                        float depth = Box.Overlap(mine, theirs, out Vector3 normal);
+                        if (!mine.reach.Intersects(other.reach)) continue;
+                        float depth = Box.Overlap(mine.box, other.box, out Vector3 normal);
                         if (depth <= -Physics.ContactOffset) continue;
                         if (depth > 0f)
                         {
                             body.transform.position += normal * depth;
-                            mine = own.collider.WorldBox();
+                            foreach (Solid part in own) part.Move(normal * depth);
                         }
-                        Vector3 point = Deepest(mine, normal);
+                        Vector3 point = Deepest(mine.box, normal);
                         Vector3 carried = other.body ? other.body.GetPointVelocity(point) : Vector3.zero;
                         Vector3 relative = body.velocity_ - carried;
                         float into = Vector3.Dot(relative, normal);
                         if (into < 0f)
                         {
                             Vector3 sideways = relative - normal * into;
-                            float slip = sideways.magnitude, friction = -into * Friction(own.collider, other.collider);
+                            float slip = sideways.magnitude, friction = -into * Friction(mine.collider, other.collider);
                             body.velocity_ = carried + (slip > friction ? sideways * (1f - friction / slip) : Vector3.zero);
                         }
-                        now.Add((own.collider, other.collider));
-                        string message = touching.Contains((own.collider, other.collider)) ? "OnCollisionStay" : "OnCollisionEnter";
+                        now.Add((mine.collider, other.collider));
+                        string message = touching.Contains((mine.collider, other.collider)) ? "OnCollisionStay" : "OnCollisionEnter";
                         messages.Add((body, message, new Collision(other.collider, relative, new ContactPoint(point, normal))));
                     }
             }

@@ -162,13 +162,7 @@ namespace UnityEngine
         {
             var map = new Dictionary<object, object>(Identity.Instance);
             GameObject root = (original as GameObject) ?? (original as Component)?.gameObject;
-            if (root == null)
-            {
-                var plain = (Object)Activator.CreateInstance(original.GetType(), true);
-                CopyFields(original, plain, typeof(Object), map);
-                plain.name = original.name + "(Clone)";
-                return (T)plain;
-            }
+            if (root == null) throw new NotSupportedException("Only game objects and components are instantiated here");
             var pairs = new List<(GameObject from, GameObject to)>();
             CreateCopies(root.transform, null, map, pairs);
             foreach (var (from, to) in pairs)
@@ -258,7 +252,8 @@ namespace UnityEngine
             }
             if (type.IsSerializable && !(value is Delegate) && !IsFramework(type))
             {
-                copy = map[value] = FormatterServices.GetUninitializedObject(type);
+                bool constructible = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null;
+                copy = map[value] = constructible ? Activator.CreateInstance(type, true) : FormatterServices.GetUninitializedObject(type);
                 CopyFields(value, copy, typeof(object), map);
                 return true;
             }

@@ -101,6 +101,22 @@ namespace UnityEngine
             return Divide(Quaternion.Inverse(localRotation) * inParent, localScale);
         }
 
+        // World position, rotation and scale in one walk up the hierarchy (the scale as lossyScale).
+        internal void World(out Vector3 position, out Quaternion rotation, out Vector3 scale)
+        {
+            if (parentNode == null)
+            {
+                position = localPosition;
+                rotation = localRotation;
+                scale = localScale;
+                return;
+            }
+            parentNode.World(out Vector3 parentPosition, out Quaternion parentRotation, out Vector3 parentScale);
+            position = parentPosition + parentRotation * Vector3.Scale(parentScale, localPosition);
+            rotation = parentRotation * localRotation;
+            scale = Vector3.Scale(parentScale, localScale);
+        }
+
         internal static Vector3 Divide(Vector3 a, Vector3 b) => new Vector3(a.x / b.x, a.y / b.y, a.z / b.z);
 
         public void SetParent(Transform parent, bool worldPositionStays)
