@@ -45,25 +45,23 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object
         {
             T copy = Scene.Clone(original);
-            Scene.TransformOf(copy)?.CopyWorldPose(Scene.TransformOf(original));
+            Scene.TransformOf(copy).CopyWorldPose(Scene.TransformOf(original));
             return Scene.Wake(copy);
         }
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             T copy = Scene.Clone(original);
-            if (Scene.TransformOf(copy) is Transform transform)
-            {
-                if (worldPositionStays) transform.CopyWorldPose(Scene.TransformOf(original));
-                transform.SetParent(parent, worldPositionStays);
-            }
+            Transform transform = Scene.TransformOf(copy);
+            if (worldPositionStays) transform.CopyWorldPose(Scene.TransformOf(original));
+            transform.SetParent(parent, worldPositionStays);
             return Scene.Wake(copy);
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T copy = Scene.Clone(original);
-            Scene.TransformOf(copy)?.SetPositionAndRotation(position, rotation);
+            Scene.TransformOf(copy).SetPositionAndRotation(position, rotation);
             return Scene.Wake(copy);
         }
 
@@ -127,7 +125,7 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        internal Component AddComponent(Type type)
+        public Component AddComponent(Type type)
         {
             if (typeof(UI.Graphic).IsAssignableFrom(type) && !(transform is RectTransform)) Scene.MakeRect(this);
             var component = (Component)Activator.CreateInstance(type, true);

@@ -90,7 +90,7 @@ namespace UnityEngine
 
         internal static T Wake<T>(T copy) where T : Object
         {
-            if (TransformOf(copy) is Transform transform) Refresh(transform.gameObject);
+            Refresh(TransformOf(copy).gameObject);
             return copy;
         }
 
