@@ -45,9 +45,11 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object
         {
             T copy = Scene.Clone(original);
-            Scene.TransformOf(copy).CopyWorldPose(Scene.TransformOf(original));
+            Scene.TransformOf(copy)?.CopyWorldPose(Scene.TransformOf(original));
             return Scene.Wake(copy);
         }
+
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
@@ -72,6 +74,7 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 
     [AttributeUsage(AttributeTargets.Field)]

@@ -519,6 +519,7 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
+        public Texture2D(int width, int height) => Resize(width, height);
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => Resize(width, height);
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)

@@ -17,6 +17,7 @@ namespace UnityEngine
         FreezeRotationX = 8,
         FreezeRotationY = 16,
         FreezeRotationZ = 32,
+        FreezeRotation = 56,
         FreezeAll = 63,
     }
 

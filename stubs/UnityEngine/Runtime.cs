@@ -1,5 +1,6 @@
 // A plain stand-in of the Unity engine holding only the members this mod calls, so that its code runs;
 // not the real Unity engine. This file: time, keyboard, application, screen and settings.
+using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 
@@ -40,6 +41,18 @@ namespace UnityEngine
     {
         None,
         Locked,
+    }
+
+    public static class Cursor
+    {
+        public static CursorLockMode lockState { get; set; }
+        public static bool visible { get; set; } = true;
+    }
+
+    // The engine's log goes to the console.
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine(message);
     }
 
     public static class Application

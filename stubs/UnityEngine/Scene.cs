@@ -90,7 +90,7 @@ namespace UnityEngine
 
         internal static T Wake<T>(T copy) where T : Object
         {
-            Refresh(TransformOf(copy).gameObject);
+            if (TransformOf(copy) is Transform transform) Refresh(transform.gameObject);
             return copy;
         }
 
@@ -157,12 +157,18 @@ namespace UnityEngine
 
         // Instantiate: a copy of the whole hierarchy below the original's game object, each component
         // copied field by field; references into the copied hierarchy point at the copies. The copy
-        // is not woken yet (see Wake).
+        // is not woken yet (see Wake). Another object (a ScriptableObject) is copied field by field.
         internal static T Clone<T>(T original) where T : Object
         {
             var map = new Dictionary<object, object>(Identity.Instance);
             GameObject root = (original as GameObject) ?? (original as Component)?.gameObject;
-            if (root == null) throw new NotSupportedException("Only game objects and components are instantiated here");
+            if (root == null)
+            {
+                var plain = (Object)New(original.GetType());
+                CopyFields(original, plain, typeof(Object), map);
+                plain.name = original.name + "(Clone)";
+                return (T)plain;
+            }
             var pairs = new List<(GameObject from, GameObject to)>();
             CreateCopies(root.transform, null, map, pairs);
             foreach (var (from, to) in pairs)
@@ -252,13 +258,18 @@ namespace UnityEngine
             }
             if (type.IsSerializable && !(value is Delegate) && !IsFramework(type))
             {
-                bool constructible = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null;
-                copy = map[value] = constructible ? Activator.CreateInstance(type, true) : FormatterServices.GetUninitializedObject(type);
+                copy = map[value] = New(type);
                 CopyFields(value, copy, typeof(object), map);
                 return true;
             }
             return false;
         }
+
+        // A new instance through the parameterless constructor where there is one.
+        private static object New(Type type) =>
+            type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                ? Activator.CreateInstance(type, true)
+                : FormatterServices.GetUninitializedObject(type);
 
         private static bool IsFramework(Type type)
         {
