@@ -1,7 +1,6 @@
 // A plain stand-in of the Unity engine holding only the members this mod calls, so that its code runs;
 // not the real Unity engine. This file: the host handles (stand-in only), with which the example and
 // the tests play the host: run frames, press keys, see whether the application asked to quit.
-using System;
 using System.Linq;
 
 namespace UnityEngine
@@ -18,10 +17,7 @@ namespace UnityEngine
             Time.time += Time.fixedDeltaTime;
             RunStarts();
             Send("FixedUpdate");
-            Physics.steps++;
-            foreach (Rigidbody body in Scene.bodies.ToArray())
-                if (body && body.gameObject.activeInHierarchy) body.Integrate(Time.fixedDeltaTime);
-            Rigidbody.Contacts();
+            Rigidbody.Simulate(Time.fixedDeltaTime);
             Coroutines.Resume(Coroutine.Wait.FixedStep);
             RunStarts();
             Send("Update");

@@ -72,11 +72,19 @@ namespace UnityEngine
         // weighed by its volume.
         public Vector3 centerOfMass
         {
-            get => automaticCenterOfMass ? Colliders().Aggregate((sum: Vector3.zero, volume: 0f), (total, box) =>
+            get
+            {
+                if (!automaticCenterOfMass) return center;
+                Vector3 sum = Vector3.zero;
+                float total = 0f;
+                foreach (Box box in Colliders())
                 {
                     float volume = box.half.x * box.half.y * box.half.z + 1e-9f;
-                    return (total.sum + transform.InverseTransformDirection(box.center - transform.position) * volume, total.volume + volume);
-                }, total => total.volume > 0f ? total.sum / total.volume : Vector3.zero) : center;
+                    sum += transform.InverseTransformDirection(box.center - transform.position) * volume;
+                    total += volume;
+                }
+                return total > 0f ? sum / total : Vector3.zero;
+            }
             set
             {
                 center = value;
@@ -135,9 +143,18 @@ namespace UnityEngine
         public Vector3 GetPointVelocity(Vector3 worldPoint) =>
             velocity_ + Vector3.Cross(spin, worldPoint - (transform.position + transform.rotation * centerOfMass));
 
-        // One fixed step: forces, gravity and damping change the velocities, which then move and turn
-        // the body about its centre of mass.
-        internal void Integrate(float step)
+        // The physics of one fixed step: every body moves, then the contacts are resolved.
+        internal static void Simulate(float step)
+        {
+            Physics.steps++;
+            foreach (Rigidbody body in Scene.bodies.ToArray())
+                if (body && body.gameObject.activeInHierarchy) body.Integrate(step);
+            Contacts();
+        }
+
+        // Forces, gravity and damping change the velocities, which then move and turn the body about
+        // its centre of mass.
+        private void Integrate(float step)
         {
             Vector3 push = pushAcceleration * step + pushVelocity, turn = turnAcceleration * step + turnVelocity;
             pushAcceleration = pushVelocity = turnAcceleration = turnVelocity = Vector3.zero;
@@ -180,7 +197,7 @@ namespace UnityEngine
             }
         }
 
-        internal static void Contacts()
+        private static void Contacts()
         {
             var solids = Scene.colliders.Where(collider => Physics.Usable(collider) && !collider.isTrigger).Select(collider =>
             {
