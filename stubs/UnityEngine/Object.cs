@@ -49,21 +49,21 @@ namespace UnityEngine
             return Scene.Wake(copy);
         }
 
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
+
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             T copy = Scene.Clone(original);
-            if (Scene.TransformOf(copy) is Transform transform)
-            {
-                if (worldPositionStays) transform.CopyWorldPose(Scene.TransformOf(original));
-                transform.SetParent(parent, worldPositionStays);
-            }
+            Transform transform = Scene.TransformOf(copy);
+            if (worldPositionStays) transform.CopyWorldPose(Scene.TransformOf(original));
+            transform.SetParent(parent, worldPositionStays);
             return Scene.Wake(copy);
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T copy = Scene.Clone(original);
-            Scene.TransformOf(copy)?.SetPositionAndRotation(position, rotation);
+            Scene.TransformOf(copy).SetPositionAndRotation(position, rotation);
             return Scene.Wake(copy);
         }
 
@@ -74,6 +74,7 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -127,7 +128,7 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        internal Component AddComponent(Type type)
+        public Component AddComponent(Type type)
         {
             if (typeof(UI.Graphic).IsAssignableFrom(type) && !(transform is RectTransform)) Scene.MakeRect(this);
             var component = (Component)Activator.CreateInstance(type, true);
