@@ -194,7 +194,7 @@ namespace ValheimAirships
                     bool added = true;
                     for (int i = 0; i < slots; i++)
                     {
-                        var stone = Item("Stone");
+                        var stone = Item("Stone", 1);
                         // A full stack cannot merge with the next stone, so each stone takes its
                         // own slot and NrOfItems equals slots.
                         stone.m_stack = stone.m_shared.m_maxStackSize;
@@ -230,7 +230,7 @@ namespace ValheimAirships
                     if (slots == 0 || slots == 27)
                     {
                         yield return CaptureAnimalView(
-                            boat, rig, slots == 0 ? "cargo-empty" : "cargo-full");
+                            boat, rig, slots == 0 ? "cargo-empty" : "cargo-full", null);
                     }
                 }
                 Check(grow && matched,
