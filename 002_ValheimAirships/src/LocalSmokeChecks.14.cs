@@ -428,6 +428,117 @@ internal sealed partial class LocalSmokeChecks : MonoBehaviour
         StartCoroutine(Run());
     }
 
+    /// <summary>
+    /// Captures what Cleanup restores, runs every check once and reports the totals. Each airship
+    /// gets one frozen test ship 30 m above the player: static probes first, then the refit
+    /// probes, which end with the player at the helm as the camera check needs, then the checks
+    /// that walk the free player around, the night capture and the after-flight sail check.
+    /// The autostart is told only after a run that reached its end.
+    /// </summary>
+    private IEnumerator Run()
+    {
+        player = Player.m_localPlayer;
+        originalPosition = player.transform.position;
+        originalRotation = player.transform.rotation;
+        // The ground the baseline wait accepted. On a ship the pose is kept relative to its body.
+        originalGroundCollider = GameAccess.Read<Collider>(player, "m_lastGroundCollider");
+        originalGroundBody = originalGroundCollider ? originalGroundCollider.attachedRigidbody : null;
+        originalHadGroundBody = originalGroundBody;
+        if (originalHadGroundBody)
+        {
+            originalGroundLocalPosition = originalGroundBody.transform.InverseTransformPoint(originalPosition);
+            originalGroundLocalRotation = Quaternion.Inverse(originalGroundBody.rotation) * originalRotation;
+        }
+        originalHealth = player.GetHealth();
+        originalGod = player.InGodMode();
+        originalGhost = player.InGhostMode();
+        CaptureQaFoodSnapshot();
+        if (EnvMan.instance)
+        {
+            // Calm wind and midday keep ship drift and the photographs the same from run to run.
+            originalDebugWind = EnvMan.instance.m_debugWind;
+            originalWindAngle = EnvMan.instance.m_debugWindAngle;
+            originalWindIntensity = EnvMan.instance.m_debugWindIntensity;
+            windCaptured = true;
+            EnvMan.instance.m_debugWind = true; EnvMan.instance.m_debugWindIntensity = 0f;
+            originalDebugDay = EnvMan.instance.m_debugTimeOfDay;
+            originalDebugTime = EnvMan.instance.m_debugTime;
+            dayCaptured = true;
+            EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f;
+        }
+        // The spawned animals, crane fixtures and falls must neither hurt nor chase the QA player.
+        player.SetGodMode(true); player.SetGhostMode(true);
+        try
+        {
+            yield return CheckRegistrationAndLegacy();
+            foreach (AirshipDefinition definition in new[] { AirshipDefinition.Strannik, AirshipDefinition.Caravan })
+            {
+                yield return CheckBuildPlacement(definition);
+                GameObject boat = Instantiate(PrefabManager.Instance.GetPrefab(definition.Prefab),
+                    originalPosition + Vector3.up * 30f, Quaternion.identity);
+                temporary.Add(boat);
+                // Frozen like the other QA ships; checks that move it restore these constraints.
+                boat.GetComponent<Rigidbody>().constraints = RigidbodyConstraints.FreezeAll;
+                yield return new WaitForSeconds(1.2f);
+                Ship ship = boat.GetComponent<Ship>();
+                ZNetView view = boat.GetComponent<ZNetView>();
+                SkitaletsController controller = boat.GetComponent<SkitaletsController>();
+                AirshipVisualRig rig = boat.GetComponentInChildren<AirshipVisualRig>(true);
+                Check(controller && controller.OverridesShipPhysics && rig,
+                    definition.Name + " QA test ship starts its flight controller and visual rig");
+                if (controller && rig)
+                {
+                    CheckPhysicalShell(boat, rig, definition);
+                    yield return CheckLegacySailRemoval(boat, rig, definition);
+                    CheckOptimizationRendering(boat, rig, definition);
+                    CheckOptimizationSurface(boat, controller, definition);
+                    yield return CheckRefitFeatures(boat, ship, view, rig, definition);
+                    // One more camera update with the player at the helm marks the ship as boarded.
+                    yield return null;
+                    CheckOptimizationCamera(boat, rig, GameCamera.instance, definition);
+                    player.StopDoodadControl();
+                    if (definition.Large)
+                    {
+                        yield return CheckCaravanMoving(boat, ship, view, rig);
+                        yield return CheckCaravanAccess(boat, ship, view, rig);
+                        yield return CheckAnimalTransport(boat, rig);
+                        yield return CheckCabinComfort(boat, rig);
+                        // The cargo GUI is opened through the native hatch from the deck beside
+                        // the crate, so the scrolling check reads the real container grid.
+                        Position(rig.transform.TransformPoint(new Vector3(CaravanLayout.CargoHatch.x - 1.55f, 0.08f,
+                            CaravanLayout.CargoHatch.z)), boat.transform.rotation);
+                        yield return new WaitForSeconds(0.35f);
+                        boat.transform.Find("MA_CargoHatch").GetComponent<AirshipCargoHatch>().Interact(player, false, false);
+                        yield return new WaitForSeconds(0.5f);
+                        CheckCaravanCargoScrolling();
+                    }
+                    else
+                    {
+                        yield return CheckSkitaletsCargoAccess(boat, ship, boat.transform.Find("MA_CargoHatch"));
+                    }
+                    if (InventoryGui.instance)
+                    {
+                        InventoryGui.instance.Hide();
+                    }
+                    yield return CaptureRefitLighting(boat, rig, definition);
+                    CheckLegacySailRemovalAfterFlight(boat, rig, definition);
+                }
+                // The player leaves the ship before it goes, and the next ship spawns in its place.
+                player.StopDoodadControl();
+                Position(RestorePosition(), RestoreRotation());
+                view.Destroy(); temporary.Remove(boat);
+                yield return new WaitForSeconds(0.3f);
+            }
+        }
+        finally
+        {
+            Cleanup();
+            Plugin.Log.LogInfo("LOCAL QA SUMMARY checks=" + checks + "; passed=" + (checks - failures) +
+                "; failed=" + failures);
+        }
+        LocalQaAutostart.ChecksComplete();
+    }
+
     private void Check(bool passed, string label)
     {
         checks++;

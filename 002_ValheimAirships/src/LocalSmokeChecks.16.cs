@@ -86,6 +86,55 @@ sealed partial class LocalSmokeChecks : MonoBehaviour
             throw new InvalidOperationException("Incomplete prior lantern enclosure coverage");
         return hulls;
     }
+
+    /// <summary>
+    /// Reads the rendered high and low Rigging meshes (readable only under the smoke flag) and
+    /// requires that none of each deck's audited former enclosure faces is still drawn, and that
+    /// each of the eight decks carries exactly one native tabletop lamp standing on its own centre.
+    /// </summary>
+    IEnumerator CheckTableLamps(AirshipVisualRig rig, AirshipDefinition definition)
+    {
+        var tables = rig.GetComponentsInChildren<AirshipLampMount>(true).Where(m => m.TabletopFixture).ToArray();
+        Transform root = rig.transform.Find("MA_Rigging");
+        var former = new int[2, 8];
+        var rendered = new int[2, 8];
+        bool complete = true;
+        for (int lod = 0; lod < 2; lod++)
+        {
+            // Each audit reads a whole embedded model, so each LOD gets a frame of its own.
+            yield return null;
+            Transform target = lod == 0 ? root : (root ? root.Find("MA_LOD1_Rigging") : null);
+            MeshFilter filter = target ? target.GetComponent<MeshFilter>() : null;
+            Mesh mesh = filter ? filter.sharedMesh : null;
+            HashSet<ulong>[] faces = null;
+            try { if (mesh && mesh.isReadable) faces = AuditedFormerTableFaces(lod); }
+            catch (Exception exception) { Plugin.Log.LogWarning("LOCAL QA TABLE LAMPS audit error lod=" + lod + ": " + exception.Message); }
+            if (faces == null) { complete = false; continue; }
+            int[] triangles = mesh.triangles;
+            // Rendered triangles keep their source vertex indices and winding, so a former face
+            // still drawn has the same key.
+            for (int i = 0; i < triangles.Length; i += 3)
+            {
+                ulong key = TableTriangleKey(triangles[i], triangles[i + 1], triangles[i + 2]);
+                for (int deck = 0; deck < 8; deck++) if (faces[deck].Contains(key)) rendered[lod, deck]++;
+            }
+            for (int deck = 0; deck < 8; deck++) former[lod, deck] = faces[deck].Count;
+        }
+        bool standing = tables.Length == 8;
+        for (int deck = 0; deck < 8; deck++)
+        {
+            var lamps = tables.Where(m => m.TableIndex == deck && m.Fixture).ToArray();
+            // The native base sits 24 mm below the pad centre, sunk into the retained iron pad.
+            float distance = lamps.Length == 1 ? Vector3.Distance(rig.transform.InverseTransformPoint(lamps[0].Fixture.position),
+                AirshipLampMount.CaravanTableBase(deck)) : float.PositiveInfinity;
+            standing &= distance < 0.03f && rendered[0, deck] == 0 && rendered[1, deck] == 0;
+            Plugin.Log.LogInfo("LOCAL QA TABLE LAMP deck=" + deck + "; lamps=" + lamps.Length + "; baseDistance=" +
+                TableNumber(distance) + "; formerFaces=" + former[0, deck] + "/" + former[1, deck] +
+                "; renderedFormerFaces=" + rendered[0, deck] + "/" + rendered[1, deck]);
+        }
+        Check(complete && standing, definition.Name +
+            " eight native tabletop lamps stand on their deck pads and no former lantern enclosure face is rendered in either LOD");
+    }
     sealed class QaAnimalIdentity
     {
         internal ZDOID Id;
