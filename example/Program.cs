@@ -1,5 +1,6 @@
 // The start: plays the host's part, and no more. It loads the plug-in as the mod loader does,
-// starts the game world (the vanilla prefabs appear, the local player spawns) and runs frames until
+// shows the start menu for half a second, starts the game world unless a mod already loaded one
+// from the menu (the vanilla prefabs appear, the local player spawns) and runs frames until
 // the mod quits the application or the seconds given with --seconds (default 10) have passed.
 // Every other argument reaches the mod's own command-line checks, e.g. -airships-smoke-test.
 using System;
@@ -12,7 +13,12 @@ int at = Array.IndexOf(args, "--seconds");
 float seconds = at >= 0 && at + 1 < args.Length ? float.Parse(args[at + 1], System.Globalization.CultureInfo.InvariantCulture) : 10f;
 LoaderHost.ConfigFolder = Path.Combine(AppContext.BaseDirectory, "config");
 LoaderHost.LoadPlugin<Plugin>();
-GameHost.StartWorld();
-GameHost.SpawnPlayer(new Vector3(0f, 32f, 0f));
+GameHost.ShowMenu();
+EngineHost.Run(0.5f);
+if (!Game.instance)
+{
+    GameHost.StartWorld();
+    GameHost.SpawnPlayer(new Vector3(0f, 32f, 0f));
+}
 EngineHost.Run(seconds);
 System.Console.WriteLine(EngineHost.QuitRequested ? "The mod quit the application." : $"Ran {seconds} s of frames.");

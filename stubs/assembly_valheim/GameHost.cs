@@ -11,6 +11,7 @@ public static class GameHost
     private const float GroundThickness = 10f;
     private const float SeaDepth = 20f;
     private static GameObject s_world;
+    private static GameObject s_menu;
     private static float s_groundHeight;
     private static readonly List<Area> s_water = new List<Area>();
     private static readonly List<GameObject> s_ground = new List<GameObject>();
@@ -27,6 +28,7 @@ public static class GameHost
     public static void StartWorld(float groundHeight = 32f, float waterLevel = 30f, float windAngle = 0f, float windIntensity = 0.5f)
     {
         EndWorld();
+        if (s_menu) UnityEngine.Object.DestroyImmediate(s_menu);
         s_groundHeight = groundHeight;
         s_world = new GameObject("_GameMain");
         s_world.AddComponent<ZNet>();
@@ -37,6 +39,7 @@ public static class GameHost
         env.m_windAngle = windAngle;
         env.m_windIntensity = windIntensity;
         s_world.AddComponent<Game>();
+        ZoneSystem.instance.m_locationIcons[Game.instance.m_StartLocation] = new Vector3(0f, groundHeight, 0f);
         s_world.AddComponent<MaterialMan>();
         s_world.AddComponent<MessageHud>();
         s_world.AddComponent<Hud>();
@@ -48,6 +51,15 @@ public static class GameHost
         BuildGround();
         VanillaPrefabs.Build(s_world.transform, ZNetScene.instance, ObjectDB.instance);
         PrefabsReady?.Invoke();
+    }
+
+    /// <summary>Ends any world and shows the start menu; its FejdStartup starts with the next frame.</summary>
+    public static void ShowMenu()
+    {
+        EndWorld();
+        if (s_menu) UnityEngine.Object.DestroyImmediate(s_menu);
+        s_menu = new GameObject("_StartMenu");
+        s_menu.AddComponent<FejdStartup>();
     }
 
     /// <summary>Puts the local player at the point; it takes the input and the camera.</summary>

@@ -49,8 +49,9 @@ public class ZNet : MonoBehaviour
     public DateTime GetTime() => s_epoch.AddSeconds(Time.time);
     public bool LocalPlayerIsAdminOrHost() => IsServer();
     public static World GetWorldIfIsHost() => s_world;
-    public static bool HasServerHost() => s_world != null;
-    public static void ResetServerHost() => s_world = null;
+    /// <summary>A server to join: the one local peer hosts, so none is ever chosen.</summary>
+    public static bool HasServerHost() => false;
+    public static void ResetServerHost() { }
     public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world) => s_world = world;
 }
 

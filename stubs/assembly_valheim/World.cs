@@ -2,7 +2,10 @@
 // code runs; not the real game. This file: the world (wind, sea level, ground, water), the game
 // session and the save files, and small shared value types.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using UnityEngine;
 
 public class EnvMan : MonoBehaviour
@@ -30,7 +33,7 @@ public class ZoneSystem : MonoBehaviour
     public float m_waterLevel = 30f;
     /// <summary>Nothing loads in the background: the world is whole from the start.</summary>
     private Dictionary<Vector2s, List<ZDO>> m_loadingObjectsInZones = new Dictionary<Vector2s, List<ZDO>>();
-    private readonly Dictionary<string, Vector3> m_locationIcons = new Dictionary<string, Vector3>();
+    internal readonly Dictionary<string, Vector3> m_locationIcons = new Dictionary<string, Vector3>();
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -82,8 +85,27 @@ public class Game : MonoBehaviour
 
     public static void SetProfile(string filename, FileHelpers.FileSource fileSource) => s_profile = new PlayerProfile(filename, fileSource);
     public PlayerProfile GetPlayerProfile() => s_profile;
-    public void Logout(bool save, bool changeToStartScene) => m_shuttingDown = true;
     public bool IsShuttingDown() => m_shuttingDown;
+
+    /// <summary>Saves the hosted world and the character when asked, then leaves the world on the next frame: for the start menu, or out of the application.</summary>
+    public void Logout(bool save, bool changeToStartScene)
+    {
+        if (m_shuttingDown) return;
+        m_shuttingDown = true;
+        if (save)
+        {
+            ZNet.GetWorldIfIsHost()?.Save();
+            if (Player.m_localPlayer) s_profile.Save(Player.m_localPlayer.transform.position);
+        }
+        StartCoroutine(Leave(changeToStartScene));
+    }
+
+    private IEnumerator Leave(bool toStartScene)
+    {
+        yield return null;
+        if (toStartScene) GameHost.ShowMenu();
+        else Application.Quit();
+    }
 }
 
 public class FileHelpers
@@ -98,10 +120,17 @@ public class PlayerProfile
     public FileHelpers.FileSource m_fileSource;
     private readonly string m_filename;
     public PlayerProfile(string filename, FileHelpers.FileSource fileSource) { m_filename = filename; m_fileSource = fileSource; }
-    /// <summary>Profiles live in memory only; there is no file to read.</summary>
-    public bool Load() => false;
+    /// <summary>Whether the character's file is there to read.</summary>
+    public bool Load() => File.Exists(GetPath());
     public string GetFilename() => m_filename;
-    public string GetPath() => m_filename;
+    public string GetPath() => SaveSystem.PathOf(m_filename, SaveDataType.Character);
+
+    /// <summary>Writes the character's file; it holds where the player logged out.</summary>
+    internal void Save(Vector3 logoutPoint)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(GetPath()));
+        File.WriteAllText(GetPath(), string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", logoutPoint.x, logoutPoint.y, logoutPoint.z));
+    }
 }
 
 public class World
@@ -111,14 +140,33 @@ public class World
     public string m_worldName;
     public FileHelpers.FileSource m_fileSource;
     public SaveDataError m_dataError;
-    public static World LoadWorld(SaveWithBackups saveFile) => new World { m_name = saveFile.PrimaryFile.m_name, m_worldName = saveFile.PrimaryFile.m_name, m_fileSource = saveFile.PrimaryFile.m_source };
-    public List<string> GetSavePaths() => new List<string>();
+    /// <summary>The world's save folder.</summary>
+    private string m_folder;
+
+    public static World LoadWorld(SaveWithBackups saveFile) => new World
+    {
+        m_name = saveFile.PrimaryFile.m_name, m_worldName = saveFile.PrimaryFile.m_name, m_fileSource = saveFile.PrimaryFile.m_source,
+        m_folder = saveFile.PrimaryFile.m_path, m_dataError = Directory.Exists(saveFile.PrimaryFile.m_path) ? SaveDataError.None : SaveDataError.LoadError,
+    };
+
+    public List<string> GetSavePaths() => new List<string> { m_folder };
+
+    /// <summary>
+    /// The world's objects live in memory only; a save commits the next numbered `_main.N.ok`
+    /// marker in the world's folder, holding N.
+    /// </summary>
+    internal void Save()
+    {
+        int commit = Directory.GetFiles(m_folder, "_main.*.ok").Length + 1;
+        File.WriteAllBytes(Path.Combine(m_folder, "_main." + commit + ".ok"), BitConverter.GetBytes(commit));
+    }
 }
 
 public class SaveFile
 {
     public FileHelpers.FileSource m_source;
     internal string m_name;
+    internal string m_path;
 }
 
 public class SaveWithBackups
@@ -127,11 +175,28 @@ public class SaveWithBackups
     public SaveFile PrimaryFile { get; set; }
 }
 
-/// <summary>Worlds and characters live in memory only, so there are no saves to find.</summary>
+/// <summary>
+/// Local saves, in the user's folder where the mod's QA code looks for them: a folder per world in
+/// worlds_local, a .fch file per character in characters_local. There is no cloud storage.
+/// </summary>
 public static class SaveSystem
 {
-    public static bool TryGetSaveByName(string name, SaveDataType dataType, out SaveWithBackups save) { save = null; return false; }
-    public static bool CanSaveToCloudStorage(World world, PlayerProfile playerProfile) => false;
+    internal static string PathOf(string name, SaveDataType dataType) =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "AppData", "LocalLow", "IronGate", "Valheim",
+            dataType == SaveDataType.World ? "worlds_local" : "characters_local", dataType == SaveDataType.World ? name : name + ".fch");
+
+    public static bool TryGetSaveByName(string name, SaveDataType dataType, out SaveWithBackups save)
+    {
+        string path = PathOf(name, dataType);
+        save = Directory.Exists(path) || File.Exists(path)
+            ? new SaveWithBackups { PrimaryFile = new SaveFile { m_source = FileHelpers.FileSource.Local, m_name = name, m_path = path } }
+            : null;
+        return save != null;
+    }
+
+    /// <summary>Only local saves can be written here.</summary>
+    public static bool CanSaveToCloudStorage(World world, PlayerProfile playerProfile) =>
+        world.m_fileSource == FileHelpers.FileSource.Local && playerProfile.m_fileSource == FileHelpers.FileSource.Local;
 }
 
 public class FejdStartup : MonoBehaviour
@@ -140,6 +205,7 @@ public class FejdStartup : MonoBehaviour
     public GameObject m_ndaPanel;
     public SoftReferenceableAssets.SceneReference m_mainScene;
     private void Start() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
 }
 
 public static class CinematicsManager
@@ -150,7 +216,12 @@ public static class CinematicsManager
 
 public static class SystemResourceManager
 {
-    public static void FastLoadScene(SoftReferenceableAssets.SceneReference scene, SoftReferenceableAssets.SceneManagement.LoadSceneMode mode) { }
+    /// <summary>The main scene is the world: it starts (leaving the start menu) and the player spawns at its start location.</summary>
+    public static void FastLoadScene(SoftReferenceableAssets.SceneReference scene, SoftReferenceableAssets.SceneManagement.LoadSceneMode mode)
+    {
+        GameHost.StartWorld();
+        GameHost.SpawnPlayer(ZoneSystem.instance.m_locationIcons[Game.instance.m_StartLocation]);
+    }
 }
 
 namespace SoftReferenceableAssets
