@@ -475,7 +475,10 @@ namespace UnityEngine
         }
 
         // Every layer collides with every other.
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => false;
+        // The layer collision matrix: the placement ghosts' layer meets nothing.
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => layer1 == ghostLayer || layer2 == ghostLayer;
+
+        private static readonly int ghostLayer = LayerMask.NameToLayer("ghost");
 
         // Queries read the transforms as they are, so there is nothing to sync.
         public static void SyncTransforms()

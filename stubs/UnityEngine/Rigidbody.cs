@@ -178,9 +178,9 @@ namespace UnityEngine
         }
 
         // Contacts: each moving body's solid colliders against the solid colliders of the static world,
-        // of kinematic bodies and of heavier bodies. A body found inside one is pushed out along the
-        // parting axis, loses its velocity into it (and some sideways by friction), and its scripts get
-        // OnCollisionEnter, then OnCollisionStay while the pair still touches.
+        // of kinematic bodies and of heavier bodies, on layers that meet. A body found inside one is
+        // pushed out along the parting axis, loses its velocity into it (and some sideways by friction),
+        // and its scripts get OnCollisionEnter, then OnCollisionStay while the pair still touches.
         private static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
 
         private sealed class Solid
@@ -219,7 +219,7 @@ namespace UnityEngine
                 foreach (Solid mine in own)
                     foreach (Solid other in others)
                     {
-                        if (!mine.reach.Intersects(other.reach)) continue;
+                        if (!mine.reach.Intersects(other.reach) || Physics.GetIgnoreLayerCollision(mine.collider.gameObject.layer, other.collider.gameObject.layer)) continue;
                         float depth = Box.Overlap(mine.box, other.box, out Vector3 normal);
                         if (depth <= -Physics.ContactOffset) continue;
                         if (depth > 0f)

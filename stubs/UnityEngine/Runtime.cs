@@ -25,6 +25,7 @@ namespace UnityEngine
         A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         PageUp, PageDown, LeftShift, RightShift, LeftAlt, RightAlt,
+        Space, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Mouse0, Mouse2,
     }
 
     // Keys the host holds; a key pressed or released reads as down or up for one frame.

@@ -52,11 +52,12 @@ public class Character : MonoBehaviour
         UpdateMotion(Time.fixedDeltaTime);
     }
 
-    /// <summary>Walks along the wanted direction; falling is left to the body.</summary>
+    /// <summary>Walks along the wanted direction, carried along by the body it stands on; falling is left to the body.</summary>
     protected void UpdateMotion(float dt)
     {
         if (!m_body || m_body.isKinematic) return;
         Vector3 walk = m_moveDir * m_speed;
+        if (m_lastGroundBody && IsOnGround()) walk += m_lastGroundBody.GetPointVelocity(transform.position);
         m_body.linearVelocity = new Vector3(walk.x, m_body.linearVelocity.y, walk.z);
         if (m_moveDir.sqrMagnitude > 0.01f) m_lookDir = m_moveDir.normalized;
     }
@@ -147,7 +148,12 @@ public class Character : MonoBehaviour
 public class Humanoid : Character
 {
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    private ItemDrop.ItemData m_rightItem;
     public Inventory GetInventory() => m_inventory;
+    internal ItemDrop.ItemData GetRightItem() => m_rightItem;
+
+    /// <summary>Takes the item in hand, or puts it away when it is there already.</summary>
+    protected void ToggleEquipped(ItemDrop.ItemData item) => m_rightItem = m_rightItem == item ? null : item;
 }
 
 public class Player : Humanoid
@@ -217,6 +223,81 @@ public class Player : Humanoid
     }
 
     protected override Transform CarriedBy() => m_attached ? m_attachPoint : base.CarriedBy();
+
+    /// <summary>
+    /// The local player's frame: it finds what it looks at, and takes the keys unless a window has
+    /// them. 1 to 8 take the item in that hotbar slot in hand (or put it away); E uses the hovered
+    /// object (Shift+E: its other use; E kept held: the use repeated); with a building tool in hand
+    /// the chosen piece's ghost follows the view, and the left mouse button places it (or, with the
+    /// repair tool, repairs the aimed piece) and the middle one removes the aimed piece.
+    /// Walking and standing up are the PlayerController's part.
+    /// </summary>
+    private void Update()
+    {
+        if (this != m_localPlayer || !m_nview || !m_nview.IsOwner() || IsDead()) return;
+        bool takeInput = TakeInput();
+        FindHoverObject(out m_hovering, out _);
+        UpdatePlacement(takeInput);
+        if (!takeInput) return;
+        for (int slot = 0; slot < 8; slot++)
+        {
+            ItemDrop.ItemData item = Input.GetKeyDown(KeyCode.Alpha1 + slot) ? m_inventory.GetItemAt(slot, 0) : null;
+            if (item != null) ToggleEquipped(item);
+        }
+        bool alt = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
+        if (Input.GetKeyDown(KeyCode.E)) Interact(m_hovering, false, alt);
+        else if (Input.GetKey(KeyCode.E) && Time.time - m_lastHoverInteractTime > 0.2f) Interact(m_hovering, true, alt);
+    }
+
+    private void UpdatePlacement(bool takeInput)
+    {
+        Piece selected = GetSelectedPiece();
+        Piece ghostOf = selected && !selected.m_repairPiece ? selected : null;
+        if (ghostOf ? !m_placementGhost || m_placementGhost.name != ghostOf.name : m_placementGhost) SetupPlacementGhost(ghostOf);
+        if (!selected) return;
+        if (Hud.instance) Hud.instance.SetupPieceInfo(selected);
+        UpdatePlacementGhost(false);
+        if (!takeInput) return;
+        if (Input.GetKeyDown(KeyCode.Mouse0))
+        {
+            if (selected.m_repairPiece) RepairPiece();
+            else TryPlacePiece(selected);
+        }
+        if (Input.GetKeyDown(KeyCode.Mouse2)) RemovePiece();
+    }
+
+    /// <summary>The ghost is a copy of the piece that is not networked, still, and not hit by the player's rays.</summary>
+    private void SetupPlacementGhost(Piece piece)
+    {
+        if (m_placementGhost) Destroy(m_placementGhost);
+        m_placementGhost = null;
+        if (!piece) return;
+        ZNetView.m_forceDisableInit = true;
+        m_placementGhost = Instantiate(piece.gameObject, transform.position, Quaternion.identity);
+        ZNetView.m_forceDisableInit = false;
+        m_placementGhost.name = piece.gameObject.name;
+        foreach (Rigidbody body in m_placementGhost.GetComponentsInChildren<Rigidbody>(true)) body.isKinematic = true;
+        foreach (Transform part in m_placementGhost.GetComponentsInChildren<Transform>(true)) part.gameObject.layer = LayerMask.NameToLayer("ghost");
+    }
+
+    private Piece AimedPiece() => PieceRayTest(out _, out _, out Piece piece, out _, out _, false) ? piece : null;
+
+    private void RepairPiece()
+    {
+        Piece piece = AimedPiece();
+        WearNTear wear = piece ? piece.GetComponent<WearNTear>() : null;
+        if (wear && wear.Repair()) Message(MessageHud.MessageType.TopLeft, "$msg_repaired");
+    }
+
+    /// <summary>A piece that may be removed is taken down; its resources drop where it stood.</summary>
+    private void RemovePiece()
+    {
+        Piece piece = AimedPiece();
+        if (!piece) return;
+        if (!piece.CanBeRemoved()) { Message(MessageHud.MessageType.Center, "$msg_cantremovenow"); return; }
+        WearNTear wear = piece.GetComponent<WearNTear>();
+        if (wear) wear.Remove();
+    }
 
     public static List<Player> GetAllPlayers() => s_players;
     public long GetPlayerID() => m_playerID;
@@ -316,10 +397,16 @@ public class Player : Humanoid
         return true;
     }
 
+    /// <summary>Jumping stands an attached player up; the moves go to what it steers, or walk it when it is free.</summary>
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
+        if (jump && (m_attached || m_doodadController != null))
+        {
+            StopDoodadControl();
+            AttachStop();
+        }
         if (m_doodadController != null) m_doodadController.ApplyControlls(movedir, m_lookDir, run, autoRun, blockHold);
-        else SetMoveDir(transform.rotation * movedir);
+        else SetMoveDir(m_attached ? Vector3.zero : transform.rotation * movedir);
     }
 
     /// <summary>The player takes input unless a menu or a text field has it.</summary>
@@ -327,7 +414,8 @@ public class Player : Humanoid
 
     // Building with the hammer.
     public PlacementStatus GetPlacementStatus() => m_placementStatus;
-    public Piece GetSelectedPiece() => m_placementGhost ? m_placementGhost.GetComponent<Piece>() : null;
+    /// <summary>The piece chosen in the build menu of the tool in hand.</summary>
+    public Piece GetSelectedPiece() { PieceTable table = GetRightItem()?.m_shared.m_buildPieces; return table ? table.GetSelectedPiece() : null; }
 
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
@@ -439,7 +527,7 @@ public class Player : Humanoid
 
     public bool TryPlacePiece(Piece piece)
     {
-        UpdatePlacementGhost(false);
+        UpdatePlacementGhost(true);
         if (m_placementStatus == PlacementStatus.NoRayHits) return false;
         if (m_placementStatus == PlacementStatus.MoreSpace) { Message(MessageHud.MessageType.Center, "$msg_needspace"); return false; }
         if (m_placementStatus != PlacementStatus.Valid) { Message(MessageHud.MessageType.Center, "$msg_invalidplacement"); return false; }
@@ -464,6 +552,17 @@ public class PlayerController : MonoBehaviour
     private Player m_character;
     private void Awake() => m_character = GetComponent<Player>();
     public bool TakeInput() => m_character && m_character == Player.m_localPlayer && m_character.TakeInput();
+
+    /// <summary>Each step the keys become the player's controls: W, A, S, D move it, Space is the jump key.</summary>
+    private void FixedUpdate()
+    {
+        if (!m_character || m_character != Player.m_localPlayer) return;
+        bool input = TakeInput();
+        Vector3 move = input ? new Vector3(Axis(KeyCode.D, KeyCode.A), 0f, Axis(KeyCode.W, KeyCode.S)) : Vector3.zero;
+        m_character.SetControls(move.normalized, false, false, false, false, false, false, input && Input.GetKeyDown(KeyCode.Space), false, false, false, false);
+    }
+
+    private static float Axis(KeyCode plus, KeyCode minus) => (Input.GetKey(plus) ? 1f : 0f) - (Input.GetKey(minus) ? 1f : 0f);
 }
 
 public class SEMan

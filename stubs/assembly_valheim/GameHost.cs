@@ -1,6 +1,7 @@
 // A plain stand-in of the game's own classes holding only the members this mod calls, so that its
 // code runs; not the real game. This file: the host handles, what the example and the tests use to
-// play the game's part (start a world, spawn the player, aim the view, open water, reload).
+// play the game's part (start a world, spawn the player, aim the view, choose a piece to build, open
+// water, reload).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -67,6 +68,16 @@ public static class GameHost
         if (flat.sqrMagnitude > 0f) player.transform.rotation = Quaternion.LookRotation(flat);
         player.m_eye.rotation = Quaternion.LookRotation(direction);
         player.SetLookDir(direction);
+    }
+
+    /// <summary>
+    /// Chooses a piece by its prefab name in the build menu of the tool in the local player's hand
+    /// (the hammer's first entry, "piece_repair", is its repair tool); false when the tool offers no such piece.
+    /// </summary>
+    public static bool ChoosePiece(string name)
+    {
+        PieceTable table = Player.m_localPlayer.GetRightItem()?.m_shared.m_buildPieces;
+        return table && table.SetSelectedPiece(name);
     }
 
     /// <summary>Opens the sea over an area (x, z from min to max): the ground there gives way to water down to a sea bed.</summary>

@@ -56,6 +56,8 @@ public class Piece : MonoBehaviour
     public bool m_inCeilingOnly;
     public bool m_notOnFloor;
     public bool m_noClipping = true;
+    /// <summary>The building tool's repair entry: it mends pieces instead of being placed.</summary>
+    public bool m_repairPiece;
     private bool m_primaryTarget = true;
     private bool m_randomTarget = true;
     private bool m_invalidPlacementHighlight;
@@ -107,6 +109,16 @@ public class Piece : MonoBehaviour
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
+    private int m_selected;
+
+    /// <summary>The piece chosen in the build menu, the first until another is chosen.</summary>
+    internal Piece GetSelectedPiece() => m_selected < m_pieces.Count && m_pieces[m_selected] ? m_pieces[m_selected].GetComponent<Piece>() : null;
+    internal bool SetSelectedPiece(string name)
+    {
+        int index = m_pieces.FindIndex(piece => piece && piece.name == name);
+        if (index >= 0) m_selected = index;
+        return index >= 0;
+    }
 }
 
 /// <summary>A piece's health, kept in its ZDO; it breaks at zero.</summary>
@@ -184,7 +196,8 @@ public class CraftingStation : MonoBehaviour
     public int m_level = 1;
     public float m_rangeBuild = 20f;
 
-    private void Awake() => m_allStations.Add(this);
+    /// <summary>A placement ghost is no working station.</summary>
+    private void Awake() { if (!ZNetView.m_forceDisableInit) m_allStations.Add(this); }
     private void OnDestroy() => m_allStations.Remove(this);
 
     public int GetLevel(bool checkExtensions = true) => m_level;

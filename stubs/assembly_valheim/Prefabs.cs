@@ -139,6 +139,11 @@ internal static class VanillaPrefabs
     {
         PieceTable table = Prefab("_HammerPieceTable", "Default").AddComponent<PieceTable>();
         table.m_pieces.AddRange(scene.m_prefabs.FindAll(prefab => prefab.GetComponent<Piece>() && prefab.name != "Karve"));
+        // First in the menu is the repair tool, a piece that is never placed.
+        Piece repair = Prefab("piece_repair", "piece").AddComponent<Piece>();
+        repair.m_name = "$piece_repair";
+        repair.m_repairPiece = true;
+        table.m_pieces.Insert(0, repair.gameObject);
         return table;
     }
 
