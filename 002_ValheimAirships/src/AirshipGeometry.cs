@@ -273,7 +273,9 @@ internal static class AirshipGeometry
         // Players leave the ladder facing a quarter turn from the prefab's forward axis.
         target.localRotation = Quaternion.Euler(0f, 90f, 0f);
         var collider = ladder.AddComponent<BoxCollider>();
-        collider.size = useSize ?? new Vector3(0.18f, 2.6f, 0.84f);
+        // The small ship's box spans its boarding height, keel to deck; reaching lower, it held the
+        // hull off the ground.
+        collider.size = useSize ?? new Vector3(0.18f, 1.2f, 0.84f);
         var useItem = ladder.AddComponent<Ladder>();
         useItem.m_name = "Посадочная лестница";
         useItem.m_targetPos = target;
