@@ -65,9 +65,22 @@ namespace Jotunn.Managers
 
         private static void VanillaPrefabsReady()
         {
-            foreach (GameObject prefab in Instance.custom.Values) AddToScene(prefab);
+            foreach (GameObject prefab in Instance.custom.Values)
+            {
+                Rebind(prefab.GetComponent<Piece>());
+                AddToScene(prefab);
+            }
             PieceManager.Instance.AddToTables();
             OnVanillaPrefabsAvailable?.Invoke();
+        }
+
+        /// <summary>A piece of the mod's own takes the station and the items of this world, found by the names of those it had.</summary>
+        private static void Rebind(Piece piece)
+        {
+            if (!piece) return;
+            if (piece.m_craftingStation is object) piece.m_craftingStation = Instance.GetPrefab(piece.m_craftingStation.name)?.GetComponent<CraftingStation>();
+            foreach (Piece.Requirement requirement in piece.m_resources)
+                if (requirement.m_resItem is object) requirement.m_resItem = Instance.GetPrefab(requirement.m_resItem.name)?.GetComponent<ItemDrop>();
         }
     }
 }

@@ -1,7 +1,7 @@
 // A plain stand-in of the Unity engine holding only the members this mod calls, so that its code runs;
 // not the real Unity engine. This file: layers, colliders and the physics queries. Every collider is
-// tested as one box in the world: a box collider as itself, a capsule as the box around it, a mesh
-// collider as the box of its mesh's bounds.
+// tested as one box in the world: a box collider as itself, a capsule as the box around it (save that
+// a ray meets its round surface), a mesh collider as the box of its mesh's bounds.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -125,10 +125,14 @@ namespace UnityEngine
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            if (!Physics.Usable(this) || !WorldBox().Ray(ray.origin, ray.direction, maxDistance, out float distance, out Vector3 normal)) return false;
+            if (!Physics.Usable(this) || !Ray(ray.origin, ray.direction.normalized, maxDistance, out float distance, out Vector3 normal)) return false;
             hitInfo = new RaycastHit { hitCollider = this, distance = distance, normal = normal, point = ray.origin + ray.direction * distance };
             return true;
         }
+
+        // Where a ray from outside meets the collider.
+        internal virtual bool Ray(Vector3 origin, Vector3 way, float maxDistance, out float distance, out Vector3 normal) =>
+            WorldBox().Ray(origin, way, maxDistance, out distance, out normal);
 
         // The collider's box in its own transform's space, before scale.
         internal virtual void LocalBox(out Vector3 center, out Vector3 size)
@@ -178,6 +182,39 @@ namespace UnityEngine
             center = this.center;
             size = Vector3.one * (radius * 2f);
             size[direction] = Math.Max(height, radius * 2f);
+        }
+
+        // In the capsule's own space: its side, a cylinder about the axis, then the sphere at each end.
+        internal override bool Ray(Vector3 origin, Vector3 way, float maxDistance, out float distance, out Vector3 normal)
+        {
+            Vector3 from = transform.InverseTransformPoint(origin) - center, along = transform.InverseTransformVector(way), axis = Vector3.zero, local = Vector3.zero;
+            axis[direction] = 1f;
+            float half = Math.Max(0f, height / 2f - radius);
+            distance = float.PositiveInfinity;
+            normal = Vector3.zero;
+            if ((from - axis * Mathf.Clamp(from[direction], -half, half)).sqrMagnitude <= radius * radius) return false;
+            Vector3 fromSide = from - axis * from[direction], alongSide = along - axis * along[direction];
+            if (Enter(fromSide, alongSide, out float t) && Math.Abs(from[direction] + along[direction] * t) <= half)
+            {
+                distance = t;
+                local = fromSide + alongSide * t;
+            }
+            foreach (float end in new[] { -half, half })
+                if (Enter(from - axis * end, along, out t) && t < distance)
+                {
+                    distance = t;
+                    local = from - axis * end + along * t;
+                }
+            normal = transform.TransformDirection(local).normalized;
+            return distance <= maxDistance;
+        }
+
+        // Where a ray from outside enters the sphere of this radius about the origin.
+        private bool Enter(Vector3 from, Vector3 along, out float t)
+        {
+            float a = along.sqrMagnitude, b = Vector3.Dot(from, along), c = from.sqrMagnitude - radius * radius, root = b * b - a * c;
+            t = a > 1e-12f && root >= 0f ? (-b - Mathf.Sqrt(root)) / a : -1f;
+            return c > 0f && t >= 0f;
         }
     }
 
@@ -362,6 +399,7 @@ namespace UnityEngine
                 Box box = collider.WorldBox();
                 Box grown = box.Grown(reach(box));
                 if (!grown.Ray(origin, way, maxDistance, out float distance, out Vector3 normal)) continue;
+                if (reach(box).sqrMagnitude == 0f && !collider.Ray(origin, way, maxDistance, out distance, out normal)) continue;
                 Vector3 at = origin + way * distance;
                 hits.Add(new RaycastHit { hitCollider = collider, distance = distance, normal = normal, point = reach(box).sqrMagnitude == 0f ? at : box.Closest(at) });
             }

@@ -127,6 +127,16 @@ public class Character : MonoBehaviour
     public string GetHoverName() => Localization.instance.Localize(m_name);
     public void ForceJump(Vector3 vel, bool effects = true) { if (m_body) m_body.linearVelocity += vel; }
 
+    /// <summary>A blow along the direction: the first thing within reach, not this character, takes it; a piece through its damage RPC.</summary>
+    internal void Strike(Vector3 from, Vector3 direction, float reach, float damage)
+    {
+        RaycastHit first = default;
+        foreach (RaycastHit hit in Physics.RaycastAll(from, direction, reach, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            if (!hit.collider.transform.IsChildOf(transform) && (!first.collider || hit.distance < first.distance)) first = hit;
+        WearNTear wear = first.collider ? first.collider.GetComponentInParent<WearNTear>() : null;
+        if (wear) wear.Damage(new HitData { m_point = first.point, m_damage = damage, m_attacker = this });
+    }
+
     /// <summary>The body this character stands on or is held by, if any.</summary>
     protected virtual Transform CarriedBy() => m_lastGroundBody && IsOnGround() ? m_lastGroundBody.transform : null;
 
@@ -229,7 +239,8 @@ public class Player : Humanoid
     /// them. 1 to 8 take the item in that hotbar slot in hand (or put it away); E uses the hovered
     /// object (Shift+E: its other use; E kept held: the use repeated); with a building tool in hand
     /// the chosen piece's ghost follows the view, and the left mouse button places it (or, with the
-    /// repair tool, repairs the aimed piece) and the middle one removes the aimed piece.
+    /// repair tool, repairs the aimed piece) and the middle one removes the aimed piece; with a
+    /// weapon in hand the left mouse button strikes along the view, 3 m far.
     /// Walking and standing up are the PlayerController's part.
     /// </summary>
     private void Update()
@@ -244,6 +255,8 @@ public class Player : Humanoid
             ItemDrop.ItemData item = Input.GetKeyDown(KeyCode.Alpha1 + slot) ? m_inventory.GetItemAt(slot, 0) : null;
             if (item != null) ToggleEquipped(item);
         }
+        ItemDrop.ItemData weapon = GetRightItem();
+        if (Input.GetKeyDown(KeyCode.Mouse0) && weapon != null && weapon.m_shared.m_damage > 0f) Strike(m_eye.position, m_eye.forward, 3f, weapon.m_shared.m_damage);
         bool alt = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
         if (Input.GetKeyDown(KeyCode.E)) Interact(m_hovering, false, alt);
         else if (Input.GetKey(KeyCode.E) && Time.time - m_lastHoverInteractTime > 0.2f) Interact(m_hovering, true, alt);
@@ -697,6 +710,20 @@ public class BaseAI : MonoBehaviour
 public class MonsterAI : BaseAI
 {
     private GameObject m_follow;
+    private GameObject m_attackTarget;
+    private float m_attackTime;
+
+    internal void SetAttackTarget(GameObject target) => m_attackTarget = target;
+
+    /// <summary>A wild creature set on a target turns to it and strikes at it once a second, 2 m far, for 10.</summary>
+    private void Update()
+    {
+        if (!m_attackTarget || !m_character || m_character.IsTamed() || Time.time - m_attackTime < 1f) return;
+        m_attackTime = Time.time;
+        Vector3 toward = m_attackTarget.transform.position - m_character.GetCenterPoint();
+        m_character.SetLookDir(toward);
+        m_character.Strike(m_character.GetCenterPoint(), toward.normalized, 2f, 10f);
+    }
 
     public GameObject GetFollowTarget() => m_follow;
     public void SetFollowTarget(GameObject go) => m_follow = go;

@@ -1,7 +1,7 @@
 // A plain stand-in of the game's own classes holding only the members this mod calls, so that its
 // code runs; not the real game. This file: the host handles, what the example and the tests use to
-// play the game's part (start a world, spawn the player, aim the view, choose a piece to build, open
-// water, reload).
+// play the game's part (start a world, spawn the player, aim the view, choose a piece to build, set a
+// creature on a target, open water, reload).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -91,6 +91,9 @@ public static class GameHost
         PieceTable table = Player.m_localPlayer.GetRightItem()?.m_shared.m_buildPieces;
         return table && table.SetSelectedPiece(name);
     }
+
+    /// <summary>Sets a wild creature on the target: it strikes at it once a second, and the blow lands on what is within its reach.</summary>
+    public static void Provoke(Character creature, GameObject target) => creature.GetComponent<MonsterAI>().SetAttackTarget(target);
 
     /// <summary>Opens the sea over an area (x, z from min to max): the ground there gives way to water down to a sea bed.</summary>
     public static void MarkWater(Vector2 min, Vector2 max)

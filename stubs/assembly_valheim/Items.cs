@@ -19,6 +19,8 @@ public class ItemDrop : MonoBehaviour
             public Sprite[] m_icons = new Sprite[0];
             /// <summary>The pieces a building tool offers.</summary>
             public PieceTable m_buildPieces;
+            /// <summary>What a blow with the item deals, when it is a weapon.</summary>
+            public float m_damage;
         }
 
         public SharedData m_shared = new SharedData();

@@ -35,6 +35,7 @@ internal static class VanillaPrefabs
         ("Iron", 12f, 30), ("BlackMetal", 12f, 30), ("Silver", 12f, 30), ("Bronze", 12f, 30), ("BronzeNails", 0.5f, 100),
         ("LinenThread", 0.2f, 50), ("LoxPelt", 2f, 50), ("DeerHide", 1f, 50), ("LeatherScraps", 0.5f, 50), ("WolfPelt", 1f, 50),
         ("FreezeGland", 0.1f, 50), ("SurtlingCore", 1f, 50), ("WolfArmorChest", 10f, 1), ("Hammer", 2f, 1), ("Lantern", 1f, 1),
+        ("Club", 2f, 1),
     };
 
     internal static void Build(Transform world, ZNetScene scene, ObjectDB db)
@@ -126,6 +127,7 @@ internal static class VanillaPrefabs
         shared.m_weight = weight;
         shared.m_maxStackSize = stack;
         shared.m_icons = new[] { Icon(name) };
+        if (name == "Club") shared.m_damage = 12f;
         Body(prefab, "model", Vector3.zero, Vector3.one * 0.3f, name == "SurtlingCore" ? "surtling_core" : name.ToLowerInvariant());
         if (name != "Lantern") return prefab;
         // The lantern carries its held form and its light.
