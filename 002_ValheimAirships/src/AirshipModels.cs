@@ -253,10 +253,12 @@ internal static class AirshipModels
         for (int i = 0; i < rig.Engines.Length; i++)
         {
             var engine = parts["Engine" + i]; rig.Engines[i] = engine; rig.Propellers[i] = parts["Propeller" + i];
-            // Expand adds 0.05 to the total size, which is 0.025 per side.
-            var bounds = engine.GetComponent<MeshFilter>().sharedMesh.bounds; bounds.Expand(0.05f);
+            var bounds = engine.GetComponent<MeshFilter>().sharedMesh.bounds;
             var collider = engine.gameObject.AddComponent<BoxCollider>();
             collider.center = bounds.center; collider.size = bounds.size;
+            // The part's bounds reach 0.025 beyond each side of the collider, so that a hit on its
+            // face lands inside them.
+            bounds.Expand(0.05f);
             engine.gameObject.layer = LayerMask.NameToLayer("piece");
             rig.EngineBounds[i] = BoundsInRoot(root, engine, bounds);
             var light = engine.gameObject.AddComponent<Light>();
