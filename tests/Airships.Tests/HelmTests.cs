@@ -31,5 +31,36 @@ namespace Airships.Tests
             Assert.Null(player.GetDoodadController());
             Assert.Equal(0L, helm.GetUser());
         }
+
+        [Fact]
+        public void EncumberedPlayerIsRefusedTheHelm()
+        {
+            Player player = Host.Start();
+            GameObject ship = Object.Instantiate(ZNetScene.instance.GetPrefab("MA_Skitalets"), new Vector3(0f, 32f, 20f), Quaternion.identity);
+            EngineHost.Frames(50);
+            Host.Give("Iron", 30);
+            Host.TakeHelm(ship);
+            Assert.Contains("[Message Center] С перегрузом нельзя занять штурвал", Host.Output);
+            Assert.Equal(0L, ship.GetComponentInChildren<ShipControlls>().GetUser());
+            Assert.False(player.IsAttached());
+        }
+
+        [Fact]
+        public void AtTheAirshipHelmTheGamesShipHudAndSailingStandAside()
+        {
+            Host.Start();
+            GameObject ship = Object.Instantiate(ZNetScene.instance.GetPrefab("MA_Skitalets"), new Vector3(0f, 32f, 20f), Quaternion.identity);
+            EngineHost.Frames(50);
+            Host.TakeHelm(ship);
+            EngineHost.Press(KeyCode.W);
+            EngineHost.Press(KeyCode.D);
+            EngineHost.Frames(3);
+            EngineHost.Release(KeyCode.W);
+            EngineHost.Release(KeyCode.D);
+            Assert.Same(ship.GetComponent<Ship>(), Player.m_localPlayer.GetControlledShip());
+            Assert.False(Hud.instance.m_shipHudRoot.activeSelf);
+            // The game's sailing keeps the moves it is given in its steering.
+            Assert.Equal(Vector3.zero, GameAccess.Read<Vector3>(ship.GetComponent<Ship>(), "m_steer"));
+        }
     }
 }
