@@ -41,6 +41,8 @@ public static class GameHost
         s_world.AddComponent<MessageHud>();
         s_world.AddComponent<Hud>();
         s_world.AddComponent<InventoryGui>();
+        s_world.AddComponent<Minimap>();
+        s_world.AddComponent<Console>();
         GameObject camera = new GameObject("_GameCamera");
         camera.transform.SetParent(s_world.transform, false);
         camera.AddComponent<Camera>();
@@ -68,6 +70,16 @@ public static class GameHost
         player.m_eye.rotation = Quaternion.LookRotation(direction);
         player.SetLookDir(direction);
     }
+
+    /// <summary>
+    /// The mouse points at a cell of a grid of the inventory window and clicks it: the first click
+    /// picks up the item there, the next drops it on the cell clicked then; with Shift held, a click
+    /// moves the item at once into the other grid's inventory.
+    /// </summary>
+    public static void Click(InventoryGrid grid, Vector2i cell) => grid.Click(cell);
+
+    /// <summary>The mouse clicks a button of the inventory window: its m_takeAllButton or m_stackAllButton.</summary>
+    public static void Click(GameObject button) => InventoryGui.instance.Click(button);
 
     /// <summary>Opens the sea over an area (x, z from min to max): the ground there gives way to water down to a sea bed.</summary>
     public static void MarkWater(Vector2 min, Vector2 max)

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.UI;
 
 public class ItemDrop : MonoBehaviour
 {
@@ -177,6 +178,35 @@ public class Inventory
         return true;
     }
 
+    /// <summary>Moves an amount of an item from another inventory (or this one) into a cell, as a drop on that cell does.</summary>
+    public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
+    {
+        if (!AddItem(item, amount, x, y, false)) return false;
+        fromInventory.RemoveItem(item, amount);
+        return true;
+    }
+
+    /// <summary>Moves an item from another inventory onto this one's stacks and first empty cell.</summary>
+    public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
+    {
+        if (AddItem(item)) fromInventory.m_inventory.Remove(item);
+        fromInventory.Changed();
+    }
+
+    /// <summary>Exchanges an item of this inventory with an item of another (or this) one: each takes the other's cell.</summary>
+    internal void Swap(ItemDrop.ItemData item, Inventory other, ItemDrop.ItemData otherItem)
+    {
+        Vector2i pos = item.m_gridPos;
+        m_inventory.Remove(item);
+        other.m_inventory.Remove(otherItem);
+        item.m_gridPos = otherItem.m_gridPos;
+        otherItem.m_gridPos = pos;
+        other.m_inventory.Add(item);
+        m_inventory.Add(otherItem);
+        Changed();
+        if (other != this) other.Changed();
+    }
+
     public bool RemoveItem(ItemDrop.ItemData item, int amount)
     {
         if (!m_inventory.Contains(item)) return false;
@@ -254,7 +284,11 @@ public class Inventory
     }
 }
 
-/// <summary>A chest: an inventory kept in the ZDO of its object, opened by one player at a time.</summary>
+/// <summary>
+/// A chest: an inventory kept in the ZDO of its object. The peer that owns the object keeps the
+/// inventory; another peer asks the owner, who hands the object over and answers: to open it (yes
+/// unless someone has it open), to stack onto it or to take all from it.
+/// </summary>
 public class Container : MonoBehaviour
 {
     public string m_name = "Container";
@@ -283,7 +317,8 @@ public class Container : MonoBehaviour
         Load();
     }
 
-    private void Update() { if (m_nview && m_nview.IsValid()) Load(); }
+    /// <summary>A peer that does not own the chest reads what the owner wrote.</summary>
+    private void Update() { if (m_nview && m_nview.IsValid() && !m_nview.IsOwner()) Load(); }
 
     private void OnContainerChanged() { if (!m_loading && m_nview && m_nview.IsOwner()) Save(); }
 
@@ -325,17 +360,37 @@ public class Container : MonoBehaviour
         return true;
     }
 
-    public void StackAll() => m_inventory.StackAll(Player.m_localPlayer.GetInventory(), true);
+    /// <summary>Moves onto this chest the local player's items that it already holds a stack of.</summary>
+    public void StackAll()
+    {
+        if (!m_nview.IsOwner()) m_nview.InvokeRPC("RPC_RequestStack", Player.m_localPlayer.GetPlayerID());
+        else m_inventory.StackAll(Player.m_localPlayer.GetInventory(), true);
+    }
 
+    /// <summary>Moves every item into the character's inventory.</summary>
     public bool TakeAll(Humanoid character)
     {
+        if (!m_nview.IsOwner())
+        {
+            m_nview.InvokeRPC("RPC_RequestTakeAll", character is Player player ? player.GetPlayerID() : 0L);
+            return false;
+        }
         character.GetInventory().MoveAll(m_inventory);
         m_onTakeAllSuccess?.Invoke();
         return true;
     }
 
-    /// <summary>The owner answers the asking peer: yes unless someone has the container open.</summary>
-    private void RPC_RequestOpen(long uid, long playerID) { if (m_nview.IsOwner()) m_nview.InvokeRPC(uid, "RPC_OpenResponse", !IsInUse()); }
+    private void RPC_RequestOpen(long uid, long playerID) => Answer(uid, "RPC_OpenResponse", !IsInUse());
+    private void RPC_RequestStack(long uid, long playerID) => Answer(uid, "RPC_StackResponse", true);
+    private void RPC_RequestTakeAll(long uid, long playerID) => Answer(uid, "RPC_TakeAllResponse", true);
+
+    /// <summary>The owner answers the asking peer, handing the object over to it on a yes.</summary>
+    private void Answer(long uid, string response, bool granted)
+    {
+        if (!m_nview.IsOwner()) return;
+        if (granted) m_nview.GetZDO().SetOwner(uid);
+        m_nview.InvokeRPC(uid, response, granted);
+    }
 
     private void RPC_OpenResponse(long uid, bool granted)
     {
@@ -344,28 +399,68 @@ public class Container : MonoBehaviour
         else Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$msg_inuse");
     }
 
-    private void RPC_RequestStack(long uid, long playerID) { if (m_nview.IsOwner()) m_nview.InvokeRPC(uid, "RPC_StackResponse", !IsInUse()); }
     private void RPC_StackResponse(long uid, bool granted) { if (granted && Player.m_localPlayer) StackAll(); }
-    private void RPC_RequestTakeAll(long uid, long playerID) { if (m_nview.IsOwner()) m_nview.InvokeRPC(uid, "RPC_TakeAllResponse", !IsInUse()); }
     private void RPC_TakeAllResponse(long uid, bool granted) { if (granted && Player.m_localPlayer) TakeAll(Player.m_localPlayer); }
 }
 
-/// <summary>The window that shows the player's inventory and an open container.</summary>
+/// <summary>
+/// The inventory window: the player's grid, and the open container's grid with its take-all and
+/// stack buttons. A click on a cell picks up the item there, or drops the carried item there;
+/// with Shift held it moves the item at once to the other grid's inventory. The container closes
+/// when the player walks out of reach.
+/// </summary>
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
     public float m_autoCloseDistance = 4f;
     public RectTransform m_player;
+    public RectTransform m_container;
+    public InventoryGrid m_playerGrid;
     public InventoryGrid m_containerGrid;
+    public GameObject m_takeAllButton;
+    public GameObject m_stackAllButton;
     private Container m_currentContainer;
     private bool m_visible;
+    private ItemDrop.ItemData m_dragItem;
+    private Inventory m_dragInventory;
+    private int m_dragAmount;
+    private int m_shownFrame;
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        instance = this;
+        m_player = (RectTransform)Hud.Panel("Player", transform).transform;
+        Image frame = Hud.Panel("Bkg", m_player).AddComponent<Image>();
+        frame.sprite = Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), Vector2.one * 0.5f, 100f, 0, SpriteMeshType.FullRect);
+        frame.sprite.name = "panel_bkg";
+        frame.type = Image.Type.Sliced;
+        m_playerGrid = Grid("PlayerGrid", m_player);
+        m_container = (RectTransform)Hud.Panel("Container", transform).transform;
+        m_containerGrid = Grid("ContainerGrid", m_container);
+        m_takeAllButton = Hud.Panel("TakeAll", m_container);
+        m_stackAllButton = Hud.Panel("StackAll", m_container);
+        m_player.gameObject.SetActive(false);
+        m_container.gameObject.SetActive(false);
+    }
+
+    private InventoryGrid Grid(string name, Transform parent)
+    {
+        InventoryGrid grid = Hud.Panel(name, parent).AddComponent<InventoryGrid>();
+        grid.m_gridRoot = (RectTransform)Hud.Panel("Root", grid.transform).transform;
+        grid.m_onSelected = OnSelected;
+        return grid;
+    }
+
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    /// <summary>The Use key closes the window (not in the frame that opened it, which the same key may have done).</summary>
     private void Update()
     {
-        if (m_visible && Player.m_localPlayer) UpdateContainer(Player.m_localPlayer);
+        Player player = Player.m_localPlayer;
+        if (!m_visible || !player) return;
+        if (Input.GetKeyDown(KeyCode.E) && Time.frameCount != m_shownFrame) { Hide(); return; }
+        UpdateContainer(player);
+        m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
     }
 
     public InventoryGrid ContainerGrid => m_containerGrid;
@@ -373,57 +468,132 @@ public class InventoryGui : MonoBehaviour
 
     public void Show(Container container, int activeGroup = 1)
     {
-        m_visible = true;
         if (m_currentContainer != container) CloseContainer();
+        if (!m_visible) m_shownFrame = Time.frameCount;
+        m_visible = true;
+        m_player.gameObject.SetActive(true);
+        if (!container) return;
         m_currentContainer = container;
-        if (container) container.SetInUse(true);
+        container.SetInUse(true);
+        m_container.gameObject.SetActive(true);
     }
 
     public void Hide()
     {
         CloseContainer();
+        m_dragItem = null;
         m_visible = false;
+        m_player.gameObject.SetActive(false);
     }
 
-    /// <summary>Closes the container when the player has walked too far from it.</summary>
+    /// <summary>Shows the open container, and closes it when it is gone or the player has walked too far from it.</summary>
     private void UpdateContainer(Player player)
     {
-        if (!m_currentContainer) return;
-        if (Vector3.Distance(m_currentContainer.transform.position, player.transform.position) > m_autoCloseDistance) CloseContainer();
-        else if (m_containerGrid) m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), player, null);
+        if (!m_currentContainer || Vector3.Distance(m_currentContainer.transform.position, player.transform.position) > m_autoCloseDistance) CloseContainer();
+        else m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), player, m_dragItem);
     }
 
     private void CloseContainer()
     {
+        if (m_currentContainer && m_dragInventory == m_currentContainer.GetInventory()) m_dragItem = null;
         if (m_currentContainer) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
+        m_container.gameObject.SetActive(false);
+    }
+
+    /// <summary>A click on a cell of one of the grids.</summary>
+    private void OnSelected(InventoryGrid grid, Vector2i pos)
+    {
+        Inventory inventory = grid.GetInventory();
+        ItemDrop.ItemData item = inventory.GetItemAt(pos.x, pos.y);
+        if (m_dragItem != null && !m_dragInventory.ContainsItem(m_dragItem)) m_dragItem = null;
+        if (m_dragItem != null)
+        {
+            if (grid.DropItem(m_dragInventory, m_dragItem, m_dragAmount, pos)) m_dragItem = null;
+        }
+        else if (item != null && (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)))
+        {
+            Inventory other = grid != m_playerGrid ? Player.m_localPlayer.GetInventory() : m_currentContainer ? m_currentContainer.GetInventory() : null;
+            if (other != null && other.CanAddItem(item)) other.MoveItemToThis(inventory, item);
+        }
+        else if (item != null)
+        {
+            m_dragItem = item;
+            m_dragInventory = inventory;
+            m_dragAmount = item.m_stack;
+        }
+    }
+
+    /// <summary>A click on one of the container's buttons.</summary>
+    internal void Click(GameObject button)
+    {
+        if (!m_currentContainer || !button.activeInHierarchy) return;
+        if (button == m_takeAllButton) m_currentContainer.TakeAll(Player.m_localPlayer);
+        else if (button == m_stackAllButton) m_currentContainer.StackAll();
     }
 }
 
-/// <summary>The cells of an inventory on screen.</summary>
+/// <summary>The cells of an inventory on screen, one element a cell; the mouse points at one of them.</summary>
 public class InventoryGrid : MonoBehaviour
 {
     public RectTransform m_gridRoot;
     public float m_elementSpace = 70f;
+    internal Action<InventoryGrid, Vector2i> m_onSelected;
+    private static InventoryElement s_pointed;
     private List<InventoryElement> m_elements = new List<InventoryElement>();
     private Vector2i m_selected;
     private Inventory m_inventory;
 
     public Inventory GetInventory() => m_inventory;
 
-    public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem) => m_inventory = inventory;
+    /// <summary>Shows the inventory; the elements are made again when the grid's size changed.</summary>
+    public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
+    {
+        m_inventory = inventory;
+        int width = inventory.GetWidth(), height = inventory.GetHeight();
+        InventoryElement last = m_elements.Count > 0 ? m_elements[m_elements.Count - 1] : null;
+        if (m_elements.Count == width * height && (!last || last.m_pos.x == width - 1)) return;
+        foreach (InventoryElement element in m_elements) DestroyImmediate(element.gameObject);
+        m_elements.Clear();
+        for (int y = 0; y < height; y++)
+            for (int x = 0; x < width; x++)
+            {
+                InventoryElement element = Hud.Panel(x + "," + y, m_gridRoot).AddComponent<InventoryElement>();
+                ((RectTransform)element.transform).anchoredPosition = new Vector2(x * m_elementSpace, -y * m_elementSpace);
+                element.m_pos = new Vector2i(x, y);
+                m_elements.Add(element);
+            }
+        m_gridRoot.sizeDelta = new Vector2(width * m_elementSpace, height * m_elementSpace);
+    }
 
     public InventoryElement GetGamepadSelectedElement() =>
         m_elements.Find(element => element.m_pos.x == m_selected.x && element.m_pos.y == m_selected.y);
 
-    public InventoryElement GetHoveredElement() => null;
+    public InventoryElement GetHoveredElement() => m_elements.Contains(s_pointed) ? s_pointed : null;
 
-    /// <summary>Moves an amount of an item from an inventory into a cell of this grid's inventory.</summary>
-    private bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
+    /// <summary>The mouse points at the cell and clicks: the hovered element takes the click.</summary>
+    internal void Click(Vector2i cell)
     {
-        if (!m_inventory.AddItem(item, amount, pos.x, pos.y, false)) return false;
-        fromInventory.RemoveItem(item, amount);
-        return true;
+        s_pointed = m_elements.Find(element => element.m_pos.x == cell.x && element.m_pos.y == cell.y);
+        InventoryElement hovered = gameObject.activeInHierarchy ? GetHoveredElement() : null;
+        if (hovered) m_onSelected?.Invoke(this, hovered.m_pos);
+    }
+
+    /// <summary>
+    /// Puts an amount of an item from an inventory into a cell of this grid: into an empty cell or
+    /// onto a stack of the same item; a whole stack dropped onto another item swaps the two.
+    /// </summary>
+    internal bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
+    {
+        ItemDrop.ItemData there = m_inventory.GetItemAt(pos.x, pos.y);
+        if (there == item) return true;
+        if (there != null && amount == item.m_stack &&
+            (there.m_shared.m_name != item.m_shared.m_name || there.m_shared.m_maxStackSize == 1 || there.m_quality != item.m_quality))
+        {
+            fromInventory.Swap(item, m_inventory, there);
+            return true;
+        }
+        return m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
     }
 }
 

@@ -40,7 +40,7 @@ public class Hud : MonoBehaviour
 
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    private static GameObject Panel(string name, Transform parent)
+    internal static GameObject Panel(string name, Transform parent)
     {
         GameObject panel = new GameObject(name, typeof(RectTransform));
         panel.transform.SetParent(parent, false);
@@ -54,15 +54,17 @@ public class Hud : MonoBehaviour
 
     public bool IsVisible() => m_rootObject.activeSelf;
 
-    /// <summary>Shows the selected piece's description and what it costs.</summary>
+    /// <summary>Shows the selected piece's description and what it costs: a card for each resource, then one for its crafting station.</summary>
     public void SetupPieceInfo(Piece piece)
     {
         m_pieceDescription.text = piece ? Localization.instance.Localize(piece.m_description) : "";
+        int resources = piece ? piece.m_resources.Length : 0;
         for (int i = 0; i < m_requirementItems.Length; i++)
         {
-            Piece.Requirement requirement = piece && i < piece.m_resources.Length ? piece.m_resources[i] : null;
-            m_requirementItems[i].SetActive(requirement != null);
-            if (requirement != null) m_requirementItems[i].transform.Find("res_amount").GetComponent<TMP_Text>().text = requirement.m_amount.ToString();
+            bool station = i == resources && piece && piece.m_craftingStation;
+            m_requirementItems[i].SetActive(i < resources || station);
+            if (i < resources || station)
+                m_requirementItems[i].transform.Find("res_amount").GetComponent<TMP_Text>().text = station ? "" : piece.m_resources[i].m_amount.ToString();
         }
     }
 
@@ -93,9 +95,12 @@ public class Menu : MonoBehaviour
 
 public class Terminal : MonoBehaviour { }
 
+/// <summary>The console: F5 opens and closes it.</summary>
 public class Console : Terminal
 {
     private static bool s_visible;
+    private void Awake() => s_visible = false;
+    private void Update() { if (Input.GetKeyDown(KeyCode.F5)) s_visible = !s_visible; }
     public static bool IsVisible() => s_visible;
 }
 
@@ -113,17 +118,21 @@ public class TextInput : MonoBehaviour
     public static bool IsVisible() => s_visible;
 }
 
+/// <summary>The map: M opens and closes it.</summary>
 public class Minimap : MonoBehaviour
 {
     private static bool s_open;
+    private void Awake() => s_open = false;
+    private void Update() { if (Input.GetKeyDown(KeyCode.M)) s_open = !s_open; }
     public static bool IsOpen() => s_open;
 }
 
+/// <summary>The game's hold on the engine's mouse cursor.</summary>
 public static class ZCursor
 {
-    private static bool s_visible;
-    public static CursorLockMode LockState { get; set; }
-    public static void Show() => s_visible = true;
+    public static CursorLockMode LockState { get => Cursor.lockState; set => Cursor.lockState = value; }
+    public static void Show() => Cursor.visible = true;
+    public static void Hide() => Cursor.visible = false;
 }
 
 /// <summary>The third-person camera: it follows the local player's view and pulls in before obstacles.</summary>
@@ -154,9 +163,13 @@ public class GameCamera : MonoBehaviour
         UpdateCamera(Time.deltaTime);
     }
 
+    /// <summary>The cursor is free and shown while a window is open, else locked and hidden.</summary>
     private void UpdateMouseCapture()
     {
-        if (!InventoryGui.IsVisible() && !Menu.IsVisible()) ZCursor.LockState = CursorLockMode.Locked;
+        bool free = InventoryGui.IsVisible() || Menu.IsVisible() || Console.IsVisible() || TextInput.IsVisible() || Minimap.IsOpen();
+        ZCursor.LockState = free ? CursorLockMode.None : CursorLockMode.Locked;
+        if (free) ZCursor.Show();
+        else ZCursor.Hide();
     }
 
     public void UpdateCamera(float dt)

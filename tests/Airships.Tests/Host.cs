@@ -21,7 +21,7 @@ namespace Airships.Tests
 
         public static string ConfigFile => Path.Combine(LoaderHost.ConfigFolder, Plugin.Guid + ".cfg");
 
-        /// <summary>What was printed while the plug-in loaded.</summary>
+        /// <summary>What was printed while the plug-in loaded and its first world started.</summary>
         public static string LoadLog { get; private set; }
 
         /// <summary>What was printed since the last Start.</summary>
@@ -35,13 +35,13 @@ namespace Airships.Tests
                 LoaderHost.ConfigFolder = Path.Combine(Path.GetTempPath(), "airships-tests-" + Environment.ProcessId);
                 Directory.CreateDirectory(LoaderHost.ConfigFolder);
                 LoaderHost.LoadPlugin<Plugin>();
-                LoadLog = output.ToString();
                 loaded = true;
             }
-            output.GetStringBuilder().Clear();
+            else output.GetStringBuilder().Clear();
             GameHost.StartWorld();
             Player player = GameHost.SpawnPlayer(playerAt ?? new Vector3(0f, 32f, 0f));
             EngineHost.Frames(2);
+            LoadLog ??= output.ToString();
             return player;
         }
     }

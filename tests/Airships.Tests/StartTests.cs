@@ -11,7 +11,7 @@ namespace Airships.Tests
         {
             Host.Start();
             Assert.Contains("Valheim Airships loaded. Game API signatures verified.", Host.LoadLog);
-            Assert.Contains("Registered Skitalets and Caravan with the legacy MA_Sokol alias for saved ships.", Host.Output);
+            Assert.Contains("Registered Skitalets and Caravan with the legacy MA_Sokol alias for saved ships.", Host.LoadLog);
             PieceTable hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
             Piece skitalets = hammer.m_pieces.Select(p => p.GetComponent<Piece>()).Single(p => p.name == "MA_Skitalets");
             Piece caravan = hammer.m_pieces.Select(p => p.GetComponent<Piece>()).Single(p => p.name == "MA_Caravan");
