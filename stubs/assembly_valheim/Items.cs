@@ -134,9 +134,10 @@ public class Inventory
         return FindFreeStackSpace(item.m_shared.m_name, item.m_worldLevel) + GetEmptySlots() * item.m_shared.m_maxStackSize >= amount;
     }
 
-    /// <summary>Tops up stacks of the same item first, then takes an empty cell.</summary>
+    /// <summary>Tops up stacks of the same item first, then takes an empty cell; false when some is left over.</summary>
     public bool AddItem(ItemDrop.ItemData item)
     {
+        int before = item.m_stack;
         foreach (ItemDrop.ItemData stack in m_inventory)
         {
             if (item.m_stack == 0) break;
@@ -146,8 +147,10 @@ public class Inventory
             item.m_stack -= moved;
         }
         if (item.m_stack == 0) { Changed(); return true; }
-        Vector2i slot = FindEmptySlot(true);
-        return slot.x >= 0 && AddItem(item, slot);
+        Vector2i slot = HaveEmptySlot() ? FindEmptySlot(true) : new Vector2i(-1, -1);
+        if (slot.x >= 0 && AddItem(item, slot)) return true;
+        if (item.m_stack != before) Changed();
+        return false;
     }
 
     public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
