@@ -456,14 +456,21 @@ public class InventoryGui : MonoBehaviour
 
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    /// <summary>The Use key closes the window (not in the frame that opened it, which the same key may have done).</summary>
     private void Update()
     {
         Player player = Player.m_localPlayer;
         if (!m_visible || !player) return;
-        if (Input.GetKeyDown(KeyCode.E) && Time.frameCount != m_shownFrame) { Hide(); return; }
         UpdateContainer(player);
         m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
+    }
+
+    /// <summary>
+    /// The Use key closes the window, after the player's frame (which does not use the key while the
+    /// window is open), and not in the frame that opened it, which the same key may have done.
+    /// </summary>
+    private void LateUpdate()
+    {
+        if (m_visible && Input.GetKeyDown(KeyCode.E) && Time.frameCount != m_shownFrame) Hide();
     }
 
     public InventoryGrid ContainerGrid => m_containerGrid;
