@@ -1,6 +1,7 @@
 // A plain stand-in of the game's own classes holding only the members this mod calls, so that its
 // code runs; not the real game. This file: the host handles, what the example and the tests use to
-// play the game's part (start a world, spawn the player, aim the view, open water, reload).
+// play the game's part (start a world, spawn the player, aim the view, open water, reload, act as
+// another peer).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -21,12 +22,13 @@ public static class GameHost
     /// <summary>
     /// Starts a world (ending any earlier one): flat ground whose top is at groundHeight, the sea
     /// at waterLevel below it, wind from windAngle (degrees about up, 0 = toward +z) at
-    /// windIntensity (0..1), the network with one local peer that is the server, and the vanilla
-    /// prefabs; then raises PrefabsReady.
+    /// windIntensity (0..1), the network with the local peer as its server (or, given serverPeer, as
+    /// a client of the peer with that id), and the vanilla prefabs; then raises PrefabsReady.
     /// </summary>
-    public static void StartWorld(float groundHeight = 32f, float waterLevel = 30f, float windAngle = 0f, float windIntensity = 0.5f)
+    public static void StartWorld(float groundHeight = 32f, float waterLevel = 30f, float windAngle = 0f, float windIntensity = 0.5f, long serverPeer = 0)
     {
         EndWorld();
+        ZNet.s_serverPeer = serverPeer;
         s_groundHeight = groundHeight;
         s_world = new GameObject("_GameMain");
         s_world.AddComponent<ZNet>();
@@ -50,14 +52,34 @@ public static class GameHost
         PrefabsReady?.Invoke();
     }
 
-    /// <summary>Puts the local player at the point; it takes the input and the camera.</summary>
-    public static Player SpawnPlayer(Vector3 position)
+    /// <summary>
+    /// Puts the local player at the point; it takes the input and the camera. Given another peer's
+    /// id, the player is that peer's instead: its ZDO is owned by that peer.
+    /// </summary>
+    public static Player SpawnPlayer(Vector3 position, long peer = 0)
     {
-        GameObject player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), position, Quaternion.identity);
-        Player.m_localPlayer = player.GetComponent<Player>();
-        Player.m_localPlayer.SetPlayerID(Math.Abs((long)Game.instance.GetPlayerProfile().GetFilename().GetStableHashCode()) + 1);
-        return Player.m_localPlayer;
+        Player player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), position, Quaternion.identity).GetComponent<Player>();
+        if (peer != 0)
+        {
+            player.GetComponent<ZNetView>().GetZDO().SetOwner(peer);
+            player.SetPlayerID(Math.Abs((long)("player" + peer).GetStableHashCode()) + 1);
+            return player;
+        }
+        Player.m_localPlayer = player;
+        player.SetPlayerID(Math.Abs((long)Game.instance.GetPlayerProfile().GetFilename().GetStableHashCode()) + 1);
+        return player;
     }
+
+    /// <summary>Runs the action as the other peer: the routed and object RPCs it sends carry that peer's id.</summary>
+    public static void ActAs(long peer, Action action)
+    {
+        ZRoutedRpc.instance.m_actingPeer = peer;
+        try { action(); }
+        finally { ZRoutedRpc.instance.m_actingPeer = 0; }
+    }
+
+    /// <summary>The RPCs of this world sent on to other peers (to everybody, or to a peer other than the local one), in order.</summary>
+    public static IReadOnlyList<(long sender, long target, string method, object[] parameters)> Sent => ZRoutedRpc.instance.m_sent;
 
     /// <summary>Turns the local player to face the direction, and its eyes to look along it.</summary>
     public static void AimView(Vector3 direction)

@@ -1,6 +1,7 @@
 // A plain stand-in of the game's own classes holding only the members this mod calls, so that its
-// code runs; not the real game. This file: the network layer. One local peer is the server; the
-// world's objects live in ZDOs (in-memory key/value records) and RPCs are delivered in process.
+// code runs; not the real game. This file: the network layer. The local peer is the server, or a
+// client of another peer; the world's objects live in ZDOs (in-memory key/value records) and RPCs
+// are delivered in process to the local peer, while those meant for other peers are kept in a list.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,19 +30,21 @@ public class ZNet : MonoBehaviour
     private static long s_uid;
     private static readonly DateTime s_epoch = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
     private static World s_world;
+    /// <summary>The server's peer id when the local peer is a client of it; 0 when the local peer is the server.</summary>
+    internal static long s_serverPeer;
 
     private void Awake()
     {
         instance = this;
-        s_uid = 1 + new System.Random().Next(1, int.MaxValue);
+        do s_uid = 1 + new System.Random().Next(1, int.MaxValue); while (s_uid == s_serverPeer);
         new ZDOMan(s_uid);
-        new ZRoutedRpc(s_uid);
+        new ZRoutedRpc(s_uid, s_serverPeer != 0 ? s_serverPeer : s_uid);
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static long GetUID() => s_uid;
-    public bool IsServer() => true;
+    public bool IsServer() => s_serverPeer == 0;
     public bool IsDedicated() => false;
     public static bool IsOpenServer() => false;
     public int GetNrOfPlayers() => Player.GetAllPlayers().Count;
@@ -196,38 +199,59 @@ public class ZDOMan
     public void ForceSendZDO(long peerID, ZDOID id) { }
 }
 
-/// <summary>Delivers RPCs: routed ones to registered functions, object ones to the object's ZNetView.</summary>
+/// <summary>
+/// Delivers RPCs: routed ones to registered functions, object ones to the object's ZNetView. Calls
+/// carry the local peer's id as sender, or another peer's while the host acts as that peer.
+/// </summary>
 public class ZRoutedRpc
 {
     public static long Everybody = 0;
     public static ZRoutedRpc instance { get; private set; }
     private readonly Dictionary<int, Action<long, object[]>> m_functions = new Dictionary<int, Action<long, object[]>>();
     private readonly long m_id;
+    private readonly long m_serverPeer;
+    /// <summary>The peer the host acts as while it sends for it; 0 for the local peer.</summary>
+    internal long m_actingPeer;
+    /// <summary>What was sent on to other peers: to everybody, or to a peer other than the local one.</summary>
+    internal readonly List<(long sender, long target, string method, object[] parameters)> m_sent = new List<(long, long, string, object[])>();
 
-    public ZRoutedRpc(long id) { m_id = id; instance = this; }
+    public ZRoutedRpc(long id, long serverPeer) { m_id = id; m_serverPeer = serverPeer; instance = this; }
+
+    internal long Sender => m_actingPeer != 0 ? m_actingPeer : m_id;
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (sender, args) => f(sender);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (sender, args) => f(sender, (T)args[0]);
 
     /// <summary>Sent to the server.</summary>
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
-    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => Route(m_id, targetPeerID, ZDOID.None, methodName, parameters);
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => Route(targetPeerID, ZDOID.None, methodName, parameters);
 
-    /// <summary>The only peer is this one: a call reaches it when sent to everybody or to its id.</summary>
-    internal void Route(long sender, long target, ZDOID targetZDO, string methodName, object[] parameters)
+    /// <summary>
+    /// A call sent to everybody or to another peer is kept in the sent list; one sent to everybody
+    /// or to the local peer is handled here, as the local peer (what it sends in turn carries its id).
+    /// </summary>
+    internal void Route(long target, ZDOID targetZDO, string methodName, object[] parameters)
     {
+        long sender = Sender;
+        if (target != m_id) m_sent.Add((sender, target, methodName, parameters));
         if (target != Everybody && target != m_id) return;
-        if (targetZDO.IsNone())
+        long acting = m_actingPeer;
+        m_actingPeer = 0;
+        try
         {
-            if (m_functions.TryGetValue(methodName.GetStableHashCode(), out Action<long, object[]> f)) f(sender, parameters);
-            return;
+            if (targetZDO.IsNone())
+            {
+                if (m_functions.TryGetValue(methodName.GetStableHashCode(), out Action<long, object[]> f)) f(sender, parameters);
+                return;
+            }
+            ZDO zdo = ZDOMan.instance.GetZDO(targetZDO);
+            ZNetView view = zdo != null && ZNetScene.instance ? ZNetScene.instance.FindInstance(zdo) : null;
+            if (view) view.HandleRPC(sender, methodName, parameters);
         }
-        ZDO zdo = ZDOMan.instance.GetZDO(targetZDO);
-        ZNetView view = zdo != null && ZNetScene.instance ? ZNetScene.instance.FindInstance(zdo) : null;
-        if (view) view.HandleRPC(sender, methodName, parameters);
+        finally { m_actingPeer = acting; }
     }
 
-    private long GetServerPeerID() => m_id;
+    private long GetServerPeerID() => m_serverPeer;
 }
 
 /// <summary>The link between a game object and its ZDO, and the object's RPC endpoint.</summary>
@@ -277,7 +301,7 @@ public class ZNetView : MonoBehaviour
     public void InvokeRPC(string method, params object[] parameters) { if (IsValid()) InvokeRPC(m_zdo.GetOwner(), method, parameters); }
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {
-        if (IsValid()) ZRoutedRpc.instance.Route(ZNet.GetUID(), targetID, m_zdo.m_uid, method, parameters);
+        if (IsValid()) ZRoutedRpc.instance.Route(targetID, m_zdo.m_uid, method, parameters);
     }
 
     internal void HandleRPC(long sender, string method, object[] parameters)
