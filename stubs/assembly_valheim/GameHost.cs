@@ -1,7 +1,7 @@
 // A plain stand-in of the game's own classes holding only the members this mod calls, so that its
 // code runs; not the real game. This file: the host handles, what the example and the tests use to
-// play the game's part (start a world, spawn the player, aim the view, open water, reload, act as
-// another peer).
+// play the game's part (start a world, spawn the player, aim the view, choose a piece to build, open
+// water, reload, act as another peer).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -12,6 +12,7 @@ public static class GameHost
     private const float GroundThickness = 10f;
     private const float SeaDepth = 20f;
     private static GameObject s_world;
+    private static GameObject s_menu;
     private static float s_groundHeight;
     private static readonly List<Area> s_water = new List<Area>();
     private static readonly List<GameObject> s_ground = new List<GameObject>();
@@ -28,6 +29,7 @@ public static class GameHost
     public static void StartWorld(float groundHeight = 32f, float waterLevel = 30f, float windAngle = 0f, float windIntensity = 0.5f, long serverPeer = 0)
     {
         EndWorld();
+        if (s_menu) UnityEngine.Object.DestroyImmediate(s_menu);
         ZNet.s_serverPeer = serverPeer;
         s_groundHeight = groundHeight;
         s_world = new GameObject("_GameMain");
@@ -39,6 +41,7 @@ public static class GameHost
         env.m_windAngle = windAngle;
         env.m_windIntensity = windIntensity;
         s_world.AddComponent<Game>();
+        ZoneSystem.instance.m_locationIcons[Game.instance.m_StartLocation] = new Vector3(0f, groundHeight, 0f);
         s_world.AddComponent<MaterialMan>();
         s_world.AddComponent<MessageHud>();
         s_world.AddComponent<Hud>();
@@ -50,6 +53,15 @@ public static class GameHost
         BuildGround();
         VanillaPrefabs.Build(s_world.transform, ZNetScene.instance, ObjectDB.instance);
         PrefabsReady?.Invoke();
+    }
+
+    /// <summary>Ends any world and shows the start menu; its FejdStartup starts with the next frame.</summary>
+    public static void ShowMenu()
+    {
+        EndWorld();
+        if (s_menu) UnityEngine.Object.DestroyImmediate(s_menu);
+        s_menu = new GameObject("_StartMenu");
+        s_menu.AddComponent<FejdStartup>();
     }
 
     /// <summary>
@@ -89,6 +101,16 @@ public static class GameHost
         if (flat.sqrMagnitude > 0f) player.transform.rotation = Quaternion.LookRotation(flat);
         player.m_eye.rotation = Quaternion.LookRotation(direction);
         player.SetLookDir(direction);
+    }
+
+    /// <summary>
+    /// Chooses a piece by its prefab name in the build menu of the tool in the local player's hand
+    /// (the hammer's first entry, "piece_repair", is its repair tool); false when the tool offers no such piece.
+    /// </summary>
+    public static bool ChoosePiece(string name)
+    {
+        PieceTable table = Player.m_localPlayer.GetRightItem()?.m_shared.m_buildPieces;
+        return table && table.SetSelectedPiece(name);
     }
 
     /// <summary>Opens the sea over an area (x, z from min to max): the ground there gives way to water down to a sea bed.</summary>

@@ -155,15 +155,10 @@ namespace Airships.Tests
         private static void Deliver(long from, string data) =>
             GameHost.ActAs(from, () => ZRoutedRpc.instance.InvokeRoutedRPC(ZNet.GetUID(), "MA_HostBalance", data));
 
-        /// <summary>The player steps to the helm and uses it.</summary>
         private static void Board(GameObject ship, Player player)
         {
-            ShipControlls helm = ship.GetComponentInChildren<ShipControlls>();
-            player.transform.position = helm.m_attachPoint.position;
-            EngineHost.Frames(5);
-            helm.Interact(player, false, false);
-            EngineHost.Frames(5);
-            Assert.True(player.IsAttached());
+            Host.TakeHelm(ship);
+            Assert.True(player.IsAttachedToShip());
         }
 
         /// <summary>With coal in the bunker: burner on, full throttle, a climb, then the ground speed once it has settled.</summary>
