@@ -104,7 +104,12 @@ internal static class VanillaPrefabs
     private static Material Paint(string name)
     {
         if (!s_materials.TryGetValue(name, out Material material))
+        {
+            // A piece material has a colour and an emission colour, black until something glows.
             s_materials[name] = material = new Material(Shader.Find("Custom/Piece")) { name = name };
+            material.SetColor("_Color", Color.white);
+            material.SetColor("_EmissionColor", Color.black);
+        }
         return material;
     }
 
