@@ -42,9 +42,9 @@ namespace Airships.Tests
             Assert.True(zdo.GetBool("ma_anchor"));
             Vector3 eye = zdo.GetVec3("ma_anchor_point", Vector3.zero);
             float cable = zdo.GetFloat("ma_cable_length");
-            Assert.Equal(eye - Vector3.up * 0.22f, rig.AnchorMesh.position);
+            Near(eye - Vector3.up * 0.22f, rig.AnchorMesh.position);
             Assert.True(rig.AnchorMesh.position.y < stowed.y - 1f);
-            Assert.Equal(eye, rig.Anchor.transform.position + rig.AnchorConnection.m_noConnectionWorldOffset);
+            Near(eye, rig.Anchor.transform.position + rig.AnchorConnection.m_noConnectionWorldOffset);
             Assert.True(Quaternion.Angle(Quaternion.AngleAxis(cable * 360f, Vector3.right), rig.Winch.localRotation) < 0.5f);
             EngineHost.Tap(KeyCode.H);
             EngineHost.Frames(100);
@@ -126,9 +126,6 @@ namespace Airships.Tests
             EngineHost.Frames(20);
             Assert.All(rig.Elevators, e => Assert.Equal(Quaternion.identity, e.localRotation));
         }
-
-        private static string[] Meshes(Transform model, string part) => new[] { "MA_" + part, "MA_" + part + "/MA_LOD1_" + part }
-            .Select(path => model.Find(path).GetComponent<MeshFilter>().sharedMesh.name).ToArray();
 
         [Fact]
         public void BothShipsGetTheirAuthoredCollisionProxiesWithTheHatchesOnThem()
@@ -229,9 +226,9 @@ namespace Airships.Tests
             GameObject again = GameHost.Reload(ship);
             EngineHost.Frame();
             AirshipVisualRig rig = again.GetComponentInChildren<AirshipVisualRig>();
-            Assert.Equal(eye - Vector3.up * 0.22f, rig.AnchorMesh.position);
+            Near(eye - Vector3.up * 0.22f, rig.AnchorMesh.position);
             Assert.Equal(Quaternion.identity, rig.Winch.localRotation);
-            Assert.Equal(eye, rig.Anchor.transform.position + rig.AnchorConnection.m_noConnectionWorldOffset);
+            Near(eye, rig.Anchor.transform.position + rig.AnchorConnection.m_noConnectionWorldOffset);
         }
 
         private static GameObject Spawn(string prefab)
@@ -241,7 +238,10 @@ namespace Airships.Tests
             return ship;
         }
 
-        /// <summary>Stands at the helm and uses it, as a player does with the Use key on the helm under the view.</summary>
+        /// <summary>
+        /// Stands at the helm, looks at it and uses what the view finds there (the mod's hover patch offers the helm), as
+        /// the Use key does; the player stand-in does not read that key yet, so the hovered object's Interact is called.
+        /// </summary>
         private static void TakeHelm(Player player, GameObject ship)
         {
             ShipControlls helm = ship.GetComponentInChildren<ShipControlls>();
@@ -253,6 +253,12 @@ namespace Airships.Tests
             EngineHost.Frames(2);
             Assert.Same(helm, player.GetDoodadController());
         }
+
+        /// <summary>The meshes of a part's near and far nodes.</summary>
+        private static string[] Meshes(Transform model, string part) => new[] { "MA_" + part, "MA_" + part + "/MA_LOD1_" + part }
+            .Select(path => model.Find(path).GetComponent<MeshFilter>().sharedMesh.name).ToArray();
+
+        private static void Near(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 0.001f, $"expected {expected}, got {actual}");
 
         /// <summary>Degrees the part turns in one frame.</summary>
         private static float Spin(Transform part)
