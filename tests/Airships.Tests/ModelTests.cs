@@ -11,7 +11,7 @@ namespace Airships.Tests
         [Fact]
         public void SkitaletsBuildsItsModelAndAnimatesItFromTheHelm()
         {
-            Player player = Host.Start();
+            Host.Start();
             GameObject ship = Spawn("MA_Skitalets");
             AirshipVisualRig rig = ship.GetComponentInChildren<AirshipVisualRig>();
             Assert.Contains("Скиталец authored model ready", Host.Output);
@@ -29,7 +29,7 @@ namespace Airships.Tests
             Assert.False(ship.transform.Find("mast").gameObject.activeInHierarchy);
             Assert.False(ship.transform.Find("hull").GetComponent<MeshRenderer>().enabled);
 
-            TakeHelm(player, ship);
+            Host.TakeHelm(ship);
             Transform propeller = rig.Propellers[0];
             Light glowLight = rig.EngineLights[0];
             Material glow = rig.transform.Find("MA_Engine0/MA_Glow0").GetComponent<MeshRenderer>().sharedMaterials[11];
@@ -85,7 +85,7 @@ namespace Airships.Tests
         [Fact]
         public void CaravanTakesItsDeckRiggingInteriorAndLampsFromTheirGeometryCodeAndTiltsItsElevators()
         {
-            Player player = Host.Start();
+            Host.Start();
             GameObject ship = Spawn("MA_Caravan");
             AirshipVisualRig rig = ship.GetComponentInChildren<AirshipVisualRig>();
             Transform model = rig.transform;
@@ -115,7 +115,7 @@ namespace Airships.Tests
             Assert.Equal(2, rig.CabinLights.Length);
 
             // At the helm: climbing tilts both elevators (opposite the small ship's sense) and the burner spins both propellers.
-            TakeHelm(player, ship);
+            Host.TakeHelm(ship);
             ship.GetComponent<ZNetView>().GetZDO().Set("ma_bunker_coal", 5);
             EngineHost.Tap(KeyCode.F8);
             EngineHost.Press(KeyCode.PageUp);
@@ -135,11 +135,9 @@ namespace Airships.Tests
             GameObject ship = Spawn("MA_Skitalets");
             Assert.Equal(80, ship.GetComponentsInChildren<MeshCollider>().Count(c => c.name.StartsWith("MA_COL_") && c.enabled && c.convex));
             Transform chest = ship.transform.Find("MA_COL_CargoChest_Body");
-            player.transform.position = ship.transform.TransformPoint(new Vector3(0.6f, 1f, -0.5f));
-            EngineHost.Frames(2);
-            GameHost.AimView(chest.GetComponent<Collider>().bounds.center - player.m_eye.position);
-            player.FindHoverObject(out GameObject hover, out _);
-            Assert.NotNull(hover.GetComponent<AirshipCargoHatch>());
+            Host.Stand(ship.transform.TransformPoint(new Vector3(0.6f, 1f, -0.5f)), chest.GetComponent<Collider>().bounds.center);
+            EngineHost.Frame();
+            Assert.NotNull(GameAccess.Read<GameObject>(player, "m_hovering").GetComponent<AirshipCargoHatch>());
             Assert.NotNull(chest.GetComponent<AirshipCargoHatch>());
             Bounds body = chest.GetComponent<Collider>().bounds, cover = ship.transform.Find("MA_CargoHatch").GetComponent<Collider>().bounds;
             Assert.True(cover.min.y < body.max.y && body.max.y < cover.max.y);
@@ -166,14 +164,14 @@ namespace Airships.Tests
         {
             // The model's build stops where the game lacks the harpoon's rope (no seam reaches the embedded .vamesh lookup);
             // this is the same error path a missing model takes.
-            Player player = Host.Start();
+            Host.Start();
             ObjectDB.instance.m_StatusEffects.RemoveAll(effect => effect.name == "Harpooned");
             GameObject ship = Spawn("MA_Skitalets");
             Assert.Contains("Скиталец visuals unavailable; controls remain active.", Host.Output);
             Assert.Contains("type=Skitalets; role=local; owner=True; physicsReady=True; visualsReady=False", Host.Output);
             Assert.Null(ship.transform.Find("MA_PrototypeVisuals"));
 
-            TakeHelm(player, ship);
+            Host.TakeHelm(ship);
             ship.GetComponent<ZNetView>().GetZDO().Set("ma_bunker_coal", 5);
             float start = ship.transform.position.y;
             EngineHost.Tap(KeyCode.F8);
@@ -188,11 +186,11 @@ namespace Airships.Tests
         [Fact]
         public void PropellersTurnOnlyOnBurningFuelAndAtTheirEnginesHealth()
         {
-            Player player = Host.Start();
+            Host.Start();
             GameObject ship = Spawn("MA_Skitalets");
             AirshipVisualRig rig = ship.GetComponentInChildren<AirshipVisualRig>();
             ZDO zdo = ship.GetComponent<ZNetView>().GetZDO();
-            TakeHelm(player, ship);
+            Host.TakeHelm(ship);
 
             // The burner lit with an empty bunker burns nothing: the propeller stays still and the engine dark.
             EngineHost.Tap(KeyCode.F8);
@@ -215,12 +213,12 @@ namespace Airships.Tests
         [Fact]
         public void AReloadedShipShowsItsSeatedAnchorAtOnceWithoutWindingTheWinch()
         {
-            Player player = Host.Start();
+            Host.Start();
             GameObject ship = Spawn("MA_Skitalets");
-            TakeHelm(player, ship);
+            Host.TakeHelm(ship);
             EngineHost.Tap(KeyCode.H);
             EngineHost.Frames(100);
-            player.StopDoodadControl();
+            EngineHost.Tap(KeyCode.Space);
             Vector3 eye = ship.GetComponent<ZNetView>().GetZDO().GetVec3("ma_anchor_point", Vector3.zero);
 
             GameObject again = GameHost.Reload(ship);
@@ -236,22 +234,6 @@ namespace Airships.Tests
             GameObject ship = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(20f, 33f, 20f), Quaternion.identity);
             EngineHost.Frames(20);
             return ship;
-        }
-
-        /// <summary>
-        /// Stands at the helm, looks at it and uses what the view finds there (the mod's hover patch offers the helm), as
-        /// the Use key does; the player stand-in does not read that key yet, so the hovered object's Interact is called.
-        /// </summary>
-        private static void TakeHelm(Player player, GameObject ship)
-        {
-            ShipControlls helm = ship.GetComponentInChildren<ShipControlls>();
-            player.transform.position = helm.m_attachPoint.position + Vector3.up * 0.05f;
-            EngineHost.Frames(2);
-            GameHost.AimView(helm.transform.position - player.m_eye.position);
-            player.FindHoverObject(out GameObject hover, out _);
-            hover.GetComponentInParent<Interactable>().Interact(player, false, false);
-            EngineHost.Frames(2);
-            Assert.Same(helm, player.GetDoodadController());
         }
 
         /// <summary>The meshes of a part's near and far nodes.</summary>
