@@ -113,12 +113,12 @@ namespace Airships.Tests
             Host.Start();
             GameObject ship = Place();
             Bunker(ship, 3, 0);
+            ZNetView view = ship.GetComponent<ZNetView>();
             Transform helm = ship.GetComponentInChildren<ShipControlls>().m_attachPoint;
             // On deck before the helm, and then the owner asked straight, with no one at the helm.
             Host.Stand(helm.position + ship.transform.forward * 2f, helm.position + ship.transform.forward * 10f);
             Tap(KeyCode.F8);
             Tap(KeyCode.W);
-            ZNetView view = ship.GetComponent<ZNetView>();
             view.InvokeRPC("MA_FlightAction", 0);
             view.InvokeRPC("MA_FlightInput", 1f, 0f, 1f);
             EngineHost.Frames(15);
@@ -131,6 +131,10 @@ namespace Airships.Tests
             Assert.Equal(1f, Data(ship).GetFloat("ma_throttle"));
             Tap(KeyCode.S, 6);
             Assert.Equal(-0.25f, Data(ship).GetFloat("ma_throttle"));
+            // Another peer, whose player is not the one at the helm, is not heard either.
+            GameHost.ActAs(7002, () => view.InvokeRPC("MA_FlightAction", 0));
+            EngineHost.Frame();
+            Assert.False(Data(ship).GetBool("ma_burner"));
         }
 
         [Fact]
