@@ -430,8 +430,9 @@ namespace ValheimAirships
                     if (TryAnchorPoint(out eye, out length))
                     {
                         anchorPoint = eye; cableLength = length;
-                        // Seating the anchor cancels any hold mode and zeroes throttle.
-                        anchorDeployed = anchored = true; holdMode = 0; throttle = holdThrottle = 0f;
+                        // Seating the anchor cancels any hold mode and zeroes throttle, the pilot's
+                        // set throttle too (the helm's user owns the ship), or its next input restores it.
+                        anchorDeployed = anchored = true; holdMode = 0; throttle = holdThrottle = localThrottle = 0f;
                         AnchorNotice("Якорь опускается");
                     }
                     else
