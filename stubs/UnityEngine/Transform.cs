@@ -171,8 +171,10 @@ namespace UnityEngine
 
         public void Rotate(Vector3 axis, float angle, Space relativeTo)
         {
-            if (relativeTo == Space.Self) localRotation *= Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
+            // Kept of unit length, as turning a part again and again frame after frame would otherwise
+            // let rounding build up.
+            if (relativeTo == Space.Self) localRotation = Quaternion.Normalized(localRotation * Quaternion.AngleAxis(angle, axis));
+            else rotation = Quaternion.Normalized(Quaternion.AngleAxis(angle, axis) * rotation);
         }
 
         public void Rotate(float xAngle, float yAngle, float zAngle) => localRotation *= Quaternion.Euler(xAngle, yAngle, zAngle);
