@@ -82,7 +82,6 @@ namespace Airships.Tests
         {
             Host.Start();
             GameObject ship = Ship(20f);
-            SkitaletsController airship = ship.GetComponent<SkitaletsController>();
             float healthy = Sink(ship);
             ship.GetComponent<ZNetView>().GetZDO().Set("ma_shell_hp", 85f);
             float torn = Sink(ship);
@@ -156,7 +155,7 @@ namespace Airships.Tests
             // Afloat without its anchor, the player on the shore by a forge of level 2.
             GameObject afloat = Ship(-1f, new Vector3(-30f, 0f, 50f));
             Forge(afloat, 2, new Vector3(-15f, 32f, 50f));
-            AssertRepairRefused(afloat, new Vector3(-17f, 32f, 50f) - afloat.transform.position, true);
+            AssertRepairRefused(afloat, new Vector3(-17f, 32f, 50f) - afloat.transform.position);
         }
 
         [Fact]
@@ -202,7 +201,7 @@ namespace Airships.Tests
         }
 
         [Fact]
-        public void RemovalIsRefusedInFlightWithoutAForgeWithCargoOrWithFuel()
+        public void RemovalIsRefusedInFlightWithoutAForgeWithCargoOrWithFuelStoredOrBurning()
         {
             Host.Start();
             GameObject ship = Ship(6f);
@@ -225,6 +224,21 @@ namespace Airships.Tests
             hold.RemoveAll();
 
             data(ship).Set("ma_bunker_coal", 1);
+            AssertRemovalRefused(ship);
+
+            // The coal drawn by a short climb, the burner put out and the ship set down again: the
+            // bunker is empty, but the drawn coal still burns.
+            Host.TakeHelm(ship);
+            EngineHost.Tap(KeyCode.F8);
+            EngineHost.Press(KeyCode.PageUp);
+            EngineHost.Frames(20);
+            EngineHost.Release(KeyCode.PageUp);
+            EngineHost.Tap(KeyCode.F8);
+            EngineHost.Frames(5);
+            EngineHost.Tap(KeyCode.Space);
+            EngineHost.Run(3f);
+            Assert.Equal((0, false), (data(ship).GetInt("ma_bunker_coal"), data(ship).GetBool("ma_burner")));
+            Host.Stand(below, ship.transform.position);
             AssertRemovalRefused(ship);
         }
 
@@ -304,7 +318,7 @@ namespace Airships.Tests
             return from - ship.transform.position.y;
         }
 
-        private static void AssertRepairRefused(GameObject ship, Vector3 standAt, bool offset = false)
+        private static void AssertRepairRefused(GameObject ship, Vector3 standAt)
         {
             SkitaletsController airship = ship.GetComponent<SkitaletsController>();
             Damage(ship);
