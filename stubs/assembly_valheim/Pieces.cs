@@ -405,7 +405,7 @@ public class LineConnect : MonoBehaviour
     }
 }
 
-/// <summary>Per-object material value overrides, kept until reset.</summary>
+/// <summary>Per-object material value overrides, kept until reset; the object's renderers draw with them.</summary>
 public class MaterialMan : MonoBehaviour
 {
     public static MaterialMan instance;
@@ -418,7 +418,16 @@ public class MaterialMan : MonoBehaviour
     {
         if (!m_values.TryGetValue(go, out Dictionary<int, object> values)) m_values[go] = values = new Dictionary<int, object>();
         if (overrideIfExists || !values.ContainsKey(nameID)) values[nameID] = value;
+        Apply(go, values);
     }
 
-    public void ResetValue(GameObject go, int nameID) { if (m_values.TryGetValue(go, out Dictionary<int, object> values)) values.Remove(nameID); }
+    public void ResetValue(GameObject go, int nameID) { if (m_values.TryGetValue(go, out Dictionary<int, object> values) && values.Remove(nameID)) Apply(go, values); }
+
+    /// <summary>Every renderer under the object, as it is now, gets the object's colour values.</summary>
+    private static void Apply(GameObject go, Dictionary<int, object> values)
+    {
+        MaterialPropertyBlock block = new MaterialPropertyBlock();
+        foreach (KeyValuePair<int, object> value in values) if (value.Value is Color color) block.SetColor(value.Key, color);
+        foreach (Renderer renderer in go.GetComponentsInChildren<Renderer>(true)) renderer.SetPropertyBlock(block);
+    }
 }

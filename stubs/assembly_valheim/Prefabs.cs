@@ -63,6 +63,9 @@ internal static class VanillaPrefabs
         Localization.instance.AddWord("KEY_Use", "E");
         Localization.instance.AddWord("piece_forge", "Forge");
         Localization.instance.AddWord("msg_inuse", "In use");
+        Localization.instance.AddWord("msg_invalidplacement", "Invalid placement");
+        Localization.instance.AddWord("msg_needspace", "Needs more space");
+        Localization.instance.AddWord("msg_missingrequirement", "Missing requirements");
     }
 
     private static GameObject Prefab(string name, string layer)
