@@ -410,7 +410,7 @@ namespace ValheimAirships
             if (action == 0)
             {
                 burner = !burner;
-                if (!burner) throttle = holdThrottle = 0f;
+                if (!burner) throttle = holdThrottle = localThrottle = 0f;
                 Plugin.Log.LogInfo(definition.Name + " burner " + (burner ? "ON" : "OFF") + " (accepted by owner).");
             }
             else if (action == 1)
