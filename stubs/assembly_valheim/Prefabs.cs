@@ -133,8 +133,9 @@ internal static class VanillaPrefabs
         shared.m_icons = new[] { Icon(name) };
         Body(prefab, "model", Vector3.zero, Vector3.one * 0.3f, name == "SurtlingCore" ? "surtling_core" : name.ToLowerInvariant());
         if (name != "Lantern") return prefab;
-        // The lantern carries its held form and its light.
+        // The lantern carries its held form, whose glass glows, and its light.
         Body(Child(Child(prefab, "attach", Vector3.zero), "equiped", Vector3.zero), "default", Vector3.zero, Vector3.one * 0.3f, "lantern_glow");
+        Paint("lantern_glow").SetColor("_EmissionColor", new Color(1f, 0.62f, 0.3f));
         Child(prefab.transform.Find("model").gameObject, "Point Light", Vector3.up * 0.1f).AddComponent<Light>();
         prefab.transform.Find("model").name = "default";
         return prefab;
@@ -311,6 +312,7 @@ internal static class VanillaPrefabs
         GameObject lantern = Prefab("dvergrprops_lantern_standing", "piece");
         Buildable(lantern, "$piece_dvergr_lantern");
         GameObject fixture = Body(lantern, "lantern", Vector3.up * 0.6f, new Vector3(0.3f, 1.2f, 0.3f), "dvergr_lantern");
+        Paint("dvergr_lantern").SetColor("_EmissionColor", new Color(0.45f, 0.7f, 1f));
         Child(fixture, "Point Light", Vector3.up * 0.4f).AddComponent<Light>();
         yield return lantern;
         GameObject brazier = Prefab("piece_brazierceiling01", "piece");
