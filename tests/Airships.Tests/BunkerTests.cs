@@ -39,7 +39,9 @@ namespace Airships.Tests
 
             Drag(gui.m_playerGrid, 0, gui.m_containerGrid, 0);
             Drag(gui.m_playerGrid, 1, gui.m_containerGrid, 5);
-            Assert.Equal((30, 10), (data.GetInt("ma_bunker_wood"), data.GetInt("ma_bunker_coal")));
+            Host.Give("Coal", 5);
+            GameHost.Click(gui.m_stackAllButton);
+            Assert.Equal((30, 15), (data.GetInt("ma_bunker_wood"), data.GetInt("ma_bunker_coal")));
             Assert.Equal(0, player.GetInventory().NrOfItems());
 
             EngineHost.Tap(KeyCode.F9);
@@ -53,12 +55,12 @@ namespace Airships.Tests
             EngineHost.Frames(5);
             EngineHost.Tap(KeyCode.F9);
             EngineHost.Frames(3);
-            Assert.Equal(new[] { ("$item_wood", 30), ("$item_coal", 10) }, OpenChest().GetInventory().GetAllItems().Select(item => (item.m_shared.m_name, item.m_stack)));
+            Assert.Equal(new[] { ("$item_wood", 30), ("$item_coal", 15) }, OpenChest().GetInventory().GetAllItems().Select(item => (item.m_shared.m_name, item.m_stack)));
             Drag(gui.m_containerGrid, 1, gui.m_playerGrid, 3);
             Assert.Equal((30, 0), (data.GetInt("ma_bunker_wood"), data.GetInt("ma_bunker_coal")));
             GameHost.Click(gui.m_takeAllButton);
             Assert.Equal((0, 0), (data.GetInt("ma_bunker_wood"), data.GetInt("ma_bunker_coal")));
-            Assert.Equal((30, 10), (player.GetInventory().CountItems("$item_wood"), player.GetInventory().CountItems("$item_coal")));
+            Assert.Equal((30, 15), (player.GetInventory().CountItems("$item_wood"), player.GetInventory().CountItems("$item_coal")));
         }
 
         [Fact]
