@@ -71,10 +71,11 @@ namespace Airships.Tests
             Tap(KeyCode.F8);
             Assert.True(Data(ship).GetBool("ma_burner"));
             Assert.Contains("Скиталец burner ON (accepted by owner).", Host.Output);
-            Assert.Equal((2, (int)FuelKind.Coal), (Data(ship).GetInt("ma_bunker_coal"), Data(ship).GetInt("ma_fuel_kind")));
 
+            // Landed, the burner draws its first coal as the ship is asked to rise.
             EngineHost.Press(KeyCode.PageUp);
             EngineHost.Frames(100);
+            Assert.Equal((2, (int)FuelKind.Coal), (Data(ship).GetInt("ma_bunker_coal"), Data(ship).GetInt("ma_fuel_kind")));
             double ascent = Rules.Evaluate(FlightSpec.Skitalets, Data(ship).GetFloat("ma_payload"), FuelKind.Coal, 0, 1).AscentSpeed;
             Assert.InRange(ClimbRate(ship), ascent - 0.1, ascent + 0.02);
             EngineHost.Release(KeyCode.PageUp);
@@ -146,9 +147,9 @@ namespace Airships.Tests
             Host.TakeHelm(ship);
             Tap(KeyCode.J);
             Tap(KeyCode.F8);
+            Hold(KeyCode.PageUp, 75);
             Assert.Equal(((int)FuelKind.Wood, 3, 2, (int)FuelKind.Wood),
                 (Data(ship).GetInt("ma_preferred"), Data(ship).GetInt("ma_bunker_coal"), Data(ship).GetInt("ma_bunker_wood"), Data(ship).GetInt("ma_fuel_kind")));
-            Hold(KeyCode.PageUp, 75);
             Tap(KeyCode.W, 4);
             EngineHost.Frames(400);
             Assert.InRange(Airspeed(ship), TopSpeed(ship, FuelKind.Wood) - 0.2, TopSpeed(ship, FuelKind.Wood) + 0.05);
