@@ -269,7 +269,9 @@ internal static class VanillaPrefabs
         character.m_name = "$enemy_" + name.ToLowerInvariant();
         character.m_health = health;
         prefab.AddComponent<MonsterAI>();
-        prefab.AddComponent<Tameable>();
+        Tameable tame = prefab.AddComponent<Tameable>();
+        // The lox carries a saddle that a player can ride in.
+        if (name == "Lox") tame.m_saddle = Child(prefab, "saddle", Vector3.up * height).AddComponent<Sadle>();
         // The body is drawn skinned, as animals are; without bones it keeps the box's shape.
         GameObject visual = Body(prefab, "Visual", capsule.center, new Vector3(radius * 2f, height, radius * 3f), name.ToLowerInvariant());
         SkinnedMeshRenderer skin = visual.AddComponent<SkinnedMeshRenderer>();
