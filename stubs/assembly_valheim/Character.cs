@@ -217,6 +217,7 @@ public class Player : Humanoid
     /// <summary>An attached player is held at its attach point.</summary>
     protected override void FixedUpdate()
     {
+        if (m_nview && m_nview.IsOwner()) GetSEMan().Update(this, Time.fixedDeltaTime);
         if (!m_attached || !m_attachPoint) { base.FixedUpdate(); return; }
         transform.SetPositionAndRotation(m_attachPoint.position, m_attachPoint.rotation);
         if (m_body) m_body.linearVelocity = Vector3.zero;
@@ -370,11 +371,13 @@ public class Player : Humanoid
     }
 
     public int GetComfortLevel() => SE_Rested.CalculateComfortLevel(this);
-    /// <summary>Warmth: the campfire effect, while the player stays near the fire.</summary>
+    /// <summary>Warmth: the campfire effect, while the player stays near the fire; under shelter the player rests there too.</summary>
     public void OnNearFire(Vector3 point)
     {
         StatusEffect fire = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(SEMan.s_statusEffectCampFire) : null;
         if (fire) GetSEMan().AddStatusEffect(fire);
+        StatusEffect resting = ObjectDB.instance && InShelter() ? ObjectDB.instance.GetStatusEffect(SEMan.s_statusEffectResting) : null;
+        if (resting) GetSEMan().AddStatusEffect(resting);
     }
     public bool InShelter() { Cover.GetCoverForPoint(GetCenterPoint(), out float cover, out bool roof); return cover >= 0.8f && roof; }
     public bool InBed() => m_inBed;
@@ -588,6 +591,17 @@ public class SEMan
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public bool HaveStatusEffect(int nameHash) => m_statusEffectsHashSet.Contains(nameHash);
 
+    /// <summary>Each effect does its work, and ends once it has run longer than its time to live (none: until removed).</summary>
+    internal void Update(Player player, float dt)
+    {
+        foreach (StatusEffect effect in m_statusEffects.ToArray())
+        {
+            effect.m_time += dt;
+            effect.UpdateStatusEffect(player, dt);
+            if (effect.m_ttl > 0f && effect.m_time > effect.m_ttl) RemoveStatusEffect(effect.NameHash());
+        }
+    }
+
     public bool RemoveStatusEffect(int nameHash, bool quiet = false)
     {
         m_statusEffectsHashSet.Remove(nameHash);
@@ -603,6 +617,7 @@ public class StatusEffect : ScriptableObject
     public int NameHash() => name.GetStableHashCode();
     public float GetDuration() => m_time;
     public void SetDuration(float duration) => m_ttl = duration;
+    internal virtual void UpdateStatusEffect(Player player, float dt) { }
 }
 
 public class SE_Stats : StatusEffect { }
@@ -632,9 +647,20 @@ public class SE_Rested : SE_Stats
     }
 }
 
+/// <summary>Resting: once the player has rested for the delay, it is rested, the longer the more comfort there is around it.</summary>
 public class SE_Cozy : SE_Stats
 {
     public float m_delay = 10f;
+    private float m_rest;
+
+    internal override void UpdateStatusEffect(Player player, float dt)
+    {
+        m_rest += dt;
+        StatusEffect known = m_rest >= m_delay ? ObjectDB.instance.GetStatusEffect(SEMan.s_statusEffectRested) : null;
+        if (!known) return;
+        SE_Rested rested = (SE_Rested)player.GetSEMan().AddStatusEffect(known);
+        rested.m_ttl = rested.m_baseTTL + (SE_Rested.CalculateComfortLevel(player) - 1) * rested.m_TTLPerComfortLevel;
+    }
 }
 
 public class EffectList

@@ -327,9 +327,13 @@ internal static class VanillaPrefabs
         harpooned.m_startEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = line } };
         yield return harpooned;
         yield return Effect<SE_Rested>("Rested");
-        yield return Effect<StatusEffect>("Resting");
-        yield return Effect<StatusEffect>("CampFire");
-        yield return Effect<SE_Cozy>("Cozy");
+        // Resting and warmth last a second past the last time the player was by the fire.
+        SE_Cozy resting = Effect<SE_Cozy>("Resting");
+        resting.m_ttl = 1f;
+        yield return resting;
+        StatusEffect fire = Effect<StatusEffect>("CampFire");
+        fire.m_ttl = 1f;
+        yield return fire;
     }
 
     private static T Effect<T>(string name) where T : StatusEffect, new()
