@@ -1,6 +1,7 @@
 // A plain stand-in of the Unity engine holding only the members this mod calls, so that its code runs;
 // not the real Unity engine. This file: the host handles (stand-in only), with which the example and
-// the tests play the host: run frames, press keys, see whether the application asked to quit.
+// the tests play the host: run frames, press keys, turn the mouse wheel, see whether the application
+// asked to quit.
 using System.Linq;
 
 namespace UnityEngine
@@ -36,6 +37,7 @@ namespace UnityEngine
             Scene.DestroyPending();
             Input.down.Clear();
             Input.up.Clear();
+            Input.mouseScrollDelta = Vector2.zero;
             foreach (KeyCode key in tapped) Release(key);
             tapped = new KeyCode[0];
         }
@@ -69,6 +71,9 @@ namespace UnityEngine
             Press(key);
             tapped = tapped.Append(key).ToArray();
         }
+
+        // Turns the mouse wheel for the next frame: up (toward the screen) is positive.
+        public static void Scroll(float amount) => Input.mouseScrollDelta = new Vector2(0f, amount);
 
         private static KeyCode[] tapped = new KeyCode[0];
 

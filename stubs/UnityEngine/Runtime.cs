@@ -26,12 +26,16 @@ namespace UnityEngine
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         PageUp, PageDown, LeftShift, RightShift, LeftAlt, RightAlt,
         Space, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Mouse0, Mouse2,
+        Escape, Tab, Return,
     }
 
-    // Keys the host holds; a key pressed or released reads as down or up for one frame.
+    // Keys the host holds; a key pressed or released reads as down or up for one frame, and so does
+    // a turn of the mouse wheel.
     public static class Input
     {
         internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+
+        public static Vector2 mouseScrollDelta { get; internal set; }
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);

@@ -48,6 +48,8 @@ public static class GameHost
         s_world.AddComponent<InventoryGui>();
         s_world.AddComponent<Minimap>();
         s_world.AddComponent<Console>();
+        s_world.AddComponent<Menu>();
+        s_world.AddComponent<Chat>();
         GameObject camera = new GameObject("_GameCamera");
         camera.transform.SetParent(s_world.transform, false);
         camera.AddComponent<Camera>();

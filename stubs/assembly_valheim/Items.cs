@@ -456,21 +456,24 @@ public class InventoryGui : MonoBehaviour
 
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    /// <summary>Tab, the inventory key, shows the player's own inventory when no other window has the keys.</summary>
     private void Update()
     {
         Player player = Player.m_localPlayer;
+        if (!m_visible && player && Input.GetKeyDown(KeyCode.Tab) && player.TakeInput()) Show(null);
         if (!m_visible || !player) return;
         UpdateContainer(player);
         m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
     }
 
     /// <summary>
-    /// The Use key closes the window, after the player's frame (which does not use the key while the
-    /// window is open), and not in the frame that opened it, which the same key may have done.
+    /// The Use key, Tab or Escape closes the window, after the player's frame (which does not use the
+    /// key while the window is open), and not in the frame that opened it, which the same key may have done.
     /// </summary>
     private void LateUpdate()
     {
-        if (m_visible && Input.GetKeyDown(KeyCode.E) && Time.frameCount != m_shownFrame) Hide();
+        bool close = Input.GetKeyDown(KeyCode.E) || Input.GetKeyDown(KeyCode.Tab) || Input.GetKeyDown(KeyCode.Escape);
+        if (m_visible && close && Time.frameCount != m_shownFrame) Hide();
     }
 
     public InventoryGrid ContainerGrid => m_containerGrid;

@@ -87,9 +87,15 @@ public class MessageHud : MonoBehaviour
     }
 }
 
+/// <summary>The game menu: Escape opens and closes it, unless the Escape closes an open window or the chat's line instead.</summary>
 public class Menu : MonoBehaviour
 {
     private static bool s_visible;
+    private void Awake() => s_visible = false;
+    private void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.Escape) && !InventoryGui.IsVisible() && !(Chat.instance && Chat.instance.HasFocus())) s_visible = !s_visible;
+    }
     public static bool IsVisible() => s_visible;
 }
 
@@ -104,11 +110,30 @@ public class Console : Terminal
     public static bool IsVisible() => s_visible;
 }
 
+/// <summary>
+/// The chat: Return puts the typing focus on its line when no window has the keys; Return (sending
+/// the line) or Escape takes it off again, after the other windows' frame.
+/// </summary>
 public class Chat : Terminal
 {
     public static Chat instance;
     private bool m_focus;
+    private int m_focusFrame;
     private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    private void Update()
+    {
+        if (m_focus || !Input.GetKeyDown(KeyCode.Return) || InventoryGui.IsVisible() || Menu.IsVisible() || Console.IsVisible() || TextInput.IsVisible()) return;
+        m_focus = true;
+        m_focusFrame = Time.frameCount;
+    }
+
+    private void LateUpdate()
+    {
+        if (m_focus && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.Escape)) && Time.frameCount != m_focusFrame) m_focus = false;
+    }
+
     public bool HasFocus() => m_focus;
 }
 
@@ -135,7 +160,7 @@ public static class ZCursor
     public static void Hide() => Cursor.visible = false;
 }
 
-/// <summary>The third-person camera: it follows the local player's view and pulls in before obstacles.</summary>
+/// <summary>The third-person camera: it follows the local player's view at the distance zoomed to, and pulls in before obstacles.</summary>
 public class GameCamera : MonoBehaviour
 {
     private static GameCamera m_instance;
@@ -145,6 +170,7 @@ public class GameCamera : MonoBehaviour
     public int m_blockCameraMask;
     public bool m_smoothYTilt;
     public float m_distance = 4f;
+    private float m_zoomSens = 10f;
     private bool m_freeFly;
 
     public static GameCamera instance => m_instance;
@@ -179,8 +205,9 @@ public class GameCamera : MonoBehaviour
         Transform attach = player.GetAttachCameraPoint();
         Vector3 eye = attach ? attach.position + Vector3.up * 1.6f : (player.m_eye ? player.m_eye.position : player.transform.position + Vector3.up * 1.6f);
         Vector3 look = player.GetLookDir();
-        float wanted = Mathf.Clamp(m_distance, m_minDistance, player.GetControlledShip() ? m_maxDistanceBoat : m_maxDistance);
-        RayTestPoint(eye, Vector3.up * 0.3f, -look, wanted, out float distance);
+        // The mouse wheel zooms (up: in) between the near and the far limit, which is the boat's while steering one.
+        m_distance = Mathf.Clamp(m_distance - Input.mouseScrollDelta.y * m_zoomSens, m_minDistance, player.GetControlledShip() ? m_maxDistanceBoat : m_maxDistance);
+        RayTestPoint(eye, Vector3.up * 0.3f, -look, m_distance, out float distance);
         transform.position = eye - look * distance;
         transform.rotation = Quaternion.LookRotation(look);
     }

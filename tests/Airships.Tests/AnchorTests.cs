@@ -177,6 +177,8 @@ namespace Airships.Tests
             Anchor();
             Assert.Equal("Якорь опускается", Notice(ship));
             Assert.InRange(Data(ship).GetVec3("ma_anchor_point", Vector3.zero).y, Ground + 4f, Ground + 4f + 1.5f);
+            // The plank is no part of the world, so the next world would keep it.
+            Object.DestroyImmediate(plank);
         }
 
         [Fact]

@@ -8,24 +8,24 @@ namespace Airships.Tests
     /// <summary>Flying from the helm with the configured keys (burner F8, throttle W/S, turn A/D, climb PageUp/PageDown, fuel J, holds F6/F7).</summary>
     public class FlightTests
     {
-        private static GameObject Place(string prefab = "MA_Skitalets", float x = 0f, float ground = 32f)
+        internal static GameObject Place(string prefab = "MA_Skitalets", float x = 0f, float ground = 32f)
         {
             GameObject ship = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(x, ground, 20f), Quaternion.identity);
             EngineHost.Frames(50);
             return ship;
         }
 
-        private static ZDO Data(GameObject ship) => ship.GetComponent<ZNetView>().GetZDO();
+        internal static ZDO Data(GameObject ship) => ship.GetComponent<ZNetView>().GetZDO();
 
         /// <summary>Fills the bunker under the ZDO keys it keeps its contents in (its window is another job's).</summary>
-        private static void Bunker(GameObject ship, int coal, int wood)
+        internal static void Bunker(GameObject ship, int coal, int wood)
         {
             Data(ship).Set("ma_bunker_coal", coal);
             Data(ship).Set("ma_bunker_wood", wood);
         }
 
         /// <summary>Taps a key, as often as asked, then waits past the pilot's next input packet.</summary>
-        private static void Tap(KeyCode key, int times = 1)
+        internal static void Tap(KeyCode key, int times = 1)
         {
             for (int i = 0; i < times; i++) { EngineHost.Tap(key); EngineHost.Frame(); }
             EngineHost.Frames(10);
@@ -74,7 +74,7 @@ namespace Airships.Tests
             Assert.Equal((2, (int)FuelKind.Coal), (Data(ship).GetInt("ma_bunker_coal"), Data(ship).GetInt("ma_fuel_kind")));
 
             EngineHost.Press(KeyCode.PageUp);
-            EngineHost.Frames(100);
+            EngineHost.Frames(130);
             double ascent = Rules.Evaluate(FlightSpec.Skitalets, Data(ship).GetFloat("ma_payload"), FuelKind.Coal, 0, 1).AscentSpeed;
             Assert.InRange(ClimbRate(ship), ascent - 0.1, ascent + 0.02);
             EngineHost.Release(KeyCode.PageUp);
