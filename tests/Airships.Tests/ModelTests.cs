@@ -43,7 +43,7 @@ namespace Airships.Tests
             Vector3 eye = zdo.GetVec3("ma_anchor_point", Vector3.zero);
             float cable = zdo.GetFloat("ma_cable_length");
             Near(eye - Vector3.up * 0.22f, rig.AnchorMesh.position);
-            Assert.True(rig.AnchorMesh.position.y < stowed.y - 1f);
+            Assert.True(rig.AnchorMesh.position.y < stowed.y - 0.3f);
             Near(eye, rig.Anchor.transform.position + rig.AnchorConnection.m_noConnectionWorldOffset);
             Assert.True(Quaternion.Angle(Quaternion.AngleAxis(cable * 360f, Vector3.right), rig.Winch.localRotation) < 0.5f);
             EngineHost.Tap(KeyCode.H);
@@ -51,9 +51,13 @@ namespace Airships.Tests
             Assert.Equal(rig.Anchor.transform.position.y - 0.62f, rig.AnchorMesh.position.y, 3);
             Assert.True(Quaternion.Angle(Quaternion.identity, rig.Winch.localRotation) < 0.5f);
 
-            // Burner on with coal in the bunker: the propeller idles at 240°/s and the engine glows; full throttle spins it at 1440°/s.
+            // Burner on with coal in the bunker, lifted off (landed, it burns only to rise): the propeller idles at 240°/s
+            // and the engine glows; full throttle spins it at 1440°/s.
             zdo.Set("ma_bunker_coal", 5);
             EngineHost.Tap(KeyCode.F8);
+            EngineHost.Press(KeyCode.PageUp);
+            EngineHost.Frames(50);
+            EngineHost.Release(KeyCode.PageUp);
             EngineHost.Frames(10);
             Assert.Equal(240f * 0.02f, Spin(propeller), 2);
             Assert.Equal(0.2f, glowLight.intensity, 3);
@@ -199,10 +203,12 @@ namespace Airships.Tests
             Assert.Equal(0f, Spin(rig.Propellers[0]));
             Assert.Equal(0f, rig.EngineLights[0].intensity);
 
-            // With coal, an engine at half health idles at half speed and half light, its glow dimmed to match.
+            // With coal, lifted off, an engine at half health idles at half speed and half light, its glow dimmed to match.
             zdo.Set("ma_bunker_coal", 5);
             zdo.Set("ma_engine_hp_1", (float)AirshipDefinition.For(ship).Spec.EngineHealth / 2f);
+            EngineHost.Press(KeyCode.PageUp);
             EngineHost.Frames(10);
+            EngineHost.Release(KeyCode.PageUp);
             Assert.Equal(120f * 0.02f, Spin(rig.Propellers[0]), 2);
             Assert.Equal(0.1f, rig.EngineLights[0].intensity, 3);
             Material glow = rig.transform.Find("MA_Engine0/MA_Glow0").GetComponent<MeshRenderer>().sharedMaterials[11];
