@@ -78,14 +78,15 @@ namespace Airships.Tests
             GameObject ship = Place();
             Bunker(ship, 0, 1);
             Host.TakeHelm(ship);
-            // The wood goes into the tank: the bunker is empty, yet minutes of fuel are left.
+            // Rising, the burner takes the wood into its tank: the bunker is empty, yet minutes of fuel are left.
             Tap(KeyCode.F8);
+            EngineHost.Press(KeyCode.PageUp);
+            EngineHost.Frames(20);
             Assert.Contains("0 угля · 0 дерева", Texts());
             Assert.NotEqual("0.0 <size=17>мин</size>", Texts().Single(text => text.EndsWith("мин</size>")));
             Assert.DoesNotContain(NoFuel, Texts());
 
             Tap(KeyCode.W, 4);
-            EngineHost.Press(KeyCode.PageUp);
             for (int frames = 0; frames < 400 && Data(ship).GetFloat("ma_energy") > 0f; frames += 10) EngineHost.Frames(10);
             EngineHost.Release(KeyCode.PageUp);
             EngineHost.Frame();
