@@ -15,11 +15,13 @@ namespace BepInEx.Bootstrap
 
         /// <summary>
         /// Loads a plugin as the loader does: a GameObject with the plugin's component on it, so
-        /// that its Awake runs (its Config and Logger are made before that).
+        /// that its Awake runs (its Config and Logger are made before that), kept when a scene loads.
         /// </summary>
         public static T LoadPlugin<T>() where T : BaseUnityPlugin
         {
-            return new GameObject(typeof(T).Name).AddComponent<T>();
+            GameObject holder = new GameObject(typeof(T).Name);
+            UnityEngine.Object.DontDestroyOnLoad(holder);
+            return holder.AddComponent<T>();
         }
     }
 }

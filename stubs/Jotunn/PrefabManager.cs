@@ -41,6 +41,7 @@ namespace Jotunn.Managers
             {
                 clones = new GameObject("Cloned prefabs");
                 clones.SetActive(false);
+                Object.DontDestroyOnLoad(clones);
             }
             GameObject clone = Object.Instantiate(baseItem, clones.transform);
             clone.name = name;

@@ -42,6 +42,9 @@ namespace UnityEngine
             if (obj) Scene.DestroyNow(obj);
         }
 
+        /// <summary>Keeps the object's root when another scene loads (what the mod loader does with its plugins).</summary>
+        public static void DontDestroyOnLoad(Object target) => Scene.TransformOf(target).root.gameObject.keptOnLoad = true;
+
         public static T Instantiate<T>(T original) where T : Object
         {
             T copy = Scene.Clone(original);
@@ -86,6 +89,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool active = true;
+        internal bool keptOnLoad;
 
         public GameObject(string name) : this(name, Type.EmptyTypes)
         {

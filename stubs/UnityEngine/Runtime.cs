@@ -2,6 +2,7 @@
 // not the real Unity engine. This file: time, keyboard, application, screen and settings.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -115,11 +116,21 @@ namespace UnityEngine
     }
 }
 
-// The mod imports this namespace; it uses nothing from it.
+// The mod imports this namespace and uses nothing from it; the game loads its scenes through it.
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode
     {
         Single,
+    }
+
+    public static class SceneManager
+    {
+        /// <summary>Loads a scene in place of the open one: every root object not kept with DontDestroyOnLoad ends.</summary>
+        public static void LoadScene(string sceneName)
+        {
+            foreach (GameObject root in Scene.gameObjects.Where(node => node.transform.parent == null && !node.keptOnLoad).ToList())
+                Object.DestroyImmediate(root);
+        }
     }
 }

@@ -150,11 +150,10 @@ public static class GameHost
     /// <summary>Unloads the object, keeping its ZDO, and creates it again from that ZDO, as leaving and coming back does.</summary>
     public static GameObject Reload(GameObject go) => ZNetScene.instance.Reload(go);
 
+    /// <summary>Another scene loads: all that the old one held ends, but for what the loader keeps.</summary>
     private static void EndWorld()
     {
-        if (!s_world) return;
-        foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>()) UnityEngine.Object.DestroyImmediate(view.gameObject);
-        UnityEngine.Object.DestroyImmediate(s_world);
+        UnityEngine.SceneManagement.SceneManager.LoadScene("main");
         s_water.Clear();
         s_ground.Clear();
     }

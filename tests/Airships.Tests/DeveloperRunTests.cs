@@ -54,7 +54,9 @@ namespace Airships.Tests
         {
             Host.Start();
             GameHost.ShowMenu();
+            // Added beside the plug-in, as its start adds it, so that it outlives the worlds.
             LocalSmokeChecks checks = new GameObject("smoke").AddComponent<LocalSmokeChecks>();
+            UnityEngine.Object.DontDestroyOnLoad(checks);
             try
             {
                 EngineHost.Frames(10);
