@@ -1,7 +1,7 @@
 // A plain stand-in of the game's own classes holding only the members this mod calls, so that its
 // code runs; not the real game. This file: the host handles, what the example and the tests use to
 // play the game's part (start a world, spawn the player, aim the view, choose a piece to build, click
-// in the inventory window, open water, reload, act as another peer).
+// in the inventory window, set a creature on a target, open water, reload, act as another peer).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -48,6 +48,8 @@ public static class GameHost
         s_world.AddComponent<InventoryGui>();
         s_world.AddComponent<Minimap>();
         s_world.AddComponent<Console>();
+        s_world.AddComponent<Menu>();
+        s_world.AddComponent<Chat>();
         GameObject camera = new GameObject("_GameCamera");
         camera.transform.SetParent(s_world.transform, false);
         camera.AddComponent<Camera>();
@@ -115,6 +117,9 @@ public static class GameHost
         return table && table.SetSelectedPiece(name);
     }
 
+    /// <summary>Sets a wild creature on the target: it strikes at it once a second, and the blow lands on what is within its reach.</summary>
+    public static void Provoke(Character creature, GameObject target) => creature.GetComponent<MonsterAI>().SetAttackTarget(target);
+
     /// <summary>
     /// The mouse points at a cell of a grid of the inventory window and clicks it: the first click
     /// picks up the item there, the next drops it on the cell clicked then; with Shift held, a click
@@ -145,11 +150,10 @@ public static class GameHost
     /// <summary>Unloads the object, keeping its ZDO, and creates it again from that ZDO, as leaving and coming back does.</summary>
     public static GameObject Reload(GameObject go) => ZNetScene.instance.Reload(go);
 
+    /// <summary>Another scene loads: all that the old one held ends, but for what the loader keeps.</summary>
     private static void EndWorld()
     {
-        if (!s_world) return;
-        foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>()) UnityEngine.Object.DestroyImmediate(view.gameObject);
-        UnityEngine.Object.DestroyImmediate(s_world);
+        UnityEngine.SceneManagement.SceneManager.LoadScene("main");
         s_water.Clear();
         s_ground.Clear();
     }

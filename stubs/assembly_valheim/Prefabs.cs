@@ -35,6 +35,7 @@ internal static class VanillaPrefabs
         ("Iron", 12f, 30), ("BlackMetal", 12f, 30), ("Silver", 12f, 30), ("Bronze", 12f, 30), ("BronzeNails", 0.5f, 100),
         ("LinenThread", 0.2f, 50), ("LoxPelt", 2f, 50), ("DeerHide", 1f, 50), ("LeatherScraps", 0.5f, 50), ("WolfPelt", 1f, 50),
         ("FreezeGland", 0.1f, 50), ("SurtlingCore", 1f, 50), ("WolfArmorChest", 10f, 1), ("Hammer", 2f, 1), ("Lantern", 1f, 1),
+        ("Club", 2f, 1),
     };
 
     internal static void Build(Transform world, ZNetScene scene, ObjectDB db)
@@ -63,6 +64,9 @@ internal static class VanillaPrefabs
         Localization.instance.AddWord("KEY_Use", "E");
         Localization.instance.AddWord("piece_forge", "Forge");
         Localization.instance.AddWord("msg_inuse", "In use");
+        Localization.instance.AddWord("msg_invalidplacement", "Invalid placement");
+        Localization.instance.AddWord("msg_needspace", "Needs more space");
+        Localization.instance.AddWord("msg_missingrequirement", "Missing requirements");
     }
 
     private static GameObject Prefab(string name, string layer)
@@ -131,10 +135,12 @@ internal static class VanillaPrefabs
         shared.m_weight = weight;
         shared.m_maxStackSize = stack;
         shared.m_icons = new[] { Icon(name) };
+        if (name == "Club") shared.m_damage = 12f;
         Body(prefab, "model", Vector3.zero, Vector3.one * 0.3f, name == "SurtlingCore" ? "surtling_core" : name.ToLowerInvariant());
         if (name != "Lantern") return prefab;
-        // The lantern carries its held form and its light.
+        // The lantern carries its held form, whose glass glows, and its light.
         Body(Child(Child(prefab, "attach", Vector3.zero), "equiped", Vector3.zero), "default", Vector3.zero, Vector3.one * 0.3f, "lantern_glow");
+        Paint("lantern_glow").SetColor("_EmissionColor", new Color(1f, 0.62f, 0.3f));
         Child(prefab.transform.Find("model").gameObject, "Point Light", Vector3.up * 0.1f).AddComponent<Light>();
         prefab.transform.Find("model").name = "default";
         return prefab;
@@ -311,6 +317,7 @@ internal static class VanillaPrefabs
         GameObject lantern = Prefab("dvergrprops_lantern_standing", "piece");
         Buildable(lantern, "$piece_dvergr_lantern");
         GameObject fixture = Body(lantern, "lantern", Vector3.up * 0.6f, new Vector3(0.3f, 1.2f, 0.3f), "dvergr_lantern");
+        Paint("dvergr_lantern").SetColor("_EmissionColor", new Color(0.45f, 0.7f, 1f));
         Child(fixture, "Point Light", Vector3.up * 0.4f).AddComponent<Light>();
         yield return lantern;
         GameObject brazier = Prefab("piece_brazierceiling01", "piece");
