@@ -628,7 +628,8 @@ public class StatusEffect : ScriptableObject
     public EffectList m_startEffects = new EffectList();
     internal float m_time;
     public int NameHash() => name.GetStableHashCode();
-    public float GetDuration() => m_time;
+    /// <summary>How long the effect lasts in all (its time to live), as SetDuration sets it.</summary>
+    public float GetDuration() => m_ttl;
     public void SetDuration(float duration) => m_ttl = duration;
     internal virtual void UpdateStatusEffect(Player player, float dt) { }
 }
