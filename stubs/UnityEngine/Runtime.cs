@@ -2,6 +2,7 @@
 // not the real Unity engine. This file: time, keyboard, application, screen and settings.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -26,12 +27,16 @@ namespace UnityEngine
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         PageUp, PageDown, LeftShift, RightShift, LeftAlt, RightAlt,
         Space, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Mouse0, Mouse2,
+        Escape, Tab, Return,
     }
 
-    // Keys the host holds; a key pressed or released reads as down or up for one frame.
+    // Keys the host holds; a key pressed or released reads as down or up for one frame, and so does
+    // a turn of the mouse wheel.
     public static class Input
     {
         internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+
+        public static Vector2 mouseScrollDelta { get; internal set; }
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
@@ -111,11 +116,21 @@ namespace UnityEngine
     }
 }
 
-// The mod imports this namespace; it uses nothing from it.
+// The mod imports this namespace and uses nothing from it; the game loads its scenes through it.
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode
     {
         Single,
+    }
+
+    public static class SceneManager
+    {
+        /// <summary>Loads a scene in place of the open one: every root object not kept with DontDestroyOnLoad ends.</summary>
+        public static void LoadScene(string sceneName)
+        {
+            foreach (GameObject root in Scene.gameObjects.Where(node => node.transform.parent == null && !node.keptOnLoad).ToList())
+                Object.DestroyImmediate(root);
+        }
     }
 }
