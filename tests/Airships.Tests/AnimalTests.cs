@@ -189,7 +189,7 @@ namespace Airships.Tests
         {
             Host.Start();
             GameHost.MarkWater(new Vector2(-7f, 0f), new Vector2(7f, 45f));
-            GameObject ship = Caravan(), hen = Animal("Hen", -9f, 18f), boar = Animal("Boar", 9f, 18f);
+            GameObject ship = Caravan(), hen = Animal("Hen", -9f, 18f);
             EngineHost.Frames(250);
             AirshipAnimalTransport transport = Transport(ship);
             const long crew = 7004;
