@@ -117,7 +117,7 @@ namespace Airships.Tests
             UseControl(ship, 0, handle: true);
             Assert.Equal(transport.Occupant(0), Data(boar).m_uid);
 
-            // The open well's escape ladder takes a player back up to the deck beside it.
+            // E on the open well's escape ladder puts the player at its exit on the deck.
             Transform model = transport.Model;
             Host.Stand(model.TransformPoint(new Vector3(-2f, -1.2f, 0.8f)), ladder.transform.position + Vector3.up * 0.61f);
             Host.Use();
