@@ -87,7 +87,7 @@ namespace Airships.Tests
             EngineHost.Press(KeyCode.PageUp);
             EngineHost.Run(2.5f);
             EngineHost.Release(KeyCode.PageUp);
-            Assert.Equal(length, Cable(ship), 1);
+            Assert.InRange(Cable(ship), length - 0.05f, length + 0.05f);
             Assert.True(ship.GetComponent<Rigidbody>().velocity.y < 0.1f, "held at the cable's end, not climbing");
 
             Anchor();

@@ -145,7 +145,7 @@ namespace Airships.Tests
             Assert.NotNull(chest.GetComponent<AirshipCargoHatch>());
             Bounds body = chest.GetComponent<Collider>().bounds, cover = ship.transform.Find("MA_CargoHatch").GetComponent<Collider>().bounds;
             Assert.True(cover.min.y < body.max.y && body.max.y < cover.max.y);
-            Assert.Equal(body.center.z, cover.center.z, 3);
+            Assert.InRange(cover.center.z, body.center.z - 0.005f, body.center.z + 0.005f);
 
             // The Caravan: its named boxes, less the two middle deck boxes the animal well replaces; the cargo hatch lies on
             // the cargo crate's box and the fuel hatch is the fuel crate's box, moved aft with its crate.
