@@ -512,11 +512,16 @@ namespace UnityEngine
             return !apart;
         }
 
-        // Every layer collides with every other.
-        // The layer collision matrix: the placement ghosts' layer meets nothing.
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => layer1 == ghostLayer || layer2 == ghostLayer;
+        // The layer collision matrix: the placement ghosts' layer meets nothing, and characters pass
+        // through the non-solid pieces (what the mod puts there must not block walking); every other
+        // pair of layers collides.
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) =>
+            layer1 == ghostLayer || layer2 == ghostLayer || Pair(layer1, layer2, characterLayer, nonSolidLayer) || Pair(layer1, layer2, characterNetLayer, nonSolidLayer);
 
-        private static readonly int ghostLayer = LayerMask.NameToLayer("ghost");
+        private static bool Pair(int layer1, int layer2, int a, int b) => layer1 == a && layer2 == b || layer1 == b && layer2 == a;
+
+        private static readonly int ghostLayer = LayerMask.NameToLayer("ghost"), characterLayer = LayerMask.NameToLayer("character"),
+            characterNetLayer = LayerMask.NameToLayer("character_net"), nonSolidLayer = LayerMask.NameToLayer("piece_nonsolid");
 
         // Queries read the transforms as they are, so there is nothing to sync.
         public static void SyncTransforms()
