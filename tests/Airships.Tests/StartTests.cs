@@ -24,7 +24,7 @@ namespace Airships.Tests
             Piece legacy = ZNetScene.instance.GetPrefab("MA_Sokol".GetStableHashCode()).GetComponent<Piece>();
             Assert.Equal(new[] { "FineWood:80", "ElderBark:60", "Iron:30", "DeerHide:40", "Silver:40", "WolfPelt:12", "FreezeGland:10", "SurtlingCore:10" }, Recipe(legacy));
             Assert.True(legacy.m_resources.All(r => r.m_recover));
-            Assert.True(System.IO.File.ReadAllText(Host.ConfigFile).Contains("BurnerKey = F8"));
+            Assert.Contains("BurnerKey = F8", System.IO.File.ReadAllText(Host.ConfigFile));
         }
 
         private static string[] Recipe(Piece piece) => piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount).ToArray();
