@@ -17,7 +17,7 @@ namespace Airships.Tests
         private static GameObject Hover(string prefab, Vector3 at)
         {
             GameObject ship = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-            Data(ship).Set("ma_bunker_coal", 20);
+            Host.Data(ship).Set("ma_bunker_coal", 20);
             EngineHost.Frames(20);
             Host.TakeHelm(ship);
             EngineHost.Tap(KeyCode.F8);
@@ -27,13 +27,11 @@ namespace Airships.Tests
             return ship;
         }
 
-        private static ZDO Data(GameObject ship) => ship.GetComponent<ZNetView>().GetZDO();
-
         private static Vector3 Socket(GameObject ship) => GameAccess.Read<Vector3>(ship.GetComponent<SkitaletsController>(), "AnchorSocket");
 
-        private static float Cable(GameObject ship) => Vector3.Distance(Socket(ship), Data(ship).GetVec3("ma_anchor_point", Vector3.zero));
+        private static float Cable(GameObject ship) => Vector3.Distance(Socket(ship), Host.Data(ship).GetVec3("ma_anchor_point", Vector3.zero));
 
-        private static string Notice(GameObject ship) => Data(ship).GetString("ma_anchor_notice", "");
+        private static string Notice(GameObject ship) => Host.Data(ship).GetString("ma_anchor_notice", "");
 
         private static void Anchor()
         {
@@ -54,7 +52,7 @@ namespace Airships.Tests
             EngineHost.Frames(2);
             EngineHost.Tap(KeyCode.W);
             EngineHost.Frames(10);
-            ZDO data = Data(ship);
+            ZDO data = Host.Data(ship);
             Assert.Equal(1, data.GetInt("ma_hold_mode", 0));
             Assert.Equal(0.25f, data.GetFloat("ma_throttle", 0f));
             Vector3 socket = Socket(ship);
@@ -115,19 +113,19 @@ namespace Airships.Tests
             Anchor();
             Assert.Equal("Для якоря остановитесь: скорость должна быть ниже 0,5 м/с", Notice(ship));
             Assert.Contains("Скиталец: Для якоря остановитесь", Host.Output);
-            Assert.False(Data(ship).GetBool("ma_anchor_deployed", false));
+            Assert.False(Host.Data(ship).GetBool("ma_anchor_deployed", false));
             EngineHost.Frames(25);
-            Assert.Equal(0f, Data(ship).GetFloat("ma_anchor_payout", -1f));
+            Assert.Equal(0f, Host.Data(ship).GetFloat("ma_anchor_payout", -1f));
 
             // Hovering still 30 m up, the Skitalets' 20 m cable reaches no ground: it pays out in full and hangs.
-            Data(ship).Set("ma_bunker_coal", 20);
+            Host.Data(ship).Set("ma_bunker_coal", 20);
             EngineHost.Tap(KeyCode.F8);
             EngineHost.Frames(3);
             EngineHost.Tap(KeyCode.F7);
             EngineHost.Frames(60);
             Vector3 socket = Socket(ship);
             Anchor();
-            ZDO data = Data(ship);
+            ZDO data = Host.Data(ship);
             Assert.Equal("Якорь опускается на 20 м; без твёрдой опоры корабль не закреплён", Notice(ship));
             Assert.True(data.GetBool("ma_anchor_deployed", false));
             Assert.False(data.GetBool("ma_anchor", true));
@@ -143,9 +141,9 @@ namespace Airships.Tests
             GameObject caravan = Hover("MA_Caravan", new Vector3(40f, Ground + 30f, 20f));
             Anchor();
             Assert.Equal("Якорь опускается", Notice(caravan));
-            Assert.True(Data(caravan).GetBool("ma_anchor", false));
-            Assert.Equal(Ground + Rest, Data(caravan).GetVec3("ma_anchor_point", Vector3.zero).y, 2);
-            Assert.InRange(Data(caravan).GetFloat("ma_cable_length", 0f), 20f, 40f);
+            Assert.True(Host.Data(caravan).GetBool("ma_anchor", false));
+            Assert.Equal(Ground + Rest, Host.Data(caravan).GetVec3("ma_anchor_point", Vector3.zero).y, 2);
+            Assert.InRange(Host.Data(caravan).GetFloat("ma_cable_length", 0f), 20f, 40f);
         }
 
         [Fact]
@@ -168,7 +166,7 @@ namespace Airships.Tests
 
             Anchor();
             Assert.Equal("Якорь опускается", Notice(ship));
-            Assert.Equal(Ground + Rest, Data(ship).GetVec3("ma_anchor_point", Vector3.zero).y, 2);
+            Assert.Equal(Ground + Rest, Host.Data(ship).GetVec3("ma_anchor_point", Vector3.zero).y, 2);
 
             // Raised and dropped again, it rests on the same plank laid at a gentle 20°.
             Anchor();
@@ -176,7 +174,7 @@ namespace Airships.Tests
             plank.transform.rotation = Quaternion.Euler(20f, 0f, 0f);
             Anchor();
             Assert.Equal("Якорь опускается", Notice(ship));
-            Assert.InRange(Data(ship).GetVec3("ma_anchor_point", Vector3.zero).y, Ground + 4f, Ground + 4f + 1.5f);
+            Assert.InRange(Host.Data(ship).GetVec3("ma_anchor_point", Vector3.zero).y, Ground + 4f, Ground + 4f + 1.5f);
             // The plank is no part of the world, so it would outlast it into the next test's.
             Object.Destroy(plank);
         }
@@ -188,7 +186,7 @@ namespace Airships.Tests
             GameObject ship = Hover("MA_Skitalets", new Vector3(0f, Ground + 8f, 20f));
             Anchor();
             EngineHost.Frames(50);
-            ZDO data = Data(ship);
+            ZDO data = Host.Data(ship);
             Vector3 point = data.GetVec3("ma_anchor_point", Vector3.zero);
             float length = data.GetFloat("ma_cable_length", 0f), payout = data.GetFloat("ma_anchor_payout", 0f);
             Assert.InRange(payout, 1f, length - 2f);
@@ -196,7 +194,7 @@ namespace Airships.Tests
             GameObject again = GameHost.Reload(ship);
             Assert.NotSame(ship, again);
             EngineHost.Frame();
-            data = Data(again);
+            data = Host.Data(again);
             Assert.True(data.GetBool("ma_anchor", false));
             Assert.True(data.GetBool("ma_anchor_deployed", false));
             Assert.Equal(2, data.GetInt("ma_anchor_version", 0));

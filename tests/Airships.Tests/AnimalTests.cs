@@ -20,7 +20,6 @@ namespace Airships.Tests
         }
 
         private static AirshipAnimalTransport Transport(GameObject ship) => ship.GetComponentInChildren<AirshipAnimalTransport>();
-        private static ZDO Data(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
         /// <summary>Where a point just above the animal's feet is on the ship's model.</summary>
         private static Vector3 Local(GameObject ship, GameObject animal) => Transport(ship).Model.InverseTransformPoint(animal.transform.position + Vector3.up * 0.2f);
 
@@ -70,21 +69,21 @@ namespace Airships.Tests
             AirshipAnimalTransport transport = Transport(ship);
             Host.TakeHelm(ship);
             EngineHost.Frames(30);
-            float payload = Data(ship).GetFloat("ma_payload");
+            float payload = Host.Data(ship).GetFloat("ma_payload");
 
             TransportKey();
             Assert.Equal(1, Notices(Placed));
-            Assert.Equal(Data(boar).m_uid, transport.Occupant(0));
+            Assert.Equal(Host.Data(boar).m_uid, transport.Occupant(0));
             Assert.True(Frozen(boar));
             Assert.True(AirshipAnimalCageLayout.Interior(0).Contains(Local(ship, boar)));
             AirshipAnimalCages cages = ship.GetComponentInChildren<AirshipAnimalCages>();
             Assert.Equal((true, false, true), (cages.IsVisible(0), cages.IsVisible(1), ship.GetComponentInChildren<AirshipAnimalWellGeometry>().Open));
             EngineHost.Frames(30);
-            Assert.Equal(100f, Data(ship).GetFloat("ma_payload") - payload, 2);
+            Assert.Equal(100f, Host.Data(ship).GetFloat("ma_payload") - payload, 2);
 
             // Climbing, the boar keeps its berth each frame, and its ZDO names the ship as where it stands.
-            Vector3 berth = Data(boar).GetVec3("ma_animal_local_position", Vector3.zero);
-            Data(ship).Set("ma_bunker_coal", 3);
+            Vector3 berth = Host.Data(boar).GetVec3("ma_animal_local_position", Vector3.zero);
+            Host.Data(ship).Set("ma_bunker_coal", 3);
             EngineHost.Tap(KeyCode.F8);
             EngineHost.Frames(10);
             EngineHost.Press(KeyCode.PageUp);
@@ -95,7 +94,7 @@ namespace Airships.Tests
             }
             EngineHost.Release(KeyCode.PageUp);
             Assert.True(ship.transform.position.y > 41f, ship.transform.position.ToString());
-            Assert.Equal((Data(ship).m_uid, berth), (Data(boar).GetConnectionZDOID(ZDOExtraData.ConnectionType.SyncTransform), Data(boar).GetVec3(ZDOVars.s_relPosHash, Vector3.zero)));
+            Assert.Equal((Host.Data(ship).m_uid, berth), (Host.Data(boar).GetConnectionZDOID(ZDOExtraData.ConnectionType.SyncTransform), Host.Data(boar).GetVec3(ZDOVars.s_relPosHash, Vector3.zero)));
 
             // Held in the air, the ship lets no animal out.
             EngineHost.Tap(KeyCode.Space);
@@ -115,7 +114,7 @@ namespace Airships.Tests
             Ladder ladder = ship.GetComponentsInChildren<Ladder>(true).Single(native => native.m_name == "Лестница из загона");
             Assert.False(ladder.gameObject.activeInHierarchy);
             UseControl(ship, 0, handle: true);
-            Assert.Equal(transport.Occupant(0), Data(boar).m_uid);
+            Assert.Equal(transport.Occupant(0), Host.Data(boar).m_uid);
 
             // E on the open well's escape ladder puts the player at its exit on the deck.
             Transform model = transport.Model;
@@ -131,7 +130,7 @@ namespace Airships.Tests
             Rigidbody body = boar.GetComponent<Rigidbody>();
             Assert.Equal((false, true, true), (body.isKinematic, body.useGravity, boar.GetComponent<MonsterAI>().enabled));
             Assert.True(boar.GetComponentsInChildren<Collider>(true).All(collider => collider.enabled));
-            Assert.True(Data(boar).GetZDOID("ma_animal_ship").IsNone());
+            Assert.True(Host.Data(boar).GetZDOID("ma_animal_ship").IsNone());
             EngineHost.Frames(30);
             Assert.Equal((0, false, false), (cages.VisibleCount, ship.GetComponentInChildren<AirshipAnimalWellGeometry>().Open, ladder.gameObject.activeInHierarchy));
 
@@ -178,7 +177,7 @@ namespace Airships.Tests
             TransportKey(small: true);
             Assert.Equal(1, Notices("Животное не помещается в эту клетку"));
             TransportKey();
-            Assert.Equal((Data(lox).m_uid, 1), (transport.Occupant(0), Notices(Placed)));
+            Assert.Equal((Host.Data(lox).m_uid, 1), (transport.Occupant(0), Notices(Placed)));
             // Once caged, it is no longer one to take.
             TransportKey(small: true);
             Assert.Equal((5, true), (Notices(Closer), transport.Occupant(1).IsNone()));
@@ -200,12 +199,12 @@ namespace Airships.Tests
             ZNetScene.instance.Destroy(other.gameObject);
             EngineHost.Frame();
             TransportKey(small: true);
-            Assert.Equal(Data(hen).m_uid, transport.Occupant(1));
+            Assert.Equal(Host.Data(hen).m_uid, transport.Occupant(1));
 
             // Afloat, there is no ground within reach of the hull to let it out on.
             TransportKey(small: true);
             Assert.Equal(1, Notices(Land));
-            Data(ship).Set("ma_bunker_coal", 3);
+            Host.Data(ship).Set("ma_bunker_coal", 3);
             EngineHost.Tap(KeyCode.F8);
             EngineHost.Frames(10);
             EngineHost.Press(KeyCode.PageUp);
@@ -215,7 +214,7 @@ namespace Airships.Tests
             EngineHost.Release(KeyCode.PageUp);
             Assert.Equal(2, Notices("Для работы с клеткой остановите корабль"));
             Assert.True(transport.Occupant(0).IsNone());
-            Assert.Equal(Data(hen).m_uid, transport.Occupant(1));
+            Assert.Equal(Host.Data(hen).m_uid, transport.Occupant(1));
         }
 
         [Fact]
@@ -230,7 +229,7 @@ namespace Airships.Tests
             TransportKey(small: true);
             Assert.Equal(2, Notices(Placed));
             EngineHost.Run(3f);
-            float payload = Data(ship).GetFloat("ma_payload");
+            float payload = Host.Data(ship).GetFloat("ma_payload");
 
             // Unloaded and loaded again, ship first, then the boar: each is back at its berth, frozen and weighed.
             ship = GameHost.Reload(ship);
@@ -238,25 +237,25 @@ namespace Airships.Tests
             boar = GameHost.Reload(boar);
             boar.GetComponent<Procreation>().m_updateInterval = 0.5f;
             EngineHost.Frames(30);
-            Assert.Equal((Data(boar).m_uid, Data(piggy).m_uid), (Transport(ship).Occupant(0), Transport(ship).Occupant(1)));
+            Assert.Equal((Host.Data(boar).m_uid, Host.Data(piggy).m_uid), (Transport(ship).Occupant(0), Transport(ship).Occupant(1)));
             foreach (GameObject animal in new[] { boar, piggy })
             {
                 Assert.True(Frozen(animal));
-                Assert.True(Vector3.Distance(ship.transform.TransformPoint(Data(animal).GetVec3("ma_animal_local_position", Vector3.zero)), animal.transform.position) < 0.001f);
+                Assert.True(Vector3.Distance(ship.transform.TransformPoint(Host.Data(animal).GetVec3("ma_animal_local_position", Vector3.zero)), animal.transform.position) < 0.001f);
             }
             Assert.True(AirshipAnimalCageLayout.Interior(1).Contains(Local(ship, piggy)));
-            Assert.Equal(payload, Data(ship).GetFloat("ma_payload"));
+            Assert.Equal(payload, Host.Data(ship).GetFloat("ma_payload"));
             EngineHost.Run(2f);
             Assert.True(piggy);
-            Assert.Equal((0, 0L), (boar.GetComponent<Procreation>().GetLovePoints(), Data(boar).GetLong(ZDOVars.s_pregnant, 0L)));
+            Assert.Equal((0, 0L), (boar.GetComponent<Procreation>().GetLovePoints(), Host.Data(boar).GetLong(ZDOVars.s_pregnant, 0L)));
 
             // The ship is gone: both drop free, move again, and go on growing and breeding.
             ship.GetComponent<ZNetView>().Destroy();
             EngineHost.Run(3f);
             Assert.False(piggy);
-            Assert.True(Data(boar).GetZDOID("ma_animal_ship").IsNone());
+            Assert.True(Host.Data(boar).GetZDOID("ma_animal_ship").IsNone());
             Assert.Equal((false, true, 32), (boar.GetComponent<Rigidbody>().isKinematic, boar.GetComponent<MonsterAI>().enabled, (int)System.Math.Round(boar.transform.position.y)));
-            Assert.True(boar.GetComponent<Procreation>().GetLovePoints() > 0 || Data(boar).GetLong(ZDOVars.s_pregnant, 0L) != 0L);
+            Assert.True(boar.GetComponent<Procreation>().GetLovePoints() > 0 || Host.Data(boar).GetLong(ZDOVars.s_pregnant, 0L) != 0L);
         }
 
         [Fact]
@@ -267,19 +266,19 @@ namespace Airships.Tests
             GameObject ship = Caravan(), boar = Animal("Boar", 8f, 18f);
             ZNetView view = ship.GetComponent<ZNetView>();
             AirshipAnimalTransport transport = Transport(ship);
-            Data(boar).SetOwner(keeper);
+            Host.Data(boar).SetOwner(keeper);
             Host.TakeHelm(ship);
             TransportKey();
             var asked = GameHost.Sent.Last();
             Assert.Equal((keeper, "MA_AnimalCagePassenger", view.GetZDO().m_uid, 0), (asked.target, asked.method, (ZDOID)asked.parameters[0], (int)asked.parameters[1]));
-            Assert.Equal((Data(boar).m_uid, true), (transport.Occupant(0), transport.Busy(0)));
+            Assert.Equal((Host.Data(boar).m_uid, true), (transport.Occupant(0), transport.Busy(0)));
             TransportKey();
             Assert.Equal(1, Notices("Дождитесь завершения работы клетки"));
 
             // Only the animal's owner answers, and only for the latest request; a refusal frees the cage.
             int nonce = (int)asked.parameters[2];
             void Answer(long peer, int answered) =>
-                GameHost.ActAs(peer, () => view.InvokeRPC("MA_AnimalCageAck", 0, answered, Data(boar).m_uid, false, "Животное слишком далеко"));
+                GameHost.ActAs(peer, () => view.InvokeRPC("MA_AnimalCageAck", 0, answered, Host.Data(boar).m_uid, false, "Животное слишком далеко"));
             Answer(keeper, nonce - 1);
             Answer(crew, nonce);
             Assert.True(transport.Busy(0));
@@ -293,7 +292,7 @@ namespace Airships.Tests
             boar.GetComponent<ZNetView>().GetZDO().SetOwner(ZNet.GetUID());
             EngineHost.Run(2.5f);
             Assert.Equal((1, 1), (Notices(Placed), Notices("Это животное уже находится в клетке")));
-            Assert.Equal((Data(boar).m_uid, true), (transport.Occupant(0), transport.Occupant(1).IsNone()));
+            Assert.Equal((Host.Data(boar).m_uid, true), (transport.Occupant(0), transport.Occupant(1).IsNone()));
 
             // Another peer's player at the console asks for the small cage; the answer goes back to that peer.
             GameObject hen = Animal("Hen", -9f, 18f);
@@ -301,7 +300,7 @@ namespace Airships.Tests
             EngineHost.Frames(10);
             GameHost.ActAs(crew, () => view.InvokeRPC("MA_AnimalCageRequest", 1, other.GetPlayerID()));
             EngineHost.Frames(15);
-            Assert.Equal(Data(hen).m_uid, transport.Occupant(1));
+            Assert.Equal(Host.Data(hen).m_uid, transport.Occupant(1));
             Assert.Contains(GameHost.Sent, rpc => rpc.method == "MA_AnimalCageNotice" && rpc.target == crew && (string)rpc.parameters[0] == Placed);
         }
 

@@ -99,7 +99,7 @@ namespace Airships.Tests
             EngineHost.Frames(100);
             float travel = Crane(ship).Travel;
             ship = GameHost.Reload(ship);
-            ZDO data = Data(ship);
+            ZDO data = Host.Data(ship);
             Assert.Equal((travel, 0, 1), (data.GetFloat("ma_crane_travel"), data.GetInt("ma_crane_command"), data.GetInt("ma_crane_next")));
             EngineHost.Frames(3);
             AirshipCrane crane = Crane(ship);
@@ -107,7 +107,7 @@ namespace Airships.Tests
 
             // Saved 38 m down in an earlier visit: the next press lowers it to the rope's end, and the one after raises it.
             ship = GameHost.Reload(ship);
-            Data(ship).Set("ma_crane_travel", 38f);
+            Host.Data(ship).Set("ma_crane_travel", 38f);
             EngineHost.Frames(3);
             crane = Crane(ship);
             Lever(ship);
@@ -156,7 +156,7 @@ namespace Airships.Tests
         {
             GameObject ship = Caravan();
             AirshipCrane crane = Crane(ship);
-            Data(ship).Set("ma_bunker_coal", 3);
+            Host.Data(ship).Set("ma_bunker_coal", 3);
             // Up in the air on the burner, the pilot leaves the ship holding there and lowers the crate.
             Host.TakeHelm(ship);
             EngineHost.Tap(KeyCode.F8);
@@ -200,7 +200,7 @@ namespace Airships.Tests
             // Near the crate the other player's request opens the hold (and hands it the ship, which it hands back).
             (long _, long target, string method, object[] parameters) answer = Ask("RPC_RequestOpen");
             Assert.Equal((Peer, "RPC_OpenResponse", true), (answer.target, answer.method, (bool)answer.parameters[0]));
-            GameHost.ActAs(Peer, () => Data(ship).SetOwner(ZNet.GetUID()));
+            GameHost.ActAs(Peer, () => Host.Data(ship).SetOwner(ZNet.GetUID()));
 
             // Six metres off, each request is answered no.
             other.TeleportTo(new Vector3(crate.x - 6f, 32f, crate.z), Quaternion.identity, false);
@@ -208,7 +208,7 @@ namespace Airships.Tests
             foreach ((string request, string response) in new[] { ("RPC_RequestOpen", "RPC_OpenResponse"), ("RPC_RequestStack", "RPC_StackResponse"), ("RPC_RequestTakeAll", "RPC_TakeAllResponse") })
             {
                 answer = Ask(request);
-                Assert.Equal((Peer, response, false, ZNet.GetUID()), (answer.target, answer.method, (bool)answer.parameters[0], Data(ship).GetOwner()));
+                Assert.Equal((Peer, response, false, ZNet.GetUID()), (answer.target, answer.method, (bool)answer.parameters[0], Host.Data(ship).GetOwner()));
             }
 
             // Near again, but with the crate on its way up.
@@ -249,14 +249,14 @@ namespace Airships.Tests
 
             // On a peer that does not own the ship, the blocked rider holds the crate where it is and asks the owner to stop.
             float travel = crane.Travel, y = lid.position.y;
-            Data(ship).SetOwner(Peer);
+            Host.Data(ship).SetOwner(Peer);
             EngineHost.Frames(2);
             int sent = GameHost.Sent.Count;
-            GameHost.ActAs(Peer, () => { Data(ship).Set("ma_crane_command", -1); Data(ship).Set("ma_crane_travel", travel - 0.5f); });
+            GameHost.ActAs(Peer, () => { Host.Data(ship).Set("ma_crane_command", -1); Host.Data(ship).Set("ma_crane_travel", travel - 0.5f); });
             EngineHost.Frames(10);
             Assert.Equal(y, lid.position.y);
             Assert.Contains(GameHost.Sent.Skip(sent), rpc => rpc.target == Peer && rpc.method == "MA_CraneAction" && (int)rpc.parameters[0] == 2);
-            GameHost.ActAs(Peer, () => { Data(ship).Set("ma_crane_command", 0); Data(ship).Set("ma_crane_travel", travel); Data(ship).SetOwner(ZNet.GetUID()); });
+            GameHost.ActAs(Peer, () => { Host.Data(ship).Set("ma_crane_command", 0); Host.Data(ship).Set("ma_crane_travel", travel); Host.Data(ship).SetOwner(ZNet.GetUID()); });
             ZNetScene.instance.Destroy(roof);
 
             // The owner stops a moving crate when another peer's rider asks, and starts none on that ask.
@@ -288,8 +288,6 @@ namespace Airships.Tests
         }
 
         private static AirshipCrane Crane(GameObject ship) => ship.GetComponentInChildren<AirshipCrane>();
-
-        private static ZDO Data(GameObject ship) => ship.GetComponent<ZNetView>().GetZDO();
 
         /// <summary>Stands on the deck beside the crane lever, looks at it and presses E (with Shift to raise).</summary>
         private static void Lever(GameObject ship, bool raise = false)

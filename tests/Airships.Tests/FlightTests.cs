@@ -15,13 +15,11 @@ namespace Airships.Tests
             return ship;
         }
 
-        internal static ZDO Data(GameObject ship) => ship.GetComponent<ZNetView>().GetZDO();
-
         /// <summary>Fills the bunker under the ZDO keys it keeps its contents in (its window is another job's).</summary>
         internal static void Bunker(GameObject ship, int coal, int wood)
         {
-            Data(ship).Set("ma_bunker_coal", coal);
-            Data(ship).Set("ma_bunker_wood", wood);
+            Host.Data(ship).Set("ma_bunker_coal", coal);
+            Host.Data(ship).Set("ma_bunker_wood", wood);
         }
 
         /// <summary>Taps a key, as often as asked, then waits past the pilot's next input packet.</summary>
@@ -51,7 +49,7 @@ namespace Airships.Tests
         private static float YawRate(GameObject ship) => ship.GetComponent<Rigidbody>().angularVelocity.y * Mathf.Rad2Deg;
 
         private static double TopSpeed(GameObject ship, FuelKind kind) =>
-            Rules.Evaluate(FlightSpec.Skitalets, Data(ship).GetFloat("ma_payload"), kind, 1, 0).ForwardSpeed;
+            Rules.Evaluate(FlightSpec.Skitalets, Host.Data(ship).GetFloat("ma_payload"), kind, 1, 0).ForwardSpeed;
 
         /// <summary>Takes the helm, lights the burner and climbs for a second and a half.</summary>
         private static void TakeOff(GameObject ship)
@@ -69,21 +67,21 @@ namespace Airships.Tests
             Bunker(ship, 3, 0);
             Host.TakeHelm(ship);
             Tap(KeyCode.F8);
-            Assert.True(Data(ship).GetBool("ma_burner"));
+            Assert.True(Host.Data(ship).GetBool("ma_burner"));
             Assert.Contains("Скиталец burner ON (accepted by owner).", Host.Output);
 
             // Landed, the burner draws its first coal as the ship is asked to rise.
             EngineHost.Press(KeyCode.PageUp);
             EngineHost.Frames(130);
-            Assert.Equal((2, (int)FuelKind.Coal), (Data(ship).GetInt("ma_bunker_coal"), Data(ship).GetInt("ma_fuel_kind")));
-            double ascent = Rules.Evaluate(FlightSpec.Skitalets, Data(ship).GetFloat("ma_payload"), FuelKind.Coal, 0, 1).AscentSpeed;
+            Assert.Equal((2, (int)FuelKind.Coal), (Host.Data(ship).GetInt("ma_bunker_coal"), Host.Data(ship).GetInt("ma_fuel_kind")));
+            double ascent = Rules.Evaluate(FlightSpec.Skitalets, Host.Data(ship).GetFloat("ma_payload"), FuelKind.Coal, 0, 1).AscentSpeed;
             Assert.InRange(ClimbRate(ship), ascent - 0.1, ascent + 0.02);
             EngineHost.Release(KeyCode.PageUp);
             EngineHost.Frames(100);
             float reached = ship.transform.position.y;
 
             Tap(KeyCode.W, 4);
-            Assert.Equal(1f, Data(ship).GetFloat("ma_throttle"));
+            Assert.Equal(1f, Host.Data(ship).GetFloat("ma_throttle"));
             EngineHost.Frames(450);
             Assert.InRange(Airspeed(ship), TopSpeed(ship, FuelKind.Coal) - 0.3, TopSpeed(ship, FuelKind.Coal) + 0.05);
             Assert.InRange(ship.transform.position.y, reached - 0.3f, reached + 0.3f);
@@ -123,19 +121,19 @@ namespace Airships.Tests
             view.InvokeRPC("MA_FlightAction", 0);
             view.InvokeRPC("MA_FlightInput", 1f, 0f, 1f);
             EngineHost.Frames(15);
-            Assert.Equal((false, 0f, 3), (Data(ship).GetBool("ma_burner"), Data(ship).GetFloat("ma_throttle"), Data(ship).GetInt("ma_bunker_coal")));
+            Assert.Equal((false, 0f, 3), (Host.Data(ship).GetBool("ma_burner"), Host.Data(ship).GetFloat("ma_throttle"), Host.Data(ship).GetInt("ma_bunker_coal")));
 
             Host.TakeHelm(ship);
             Tap(KeyCode.W, 3);
-            Assert.Equal(0.75f, Data(ship).GetFloat("ma_throttle"));
+            Assert.Equal(0.75f, Host.Data(ship).GetFloat("ma_throttle"));
             Tap(KeyCode.W, 2);
-            Assert.Equal(1f, Data(ship).GetFloat("ma_throttle"));
+            Assert.Equal(1f, Host.Data(ship).GetFloat("ma_throttle"));
             Tap(KeyCode.S, 6);
-            Assert.Equal(-0.25f, Data(ship).GetFloat("ma_throttle"));
+            Assert.Equal(-0.25f, Host.Data(ship).GetFloat("ma_throttle"));
             // Another peer, whose player is not the one at the helm, is not heard either.
             GameHost.ActAs(7002, () => view.InvokeRPC("MA_FlightAction", 0));
             EngineHost.Frame();
-            Assert.False(Data(ship).GetBool("ma_burner"));
+            Assert.False(Host.Data(ship).GetBool("ma_burner"));
         }
 
         [Fact]
@@ -149,7 +147,7 @@ namespace Airships.Tests
             Tap(KeyCode.F8);
             Hold(KeyCode.PageUp, 75);
             Assert.Equal(((int)FuelKind.Wood, 3, 2, (int)FuelKind.Wood),
-                (Data(ship).GetInt("ma_preferred"), Data(ship).GetInt("ma_bunker_coal"), Data(ship).GetInt("ma_bunker_wood"), Data(ship).GetInt("ma_fuel_kind")));
+                (Host.Data(ship).GetInt("ma_preferred"), Host.Data(ship).GetInt("ma_bunker_coal"), Host.Data(ship).GetInt("ma_bunker_wood"), Host.Data(ship).GetInt("ma_fuel_kind")));
             Tap(KeyCode.W, 4);
             EngineHost.Frames(400);
             Assert.InRange(Airspeed(ship), TopSpeed(ship, FuelKind.Wood) - 0.2, TopSpeed(ship, FuelKind.Wood) + 0.05);
@@ -163,7 +161,7 @@ namespace Airships.Tests
             // Coal is preferred; with none, the burner takes the wood.
             Bunker(ship, 0, 1);
             TakeOff(ship);
-            Assert.Equal((0, (int)FuelKind.Wood), (Data(ship).GetInt("ma_bunker_wood"), Data(ship).GetInt("ma_fuel_kind")));
+            Assert.Equal((0, (int)FuelKind.Wood), (Host.Data(ship).GetInt("ma_bunker_wood"), Host.Data(ship).GetInt("ma_fuel_kind")));
             Tap(KeyCode.F8);
             EngineHost.Frames(100);
             Assert.InRange(ClimbRate(ship), -0.65f, -0.45f);
@@ -171,8 +169,8 @@ namespace Airships.Tests
             Tap(KeyCode.F8);
             Tap(KeyCode.W, 4);
             EngineHost.Press(KeyCode.PageUp);
-            for (int frames = 0; frames < 400 && Data(ship).GetFloat("ma_energy") > 0f; frames += 10) EngineHost.Frames(10);
-            Assert.Equal((int)FuelKind.None, Data(ship).GetInt("ma_fuel_kind"));
+            for (int frames = 0; frames < 400 && Host.Data(ship).GetFloat("ma_energy") > 0f; frames += 10) EngineHost.Frames(10);
+            Assert.Equal((int)FuelKind.None, Host.Data(ship).GetInt("ma_fuel_kind"));
             EngineHost.Frames(150);
             EngineHost.Release(KeyCode.PageUp);
             Assert.InRange(ClimbRate(ship), -0.65f, -0.5f);
@@ -190,7 +188,7 @@ namespace Airships.Tests
             Bunker(ship, 3, 0);
             TakeOff(ship);
             Hold(KeyCode.PageUp, 200);
-            double ceiling = Rules.Evaluate(FlightSpec.Skitalets, Data(ship).GetFloat("ma_payload"), FuelKind.Coal, 0, 1).Ceiling;
+            double ceiling = Rules.Evaluate(FlightSpec.Skitalets, Host.Data(ship).GetFloat("ma_payload"), FuelKind.Coal, 0, 1).Ceiling;
             Assert.InRange(ship.transform.position.y - 30f, ceiling - 0.2, ceiling + 0.5);
             EngineHost.Tap(KeyCode.Space);
 
@@ -201,7 +199,7 @@ namespace Airships.Tests
             Bunker(heavy, 3, 0);
             float parked = heavy.transform.position.y;
             TakeOff(heavy);
-            Assert.True(Data(heavy).GetFloat("ma_payload") > 2400f);
+            Assert.True(Host.Data(heavy).GetFloat("ma_payload") > 2400f);
             Assert.True(heavy.transform.position.y <= parked + 0.05f);
         }
 
@@ -215,17 +213,17 @@ namespace Airships.Tests
             Tap(KeyCode.W, 2);
             Hold(KeyCode.D, 50);
             Tap(KeyCode.F6);
-            float heading = Data(ship).GetFloat("ma_hold_heading"), height = ship.transform.position.y;
+            float heading = Host.Data(ship).GetFloat("ma_hold_heading"), height = ship.transform.position.y;
             Tap(KeyCode.Space);
             EngineHost.Frames(200);
-            Assert.Equal(1, Data(ship).GetInt("ma_hold_mode"));
+            Assert.Equal(1, Host.Data(ship).GetInt("ma_hold_mode"));
             Assert.InRange(Mathf.DeltaAngle(ship.transform.eulerAngles.y, heading), -1f, 1f);
             Assert.InRange(ship.transform.position.y, height - 0.3f, height + 0.3f);
 
             // The ship is unloaded and loaded again: it goes on from what it saved, on the same coal.
             ship = GameHost.Reload(ship);
             EngineHost.Frames(250);
-            Assert.Equal((true, 1, 0.5f, 2), (Data(ship).GetBool("ma_burner"), Data(ship).GetInt("ma_hold_mode"), Data(ship).GetFloat("ma_throttle"), Data(ship).GetInt("ma_bunker_coal")));
+            Assert.Equal((true, 1, 0.5f, 2), (Host.Data(ship).GetBool("ma_burner"), Host.Data(ship).GetInt("ma_hold_mode"), Host.Data(ship).GetFloat("ma_throttle"), Host.Data(ship).GetInt("ma_bunker_coal")));
             Assert.InRange(Airspeed(ship), 2.5f, 3.6f);
             Assert.InRange(Mathf.DeltaAngle(ship.transform.eulerAngles.y, heading), -1f, 1f);
             Assert.InRange(ship.transform.position.y, height - 0.3f, height + 0.3f);
@@ -241,19 +239,19 @@ namespace Airships.Tests
             Tap(KeyCode.W, 2);
             EngineHost.Frames(100);
             Tap(KeyCode.Space);
-            Assert.Equal((2, 0f), (Data(ship).GetInt("ma_hold_mode"), Data(ship).GetFloat("ma_throttle")));
-            Vector3 point = Data(ship).GetVec3("ma_hold_point", Vector3.zero);
+            Assert.Equal((2, 0f), (Host.Data(ship).GetInt("ma_hold_mode"), Host.Data(ship).GetFloat("ma_throttle")));
+            Vector3 point = Host.Data(ship).GetVec3("ma_hold_point", Vector3.zero);
             EngineHost.Frames(400);
             Assert.True(Vector3.Distance(ship.transform.position, point) < 0.6f);
 
             // Back at the helm: F7 again flies by hand, F6 holds the course, and a turn key takes it back.
             Host.TakeHelm(ship);
             Tap(KeyCode.F7);
-            Assert.Equal(0, Data(ship).GetInt("ma_hold_mode"));
+            Assert.Equal(0, Host.Data(ship).GetInt("ma_hold_mode"));
             Tap(KeyCode.F6);
-            Assert.Equal(1, Data(ship).GetInt("ma_hold_mode"));
+            Assert.Equal(1, Host.Data(ship).GetInt("ma_hold_mode"));
             Hold(KeyCode.A, 10);
-            Assert.Equal(0, Data(ship).GetInt("ma_hold_mode"));
+            Assert.Equal(0, Host.Data(ship).GetInt("ma_hold_mode"));
         }
 
         [Fact]
@@ -266,13 +264,13 @@ namespace Airships.Tests
             Tap(KeyCode.W, 2);
             Tap(KeyCode.F9);
             Assert.True(AirshipBunker.IsOpen);
-            Assert.Equal(0f, Data(ship).GetFloat("ma_throttle"));
+            Assert.Equal(0f, Host.Data(ship).GetFloat("ma_throttle"));
             Tap(KeyCode.F8);
             Tap(KeyCode.W);
-            Assert.Equal((false, 0f), (Data(ship).GetBool("ma_burner"), Data(ship).GetFloat("ma_throttle")));
+            Assert.Equal((false, 0f), (Host.Data(ship).GetBool("ma_burner"), Host.Data(ship).GetFloat("ma_throttle")));
             Tap(KeyCode.F9);
             Assert.False(AirshipBunker.IsOpen);
-            Assert.Equal(0.5f, Data(ship).GetFloat("ma_throttle"));
+            Assert.Equal(0.5f, Host.Data(ship).GetFloat("ma_throttle"));
         }
 
         [Fact]
@@ -290,7 +288,7 @@ namespace Airships.Tests
             float parked = ship.transform.position.y;
             TakeOff(ship);
             Tap(KeyCode.W);
-            Assert.Equal((2, 0f), (Data(ship).GetInt("ma_hold_mode"), Data(ship).GetFloat("ma_throttle")));
+            Assert.Equal((2, 0f), (Host.Data(ship).GetInt("ma_hold_mode"), Host.Data(ship).GetFloat("ma_throttle")));
             Assert.True(ship.transform.position.y < parked + 0.1f);
             Assert.Contains("Поднимите груз крана перед полётом", Host.Output);
         }

@@ -24,6 +24,9 @@ namespace Airships.Tests
         /// <summary>What was printed while the plug-in loaded and the first world (whose prefabs it registers from) started.</summary>
         public static string LoadLog { get; private set; }
 
+        /// <summary>A networked object's ZDO, where the mod keeps its state.</summary>
+        public static ZDO Data(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
+
         /// <summary>What was printed since the last Start.</summary>
         public static string Output => output.ToString();
 

@@ -41,7 +41,7 @@ namespace Airships.Tests
             Assert.Contains("3 угля · 2 дерева", texts);
             Assert.Contains("ЯКОРЬ · ПОДНЯТ · 0.0 м", texts);
             Assert.Contains("F8 огонь   H якорь   F6 курс   F7 стоянка   PageUp / PageDown высота   F9 бункер", texts);
-            Assert.Equal("ГРУЗ " + Data(ship).GetFloat("ma_payload").ToString("0") + " / 2400 кг", Text("ГРУЗ "));
+            Assert.Equal("ГРУЗ " + Host.Data(ship).GetFloat("ma_payload").ToString("0") + " / 2400 кг", Text("ГРУЗ "));
             // Hull and envelope whole: both bars full.
             Assert.Equal((58f, 58f), (At(263, 122).rectTransform.sizeDelta.x, At(333, 122).rectTransform.sizeDelta.x));
 
@@ -63,7 +63,7 @@ namespace Airships.Tests
             Assert.True(Quaternion.Angle(wheel, Panel().Find("MA_HudSteeringWheel").rotation) > 10f);
             Image rudder = Panel().Find("MA_HudRudderArc").GetComponent<Image>();
             Assert.True(rudder.gameObject.activeSelf && rudder.fillClockwise);
-            Assert.Equal(Data(ship).GetFloat("ma_steering") * .25f, rudder.fillAmount, 3);
+            Assert.Equal(Host.Data(ship).GetFloat("ma_steering") * .25f, rudder.fillAmount, 3);
             Assert.True(At(211, 84).rectTransform.sizeDelta.x > 0f);
 
             EngineHost.Release(KeyCode.D);
@@ -87,7 +87,7 @@ namespace Airships.Tests
             Assert.DoesNotContain(NoFuel, Texts());
 
             Tap(KeyCode.W, 4);
-            for (int frames = 0; frames < 400 && Data(ship).GetFloat("ma_energy") > 0f; frames += 10) EngineHost.Frames(10);
+            for (int frames = 0; frames < 400 && Host.Data(ship).GetFloat("ma_energy") > 0f; frames += 10) EngineHost.Frames(10);
             EngineHost.Release(KeyCode.PageUp);
             EngineHost.Frame();
             Assert.Contains(NoFuel, Texts());
@@ -99,7 +99,7 @@ namespace Airships.Tests
             Assert.Contains(NoFuel, Texts());
 
             // A torn envelope comes before the fuel, and its bar turns red.
-            Data(ship).Set("ma_shell_hp", 50f);
+            Host.Data(ship).Set("ma_shell_hp", 50f);
             EngineHost.Frame();
             Assert.Contains(Envelope, Texts());
             Assert.DoesNotContain(NoFuel, Texts());
@@ -112,7 +112,7 @@ namespace Airships.Tests
             EngineHost.Frames(60);
             Assert.Contains(Overload, Texts());
             Assert.DoesNotContain(Envelope, Texts());
-            Assert.Equal("ГРУЗ " + Data(ship).GetFloat("ma_payload").ToString("0") + " / 2400 кг", Text("ГРУЗ "));
+            Assert.Equal("ГРУЗ " + Host.Data(ship).GetFloat("ma_payload").ToString("0") + " / 2400 кг", Text("ГРУЗ "));
             Assert.Equal(new Color(1f, .33f, .2f), At(18, 122).color);
         }
 
@@ -141,7 +141,7 @@ namespace Airships.Tests
             EngineHost.Press(KeyCode.PageUp);
             Tap(KeyCode.W);
             EngineHost.Frames(20);
-            Assert.Equal((0.5f, 0f, 0f), (Data(ship).GetFloat("ma_throttle"), Data(ship).GetFloat("ma_rudder_input"), Data(ship).GetFloat("ma_climb")));
+            Assert.Equal((0.5f, 0f, 0f), (Host.Data(ship).GetFloat("ma_throttle"), Host.Data(ship).GetFloat("ma_rudder_input"), Host.Data(ship).GetFloat("ma_climb")));
             EngineHost.Release(KeyCode.D);
             EngineHost.Release(KeyCode.PageUp);
             Tap(KeyCode.Tab);
@@ -151,10 +151,10 @@ namespace Airships.Tests
             {
                 Tap(key);
                 Tap(KeyCode.W);
-                Assert.Equal(0f, Data(ship).GetFloat("ma_throttle"));
+                Assert.Equal(0f, Host.Data(ship).GetFloat("ma_throttle"));
                 Assert.Equal(key == KeyCode.Return, Panel() != null);
                 Tap(key);
-                Assert.Equal(0.5f, Data(ship).GetFloat("ma_throttle"));
+                Assert.Equal(0.5f, Host.Data(ship).GetFloat("ma_throttle"));
             }
 
             Tap(KeyCode.Space);
