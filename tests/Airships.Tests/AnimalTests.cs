@@ -289,7 +289,7 @@ namespace Airships.Tests
             TransportKey();
             TransportKey(small: true);
             Assert.Equal(transport.Occupant(0), transport.Occupant(1));
-            boar.GetComponent<ZNetView>().GetZDO().SetOwner(ZNet.GetUID());
+            Host.Data(boar).SetOwner(ZNet.GetUID());
             EngineHost.Run(2.5f);
             Assert.Equal((1, 1), (Notices(Placed), Notices("Это животное уже находится в клетке")));
             Assert.Equal((Host.Data(boar).m_uid, true), (transport.Occupant(0), transport.Occupant(1).IsNone()));

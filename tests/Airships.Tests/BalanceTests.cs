@@ -39,7 +39,7 @@ namespace Airships.Tests
             EngineHost.Tap(KeyCode.F8);
             EngineHost.Run(2f);
             Assert.Equal(40f, ship.transform.position.y, 2);
-            Assert.False(ship.GetComponent<ZNetView>().GetZDO().GetBool("ma_burner"));
+            Assert.False(Host.Data(ship).GetBool("ma_burner"));
             Assert.Contains(Waiting, HudTexts());
             Assert.Contains(GameHost.Sent, rpc => rpc.method == "MA_RequestBalance" && rpc.target == Server);
 
@@ -164,7 +164,7 @@ namespace Airships.Tests
         /// <summary>With coal in the bunker: burner on, full throttle, a climb, then the ground speed once it has settled.</summary>
         private static float FlightSpeed(GameObject ship)
         {
-            ship.GetComponent<ZNetView>().GetZDO().Set("ma_bunker_coal", 60);
+            Host.Data(ship).Set("ma_bunker_coal", 60);
             EngineHost.Tap(KeyCode.F8);
             EngineHost.Frames(3);
             for (int i = 0; i < 4; i++) { EngineHost.Tap(KeyCode.W); EngineHost.Frames(3); }

@@ -43,7 +43,7 @@ namespace Airships.Tests
             Assert.False(Tinted(ghost));
             Host.Click(Aim);
             SkitaletsController ship = Assert.Single(Placed());
-            ZDO zdo = ship.GetComponent<ZNetView>().GetZDO();
+            ZDO zdo = Host.Data(ship);
             Assert.Equal("MA_Skitalets".GetStableHashCode(), zdo.GetPrefab());
             Assert.Equal(player.GetPlayerID(), ship.GetComponent<Piece>().GetCreator());
             Assert.Equal(Aim.z, ship.transform.position.z, 0.1f);
@@ -148,7 +148,7 @@ namespace Airships.Tests
             SkitaletsController caravan = Assert.Single(Placed());
             Assert.Same(AirshipDefinition.Caravan, AirshipDefinition.For(caravan.gameObject));
             // Placed by a player, it starts with the ladder folded and lets it down.
-            ZDO zdo = caravan.GetComponent<ZNetView>().GetZDO();
+            ZDO zdo = Host.Data(caravan);
             Assert.True(zdo.GetFloat("ma_v4_ladder_phase", -1f) > 0.9f);
             EngineHost.Run(4f);
             Assert.Equal(0f, zdo.GetFloat("ma_v4_ladder_phase", -1f));
@@ -162,7 +162,7 @@ namespace Airships.Tests
             EngineHost.Frames(5);
             GameObject loaded = GameHost.Reload(saved);
             EngineHost.Frames(5);
-            Assert.Equal("MA_Sokol".GetStableHashCode(), loaded.GetComponent<ZNetView>().GetZDO().GetPrefab());
+            Assert.Equal("MA_Sokol".GetStableHashCode(), Host.Data(loaded).GetPrefab());
             Assert.Same(AirshipDefinition.Caravan, AirshipDefinition.For(loaded));
             Assert.NotNull(loaded.GetComponentInChildren<AirshipCrane>());
             Assert.Equal(new[] { "FineWood:80", "ElderBark:60", "Iron:30", "DeerHide:40", "Silver:40", "WolfPelt:12", "FreezeGland:10", "SurtlingCore:10" },

@@ -237,8 +237,8 @@ namespace Airships.Tests
             Assert.False(ship);
             // The hull's own recipe gives back 60 wood besides the bunker's 50.
             var drops = Object.FindObjectsOfType<ItemDrop>().Where(drop => drop.GetComponent<ZNetView>().IsValid()).ToArray();
-            Assert.Equal(110, drops.Where(drop => drop.m_itemData.m_shared.m_name == "$item_wood").Sum(drop => drop.GetComponent<ZNetView>().GetZDO().GetInt("stack")));
-            Assert.Equal(new[] { 30 }, drops.Where(drop => drop.m_itemData.m_shared.m_name == "$item_coal").Select(drop => drop.GetComponent<ZNetView>().GetZDO().GetInt("stack")));
+            Assert.Equal(110, drops.Where(drop => drop.m_itemData.m_shared.m_name == "$item_wood").Sum(drop => Host.Data(drop).GetInt("stack")));
+            Assert.Equal(new[] { 30 }, drops.Where(drop => drop.m_itemData.m_shared.m_name == "$item_coal").Select(drop => Host.Data(drop).GetInt("stack")));
         }
 
         /// <summary>A fresh world with the local player and the ship beside it.</summary>
@@ -247,7 +247,7 @@ namespace Airships.Tests
             Host.Start();
             GameObject ship = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(0f, 33f, 10f), Quaternion.identity);
             EngineHost.Frames(10);
-            data = ship.GetComponent<ZNetView>().GetZDO();
+            data = Host.Data(ship);
             return ship;
         }
 

@@ -20,8 +20,6 @@ namespace Airships.Tests
             EngineHost.Frames(10);
             return ship;
         }
-
-        private static ZDO Zdo(GameObject ship) => ship.GetComponent<ZNetView>().GetZDO();
         private static CaravanMovingParts Moving(GameObject ship) => ship.GetComponentInChildren<CaravanMovingParts>();
         private static Transform Handle(GameObject ship, int action) => ship.GetComponentsInChildren<CaravanMovingHandle>().Single(h => h.Action == action).transform;
         private static Vector3 Center(Component part) => part.GetComponent<Collider>().bounds.center;
@@ -84,7 +82,7 @@ namespace Airships.Tests
             AirshipLighting lighting = ship.GetComponentInChildren<AirshipLighting>();
             Host.Stand(lighting.transform.TransformPoint(lighting.SwitchStandingInModel), Center(ship.GetComponentInChildren<AirshipLightSwitch>()));
             Host.Use();
-            Assert.False(Zdo(ship).GetBool(AirshipLighting.StateKey, true));
+            Assert.False(Host.Data(ship).GetBool(AirshipLighting.StateKey, true));
             Host.Stand(ship.transform.TransformPoint(ByBowDoor), ship.transform.position);
             EngineHost.Frames(50);
             Assert.Equal(8, player.GetComfortLevel());
@@ -122,10 +120,10 @@ namespace Airships.Tests
             Transform handle = Handle(ship, 0);
             Assert.Contains("] Сложить посадочную лестницу", HoverText(handle));
             UseFrom(ship, ByHandle, handle);
-            Assert.True(Zdo(ship).GetBool("ma_v4_ladder_folded"));
+            Assert.True(Host.Data(ship).GetBool("ma_v4_ladder_folded"));
             Assert.Contains("] Разложить посадочную лестницу", HoverText(handle));
             Assert.Contains("Дождитесь остановки лестницы", UseFrom(ship, ByHandle, handle));
-            Assert.True(Zdo(ship).GetBool("ma_v4_ladder_folded"));
+            Assert.True(Host.Data(ship).GetBool("ma_v4_ladder_folded"));
             EngineHost.Frames(170);
             Assert.Equal(1f, Moving(ship).Phase);
             Assert.False(BoardingOut(ship));
@@ -136,7 +134,7 @@ namespace Airships.Tests
             Assert.Equal(1f, Moving(ship).Phase);
             Assert.False(BoardingOut(ship));
             UseFrom(ship, ByHandle, Handle(ship, 0));
-            Assert.False(Zdo(ship).GetBool("ma_v4_ladder_folded"));
+            Assert.False(Host.Data(ship).GetBool("ma_v4_ladder_folded"));
             EngineHost.Frames(170);
             Assert.True(Moving(ship).Deployed && BoardingOut(ship));
         }
@@ -148,10 +146,10 @@ namespace Airships.Tests
             GameObject ship = Caravan(new Vector3(0f, 32f, 20f));
             Assert.True(Moving(ship).Deployed);
             Assert.Contains("Освободите пространство у лестницы или двери", UseFrom(ship, LadderHead, Handle(ship, 0)));
-            Assert.False(Zdo(ship).GetBool("ma_v4_ladder_folded"));
+            Assert.False(Host.Data(ship).GetBool("ma_v4_ladder_folded"));
 
             // A ship saved with wood in its bunker takes off and flies ahead; its pilot leaves the helm.
-            Zdo(ship).Set("ma_bunker_wood", 50);
+            Host.Data(ship).Set("ma_bunker_wood", 50);
             ship = GameHost.Reload(ship);
             EngineHost.Frames(10);
             Host.TakeHelm(ship);
@@ -170,13 +168,13 @@ namespace Airships.Tests
             Rigidbody body = ship.GetComponent<Rigidbody>();
             Assert.Contains("Для складывания лестницы остановите корабль", UseFrom(ship, ByHandle, Handle(ship, 0)));
             Assert.True(body.linearVelocity.magnitude > 0.5f);
-            Assert.False(Zdo(ship).GetBool("ma_v4_ladder_folded"));
+            Assert.False(Host.Data(ship).GetBool("ma_v4_ladder_folded"));
 
             // Once it has come to a halt in the air, the ladder folds.
             for (int wait = 0; wait < 10 && body.linearVelocity.magnitude > 0.5f; wait++) EngineHost.Frames(25);
             Assert.True(ship.transform.position.y > 38.5f);
             UseFrom(ship, ByHandle, Handle(ship, 0));
-            Assert.True(Zdo(ship).GetBool("ma_v4_ladder_folded"));
+            Assert.True(Host.Data(ship).GetBool("ma_v4_ladder_folded"));
         }
 
         [Fact]
@@ -191,18 +189,18 @@ namespace Airships.Tests
 
             // Beside the open leaf a player keeps it from shutting.
             Assert.Contains("Освободите пространство у лестницы или двери", UseFrom(ship, new Vector3(0.5f, 0.42f, -4.9f), door));
-            Assert.True(Zdo(ship).GetBool("ma_v4_door_open0", true));
+            Assert.True(Host.Data(ship).GetBool("ma_v4_door_open0", true));
 
             // From the doorway it is shut, but halts short of the player there; a door under way is no handle.
             UseFrom(ship, new Vector3(-0.3f, 0.42f, -4.86f), door);
-            Assert.False(Zdo(ship).GetBool("ma_v4_door_open0", true));
+            Assert.False(Host.Data(ship).GetBool("ma_v4_door_open0", true));
             EngineHost.Frames(40);
-            Assert.Equal(0.01f, Zdo(ship).GetFloat("ma_v4_door_phase0"), 3);
+            Assert.Equal(0.01f, Host.Data(ship).GetFloat("ma_v4_door_phase0"), 3);
             Assert.False(door.GetComponent<Collider>().enabled);
             Assert.NotSame(door.gameObject, GameAccess.Read<GameObject>(Player.m_localPlayer, "m_hovering"));
             Host.Stand(ship.transform.TransformPoint(ByBowDoor), Center(door));
             EngineHost.Frames(5);
-            Assert.Equal(0f, Zdo(ship).GetFloat("ma_v4_door_phase0"));
+            Assert.Equal(0f, Host.Data(ship).GetFloat("ma_v4_door_phase0"));
             Assert.True(door.GetComponent<Collider>().enabled);
             Assert.Contains("] Открыть дверь рубки", HoverText(door));
 
@@ -211,16 +209,16 @@ namespace Airships.Tests
             door = Handle(ship, 1);
             Assert.Equal(Quaternion.identity, door.parent.localRotation);
             Assert.True(door.GetComponent<Collider>().enabled);
-            Assert.True(Zdo(ship).GetBool("ma_v4_door_open1", true));
+            Assert.True(Host.Data(ship).GetBool("ma_v4_door_open1", true));
 
             // Opened by a player standing where it swings to, it halts short until the way is clear.
             UseFrom(ship, swingEnd, door);
-            Assert.True(Zdo(ship).GetBool("ma_v4_door_open0", true));
+            Assert.True(Host.Data(ship).GetBool("ma_v4_door_open0", true));
             EngineHost.Frames(40);
-            Assert.Equal(0.99f, Zdo(ship).GetFloat("ma_v4_door_phase0"), 3);
+            Assert.Equal(0.99f, Host.Data(ship).GetFloat("ma_v4_door_phase0"), 3);
             Host.Stand(ship.transform.TransformPoint(ByBowDoor), Center(door));
             EngineHost.Frames(5);
-            Assert.Equal(1f, Zdo(ship).GetFloat("ma_v4_door_phase0"));
+            Assert.Equal(1f, Host.Data(ship).GetFloat("ma_v4_door_phase0"));
         }
     }
 }

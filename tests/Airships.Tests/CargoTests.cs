@@ -74,7 +74,7 @@ namespace Airships.Tests
             Host.Stand(new Vector3(10f, 32f, 0f), new Vector3(10f, 33f, 10f));
             EngineHost.Frames(40);
             hold = ship.GetComponentInChildren<Container>().GetInventory();
-            Assert.Equal((27, 1350, 2700f, 8), (hold.NrOfItems(), hold.CountItems("$item_wood"), ship.GetComponent<ZNetView>().GetZDO().GetFloat("ma_payload"), Props(ship)));
+            Assert.Equal((27, 1350, 2700f, 8), (hold.NrOfItems(), hold.CountItems("$item_wood"), Host.Data(ship).GetFloat("ma_payload"), Props(ship)));
 
             // A prop on the deck opens the hold too.
             Transform prop = ship.GetComponentInChildren<AirshipCargoIndicators>().Nodes[0];
@@ -125,7 +125,7 @@ namespace Airships.Tests
             for (int i = 0; i < 28; i++) old.AddItem(Stack(i == 8 ? "Iron" : "Wood", 1), new Vector2i(i % 9, i / 9));
             ZPackage saved = new ZPackage();
             old.Save(saved);
-            ship.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_items, saved.GetArray());
+            Host.Data(ship).Set(ZDOVars.s_items, saved.GetArray());
             hold = GameHost.Reload(ship).GetComponentInChildren<Container>().GetInventory();
             EngineHost.Frame();
             Assert.Equal((28, 5, 6, "$item_iron"), (hold.NrOfItems(), hold.GetWidth(), hold.GetHeight(), hold.GetItemAt(3, 1).m_shared.m_name));

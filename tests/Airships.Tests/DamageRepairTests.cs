@@ -83,7 +83,7 @@ namespace Airships.Tests
             Host.Start();
             GameObject ship = Ship(20f);
             float healthy = Sink(ship);
-            ship.GetComponent<ZNetView>().GetZDO().Set("ma_shell_hp", 85f);
+            Host.Data(ship).Set("ma_shell_hp", 85f);
             float torn = Sink(ship);
             Assert.Equal(0.6f, healthy, 0.05f);
             Assert.Equal(1.2f, torn, 0.05f);
@@ -95,7 +95,7 @@ namespace Airships.Tests
             Host.Start();
             EnvMan.instance.m_windIntensity = 0f;
             GameObject ship = Ship();
-            ZDO data = ship.GetComponent<ZNetView>().GetZDO();
+            ZDO data = Host.Data(ship);
             data.Set("ma_bunker_coal", 20);
             Rigidbody body = ship.GetComponent<Rigidbody>();
             Host.TakeHelm(ship);
@@ -223,7 +223,7 @@ namespace Airships.Tests
             AssertRemovalRefused(ship);
             hold.RemoveAll();
 
-            data(ship).Set("ma_bunker_coal", 1);
+            Host.Data(ship).Set("ma_bunker_coal", 1);
             AssertRemovalRefused(ship);
 
             // The coal drawn by a short climb, the burner put out and the ship set down again: the
@@ -237,7 +237,7 @@ namespace Airships.Tests
             EngineHost.Frames(5);
             EngineHost.Tap(KeyCode.Space);
             EngineHost.Run(3f);
-            Assert.Equal((0, false), (data(ship).GetInt("ma_bunker_coal"), data(ship).GetBool("ma_burner")));
+            Assert.Equal((0, false), (Host.Data(ship).GetInt("ma_bunker_coal"), Host.Data(ship).GetBool("ma_burner")));
             Host.Stand(below, ship.transform.position);
             AssertRemovalRefused(ship);
         }
@@ -248,8 +248,8 @@ namespace Airships.Tests
             Host.Start();
             // Saved with its ladder folded: deployed, the ladder's foot props the hull off the ground.
             GameObject ship = Object.Instantiate(ZNetScene.instance.GetPrefab("MA_Sokol"), new Vector3(0f, 32f, 20f), Quaternion.identity);
-            data(ship).Set("ma_v4_ladder_folded", true);
-            data(ship).Set("ma_v4_ladder_phase", 1f);
+            Host.Data(ship).Set("ma_v4_ladder_folded", true);
+            Host.Data(ship).Set("ma_v4_ladder_phase", 1f);
             EngineHost.Frames(100);
             Forge(ship, 3, ship.transform.TransformPoint(new Vector3(12f, -4.8f, 0f)));
             Host.Hammer("piece_repair");
@@ -268,9 +268,7 @@ namespace Airships.Tests
             EngineHost.Frames(100);
             return ship;
         }
-
-        private static ZDO data(GameObject ship) => ship.GetComponent<ZNetView>().GetZDO();
-        private static float Hull(GameObject ship) => data(ship).GetFloat(ZDOVars.s_health, 1800f);
+        private static float Hull(GameObject ship) => Host.Data(ship).GetFloat(ZDOVars.s_health, 1800f);
 
         private static GameObject Forge(GameObject ship, int level, Vector3? at = null)
         {
@@ -290,8 +288,8 @@ namespace Airships.Tests
         // A torn envelope and a dented hull.
         private static void Damage(GameObject ship)
         {
-            data(ship).Set("ma_shell_hp", 600f);
-            data(ship).Set(ZDOVars.s_health, 1700f);
+            Host.Data(ship).Set("ma_shell_hp", 600f);
+            Host.Data(ship).Set(ZDOVars.s_health, 1700f);
         }
 
         // Lifts the ship 2 m and throws it at the ground at 8 m/s; the speed it met the ground with.

@@ -26,6 +26,7 @@ namespace Airships.Tests
 
         /// <summary>A networked object's ZDO, where the mod keeps its state.</summary>
         public static ZDO Data(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
+        public static ZDO Data(Component component) => Data(component.gameObject);
 
         /// <summary>What was printed since the last Start.</summary>
         public static string Output => output.ToString();

@@ -38,7 +38,7 @@ namespace Airships.Tests
             Vector3 stowed = rig.AnchorMesh.position;
             EngineHost.Tap(KeyCode.H);
             EngineHost.Frames(100);
-            ZDO zdo = ship.GetComponent<ZNetView>().GetZDO();
+            ZDO zdo = Host.Data(ship);
             Assert.True(zdo.GetBool("ma_anchor"));
             Vector3 eye = zdo.GetVec3("ma_anchor_point", Vector3.zero);
             float cable = zdo.GetFloat("ma_cable_length");
@@ -120,7 +120,7 @@ namespace Airships.Tests
 
             // At the helm: climbing tilts both elevators (opposite the small ship's sense) and the burner spins both propellers.
             Host.TakeHelm(ship);
-            ship.GetComponent<ZNetView>().GetZDO().Set("ma_bunker_coal", 5);
+            Host.Data(ship).Set("ma_bunker_coal", 5);
             EngineHost.Tap(KeyCode.F8);
             EngineHost.Press(KeyCode.PageUp);
             EngineHost.Frames(20);
@@ -176,7 +176,7 @@ namespace Airships.Tests
             Assert.Null(ship.transform.Find("MA_PrototypeVisuals"));
 
             Host.TakeHelm(ship);
-            ship.GetComponent<ZNetView>().GetZDO().Set("ma_bunker_coal", 5);
+            Host.Data(ship).Set("ma_bunker_coal", 5);
             float start = ship.transform.position.y;
             EngineHost.Tap(KeyCode.F8);
             EngineHost.Press(KeyCode.PageUp);
@@ -193,7 +193,7 @@ namespace Airships.Tests
             Host.Start();
             GameObject ship = Spawn("MA_Skitalets");
             AirshipVisualRig rig = ship.GetComponentInChildren<AirshipVisualRig>();
-            ZDO zdo = ship.GetComponent<ZNetView>().GetZDO();
+            ZDO zdo = Host.Data(ship);
             Host.TakeHelm(ship);
 
             // The burner lit with an empty bunker burns nothing: the propeller stays still and the engine dark.
@@ -225,7 +225,7 @@ namespace Airships.Tests
             EngineHost.Tap(KeyCode.H);
             EngineHost.Frames(100);
             EngineHost.Tap(KeyCode.Space);
-            Vector3 eye = ship.GetComponent<ZNetView>().GetZDO().GetVec3("ma_anchor_point", Vector3.zero);
+            Vector3 eye = Host.Data(ship).GetVec3("ma_anchor_point", Vector3.zero);
 
             GameObject again = GameHost.Reload(ship);
             EngineHost.Frame();

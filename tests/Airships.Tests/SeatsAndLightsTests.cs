@@ -17,7 +17,7 @@ namespace Airships.Tests
             GameObject ship = Spawn("MA_Skitalets");
             AirshipPassengerPoint bench = Seat(ship, 0);
             AirshipLightSwitch lightSwitch = ship.GetComponentInChildren<AirshipLightSwitch>();
-            ZDO zdo = ship.GetComponent<ZNetView>().GetZDO();
+            ZDO zdo = Host.Data(ship);
 
             // Beside the first bench, the second one a little further: the switch under the aim is the hover;
             // looking at the sky, the nearest seat is; from 1.3 m away, no seat is.
@@ -206,7 +206,7 @@ namespace Airships.Tests
             Host.Use();
             Assert.Same(seat.Point, player.GetAttachPoint());
             Assert.True(Animating(player, native.m_attachAnimation));
-            Assert.Equal(player.GetPlayerID(), ship.GetComponent<ZNetView>().GetZDO().GetLong("ma_passenger_0"));
+            Assert.Equal(player.GetPlayerID(), Host.Data(ship).GetLong("ma_passenger_0"));
         }
 
         private static GameObject Spawn(string prefab)
@@ -238,7 +238,7 @@ namespace Airships.Tests
 
         /// <summary>The attach animation as the player's peers see it, from its ZDO.</summary>
         private static bool Animating(Player player, string animation) =>
-            player.GetComponent<ZNetView>().GetZDO().GetBool(438569 + ZSyncAnimation.GetHash(animation));
+            Host.Data(player).GetBool(438569 + ZSyncAnimation.GetHash(animation));
 
         private static void AssertLastSent(string method, params object[] parameters)
         {
