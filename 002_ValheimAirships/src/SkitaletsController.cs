@@ -452,11 +452,12 @@ namespace ValheimAirships
             {
                 int requested = action == 3 ? 1 : 2;
                 // Pressing the active hold's key again returns to manual. Either way the point,
-                // altitude, throttle and heading are re-recorded.
+                // altitude, throttle and heading are re-recorded. Position hold zeroes throttle, the
+                // pilot's set throttle too, or its next input leaves the hold.
                 holdMode = holdMode == requested ? 0 : requested;
                 holdPoint = transform.position; holdAltitude = Altitude();
                 holdThrottle = throttle; holdHeading = body.rotation.eulerAngles.y;
-                if (holdMode == 2) throttle = 0f;
+                if (holdMode == 2) throttle = localThrottle = 0f;
             }
             SaveState();
         }

@@ -252,6 +252,14 @@ namespace Airships.Tests
             Assert.Equal(1, Host.Data(ship).GetInt("ma_hold_mode"));
             Hold(KeyCode.A, 10);
             Assert.Equal(0, Host.Data(ship).GetInt("ma_hold_mode"));
+
+            // F7 with the throttle set holds the ship there, past the pilot's next input packets.
+            Tap(KeyCode.W, 2);
+            Tap(KeyCode.F7);
+            point = Host.Data(ship).GetVec3("ma_hold_point", Vector3.zero);
+            EngineHost.Frames(200);
+            Assert.Equal((2, 0f), (Host.Data(ship).GetInt("ma_hold_mode"), Host.Data(ship).GetFloat("ma_throttle")));
+            Assert.True(Vector3.Distance(ship.transform.position, point) < 0.6f);
         }
 
         [Fact]
