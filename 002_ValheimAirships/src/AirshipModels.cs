@@ -227,8 +227,11 @@ internal static class AirshipModels
                 // collider.
                 foreach (var vertex in gasBag.Vertices)
                 {
-                    // Only the gas-bag slots 0-3 on this side of the centre line count.
-                    if (vertex.Slot > 3 || vertex.X * side <= 0) continue;
+                    // Only the gas-bag slots 0-3 on this side of the centre line count, read as
+                    // for the camera bounds above.
+                    int slot = asset.Data.DirectUV ? vertex.Slot :
+                        Mathf.Clamp((int)(vertex.U * 4), 0, 3) + 4 * Mathf.Clamp((int)(vertex.V * 4), 0, 3);
+                    if (slot > 3 || vertex.X * side <= 0) continue;
                     var point = new Vector3(vertex.X, vertex.Y, vertex.Z);
                     if (!found) { half = new Bounds(point, Vector3.zero); found = true; }
                     else half.Encapsulate(point);
