@@ -67,10 +67,10 @@ namespace Airships.Tests
             Assert.Equal(0f, data.GetFloat("ma_throttle", -1f));
             Vector3 point = data.GetVec3("ma_anchor_point", Vector3.zero);
             Assert.Equal(Ground + Rest, point.y, 2);
-            Assert.Equal(socket.x, point.x, 1);
-            Assert.Equal(socket.z, point.z, 1);
+            Assert.Equal(socket.x, point.x, 0.05f);
+            Assert.Equal(socket.z, point.z, 0.05f);
             float length = data.GetFloat("ma_cable_length", 0f);
-            Assert.Equal(socket.y - point.y, length, 1);
+            Assert.Equal(socket.y - point.y, length, 0.05f);
 
             // The winch pays out at 2 m/s; the HUD's anchor line follows it.
             EngineHost.Frames(25);
@@ -130,7 +130,7 @@ namespace Airships.Tests
             Assert.True(data.GetBool("ma_anchor_deployed", false));
             Assert.False(data.GetBool("ma_anchor", true));
             Assert.Equal(20f, data.GetFloat("ma_cable_length", 0f));
-            Assert.Equal(socket.y - 20f, data.GetVec3("ma_anchor_point", Vector3.zero).y, 1);
+            Assert.Equal(socket.y - 20f, data.GetVec3("ma_anchor_point", Vector3.zero).y, 0.05f);
             EngineHost.Run(10f);
             Assert.Equal("Якорь висит на 20 м; корабль не закреплён", Notice(ship));
             Assert.Equal("ЯКОРЬ · БЕЗ ОПОРЫ · 20.0 м", HudAnchorLine());

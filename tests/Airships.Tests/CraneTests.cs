@@ -230,13 +230,13 @@ namespace Airships.Tests
             float above = player.transform.position.y - lid.position.y;
             Host.Use();
             Until(() => crane.Command == 0, 300);
-            Assert.Equal(above, player.transform.position.y - lid.position.y, 2);
+            Assert.Equal(above, player.transform.position.y - lid.position.y, 0.005f);
             Host.Aim(handle.position);
             Host.Use(true);
             EngineHost.Frames(100);
             Host.Use();
             Assert.Equal((0, "Кран остановлен"), (crane.Command, Notice()));
-            Assert.Equal(above, player.transform.position.y - lid.position.y, 2);
+            Assert.Equal(above, player.transform.position.y - lid.position.y, 0.005f);
 
             // A floor built over the rider's head stops the crate as the rider's head nears it.
             float floor = player.transform.position.y + 2.2f;
