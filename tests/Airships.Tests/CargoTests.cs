@@ -170,7 +170,7 @@ namespace Airships.Tests
                 EngineHost.Frames(5);
                 GameHost.ActAs(Peer, () => { zdo.Set("ma_anchor_payout", theirs); zdo.SetOwner(ZNet.GetUID()); });
                 EngineHost.Frame();
-                Assert.Equal(theirs + 0.04f, Live(), 4);
+                Assert.Equal(theirs + 0.04f, Live(), 0.00005f);
             }
 
             // With the hold open here, the other peer takes the helm: the ship goes to it on the next step, its state saved first.

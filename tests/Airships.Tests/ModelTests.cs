@@ -48,7 +48,7 @@ namespace Airships.Tests
             Assert.True(Quaternion.Angle(Quaternion.AngleAxis(cable * 360f, Vector3.right), rig.Winch.localRotation) < 0.5f);
             EngineHost.Tap(KeyCode.H);
             EngineHost.Frames(100);
-            Assert.Equal(rig.Anchor.transform.position.y - 0.62f, rig.AnchorMesh.position.y, 3);
+            Assert.Equal(rig.Anchor.transform.position.y - 0.62f, rig.AnchorMesh.position.y, 0.0005f);
             Assert.True(Quaternion.Angle(Quaternion.identity, rig.Winch.localRotation) < 0.5f);
 
             // Burner on with coal in the bunker, lifted off (landed, it burns only to rise): the propeller idles at 240°/s
