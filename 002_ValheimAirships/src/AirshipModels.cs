@@ -124,8 +124,7 @@ internal static class AirshipModels
                 // it is the atlas cell as column + 4*row, so U=0.3, V=0.6 gives 1 + 4*2 = 9. The
                 // clamps keep U or V of exactly 1.0 in cell 3. With DirectUV, Slot must be 0..15
                 // or the list index throws.
-                int logicalSlot = model.DirectUV ? vertex.Slot :
-                    Mathf.Clamp((int)(vertex.U * 4), 0, 3) + 4 * Mathf.Clamp((int)(vertex.V * 4), 0, 3);
+                int logicalSlot = AtlasSlot(model, vertex);
                 for (int k = 0; k < 3; k++) triangles[logicalSlot].Add(indices[t + k]);
             }
             mesh.subMeshCount = 16;
@@ -209,8 +208,7 @@ internal static class AirshipModels
         // above are kept.
         foreach (var vertex in System.Array.Find(asset.Data.Parts, p => p.Name == "Envelope").Vertices)
         {
-            int slot = asset.Data.DirectUV ? vertex.Slot :
-                Mathf.Clamp((int)(vertex.U * 4), 0, 3) + 4 * Mathf.Clamp((int)(vertex.V * 4), 0, 3);
+            int slot = AtlasSlot(asset.Data, vertex);
             if (slot > 3) continue;
             var point = new Vector3(vertex.X, vertex.Y, vertex.Z);
             if (!hasEnvelopeBounds) { envelopeBounds = new Bounds(point, Vector3.zero); hasEnvelopeBounds = true; }
@@ -227,11 +225,8 @@ internal static class AirshipModels
                 // collider.
                 foreach (var vertex in gasBag.Vertices)
                 {
-                    // Only the gas-bag slots 0-3 on this side of the centre line count, read as
-                    // for the camera bounds above.
-                    int slot = asset.Data.DirectUV ? vertex.Slot :
-                        Mathf.Clamp((int)(vertex.U * 4), 0, 3) + 4 * Mathf.Clamp((int)(vertex.V * 4), 0, 3);
-                    if (slot > 3 || vertex.X * side <= 0) continue;
+                    // Only the gas-bag slots 0-3 on this side of the centre line count.
+                    if (AtlasSlot(asset.Data, vertex) > 3 || vertex.X * side <= 0) continue;
                     var point = new Vector3(vertex.X, vertex.Y, vertex.Z);
                     if (!found) { half = new Bounds(point, Vector3.zero); found = true; }
                     else half.Encapsulate(point);
@@ -409,6 +404,9 @@ internal static class AirshipModels
         light.cullingMask = unchecked((int)0xFFFFFFFF);
         light.shadows = LightShadows.None; return light;
     }
+    // A vertex's atlas slot: its stored Slot with DirectUV, else the atlas cell from U and V.
+    private static int AtlasSlot(ModelData model, ModelVertex vertex) => model.DirectUV ? vertex.Slot :
+        Mathf.Clamp((int)(vertex.U * 4), 0, 3) + 4 * Mathf.Clamp((int)(vertex.V * 4), 0, 3);
     private static void AddEnvelopeCollider(Transform envelope, Bounds bounds, bool wide = false)
     {
         var collider = envelope.gameObject.AddComponent<CapsuleCollider>();
