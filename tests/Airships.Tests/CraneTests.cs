@@ -219,6 +219,42 @@ namespace Airships.Tests
         }
 
         [Fact]
+        public void HoldAPassengerOpensFromTheCrateStaysOpenWhenTheShipComesHereAndClosesWhenItGoesBackToAnotherPeersPilot()
+        {
+            GameObject ship = Caravan();
+            AirshipCrane crane = Crane(ship);
+            Lever(ship);
+            Until(() => crane.Command == 0, 300);
+            GameObject container = InventoryGui.instance.m_container.gameObject;
+            // The crate opens the hold from here; the owner's yes hands the ship here.
+            void Open()
+            {
+                Crate(crane, 2f);
+                Assert.Equal((Peer, "RPC_RequestOpen"), (GameHost.Sent.Last().target, GameHost.Sent.Last().method));
+                GameHost.ActAs(Peer, () => { Host.Data(ship).SetOwner(ZNet.GetUID()); ship.GetComponent<ZNetView>().InvokeRPC(ZNet.GetUID(), "RPC_OpenResponse", true); });
+                Assert.True(container.activeSelf);
+                EngineHost.Frames(3);
+            }
+
+            // With nobody at the helm, the ship stays here and so does the open hold.
+            Host.Data(ship).SetOwner(Peer);
+            Open();
+            Assert.Equal((ZNet.GetUID(), true), (Host.Data(ship).GetOwner(), container.activeSelf));
+            Host.Use();
+
+            // With another peer's player at the helm, the next step hands the ship back to it, and the hold closes
+            // (a hold left open here would not keep what is put in).
+            Transform seat = ship.GetComponentInChildren<ShipControlls>().m_attachPoint;
+            Player other = GameHost.SpawnPlayer(seat.position + Vector3.up * 0.3f, Peer);
+            EngineHost.Frames(5);
+            GameHost.ActAs(Peer, () => ship.GetComponentInChildren<AirshipHelmHatch>().Interact(other, false, false));
+            EngineHost.Frame();
+            Assert.Equal(Peer, Host.Data(ship).GetOwner());
+            Open();
+            Assert.Equal((Peer, false), (Host.Data(ship).GetOwner(), container.activeSelf));
+        }
+
+        [Fact]
         public void RiderOnTheLidGoesDownAndUpWithTheCrateAndABlockedRiderStopsIt()
         {
             GameObject ship = Caravan();
