@@ -244,9 +244,9 @@ namespace ValheimAirships
             }
             // Converts stopwatch ticks to ms: at 10,000,000 ticks per second, 25,000 ticks is 2.5
             // ms.
-            double milliseconds = 1000.0 / Stopwatch.Frequency;
+            double millisecondsPerTick = 1000.0 / Stopwatch.Frequency;
             string elapsed = FormattableString.Invariant(
-                $"controllerMs={(controllerReady - started) * milliseconds:F2}; visualMs={(visualsReady - controllerReady) * milliseconds:F2}; dynamicsMs={(finished - visualsReady) * milliseconds:F2}; totalMs={(finished - started) * milliseconds:F2}");
+                $"controllerMs={(controllerReady - started) * millisecondsPerTick:F2}; visualMs={(visualsReady - controllerReady) * millisecondsPerTick:F2}; dynamicsMs={(finished - visualsReady) * millisecondsPerTick:F2}; totalMs={(finished - started) * millisecondsPerTick:F2}");
             Plugin.Log.LogInfo(
                 $"AIRSHIP INIT utc={DateTime.UtcNow:O}; type={(definition.Large ? "Caravan" : "Skitalets")}; " +
                 $"role={role}; owner={view && view.IsOwner()}; physicsReady={OverridesShipPhysics}; " +
@@ -615,14 +615,14 @@ namespace ValheimAirships
                 bool overWater;
                 // True when the keel is within 0.3 m of the nearest surface, land or sea;
                 // overWater says which kind it is.
-                bool inWater = ProbeSurface(out _, out overWater) <= 0.3f;
+                bool onSurface = ProbeSurface(out _, out overWater) <= 0.3f;
                 float upward = climb;
                 // Without climb input, hold modes and lost input keep the recorded altitude.
                 if (climb == 0f && (holdMode != 0 || timedOut))
                     upward = Mathf.Clamp((holdAltitude - Altitude()) * 0.5f, -1f, 1f);
                 // Resting on a surface, the burner draws energy only when the ship is asked to
                 // rise.
-                bool energized = burner && (!inWater || upward > 0.01f);
+                bool energized = burner && (!onSurface || upward > 0.01f);
                 if (energized && tank.Energy <= 0 && bunker.LoadFuel(tank, preference)) SaveState();
                 float forward = anchored ? 0f : (holdMode == 2 ? 0f : (holdMode == 1 ? holdThrottle : throttle));
                 Envelope envelope = Rules.Evaluate(Spec, payload, tank.Kind, forward, upward);
@@ -648,8 +648,8 @@ namespace ValheimAirships
                 // Without fuel, with overload or with no lift, the ship sinks at the emergency
                 // rate unless it already rests on a surface.
                 if (!energized || burn == 0f || envelope.Overloaded || liftFactor == 0f)
-                    vertical = inWater ? 0f : -(float)Rules.EmergencyDescent(health);
-                else if (Altitude() > ceiling + 0.5) vertical = inWater ? 0f : -0.6f;
+                    vertical = onSurface ? 0f : -(float)Rules.EmergencyDescent(health);
+                else if (Altitude() > ceiling + 0.5) vertical = onSurface ? 0f : -0.6f;
                 else if (upward > 0f && Altitude() >= ceiling) vertical = 0f;
                 else vertical = upward >= 0f ? upward * (float)envelope.AscentSpeed * burn * liftFactor : upward * (float)Spec.DescentSpeed;
 
@@ -660,7 +660,7 @@ namespace ValheimAirships
                 // Heading is flattened so hull pitch never turns thrust into vertical motion.
                 Vector3 forwardVector = Vector3.ProjectOnPlane(transform.forward, Vector3.up).normalized;
                 Vector3 desired = forwardVector * (energized ? forward * (float)envelope.ForwardSpeed * burn * enginePower : 0f);
-                if (!inWater && !anchored)
+                if (!onSurface && !anchored)
                 {
                     Vector3 wind = EnvMan.instance ? EnvMan.instance.GetWindDir() * EnvMan.instance.GetWindIntensity() * (float)Spec.WindDrift : Vector3.zero; wind.y = 0f;
                     if (holdMode == 2 && burn > 0f && enginePower > 0f)
@@ -677,12 +677,12 @@ namespace ValheimAirships
                 {
                     // An anchored ship only drifts with the wind once the cable is fully paid out
                     // and the keel is clear of the surface; otherwise it stays put.
-                    desired = AnchorReady && !inWater && EnvMan.instance ? EnvMan.instance.GetWindDir() * EnvMan.instance.GetWindIntensity() * (float)Spec.WindDrift : Vector3.zero;
+                    desired = AnchorReady && !onSurface && EnvMan.instance ? EnvMan.instance.GetWindDir() * EnvMan.instance.GetWindIntensity() * (float)Spec.WindDrift : Vector3.zero;
                     desired.y = 0f;
                     // Climbing is blocked until the anchor has reached the end of its cable.
                     if (!AnchorReady && vertical > 0f) vertical = 0f;
                 }
-                if (inWater && vertical <= 0f) { desired = Vector3.zero; vertical = 0f; }
+                if (onSurface && vertical <= 0f) { desired = Vector3.zero; vertical = 0f; }
                 Vector3 existing = body.velocity, flatVelocity = new Vector3(existing.x, 0f, existing.z);
                 // Slowing uses BrakingSeconds and speeding up uses AccelerationSeconds / 0.9. For
                 // example, Speed 10 with AccelerationSeconds 9 gives 10 / 10 = 1 m/s².
@@ -708,7 +708,7 @@ namespace ValheimAirships
                 }
 
                 // Wind drift is removed so forwardSpeed reflects only the ship's own motion.
-                Vector3 controlledVelocity = current; if (!inWater && EnvMan.instance)
+                Vector3 controlledVelocity = current; if (!onSurface && EnvMan.instance)
                 {
                     Vector3 wind = EnvMan.instance.GetWindDir() * EnvMan.instance.GetWindIntensity() * (float)Spec.WindDrift;
                     wind.y = 0f; controlledVelocity -= wind;
@@ -716,9 +716,9 @@ namespace ValheimAirships
                 float forwardSpeed = Vector3.Dot(controlledVelocity, forwardVector);
                 float turnRate = (float)Spec.TurnRate;
                 float response = (float)rudder.Step(holdMode == 0 ? steering : 0f, forwardSpeed, Spec.Speed,
-                    Spec.TurnRate, envelope.LoadRatio, Time.fixedDeltaTime, anchored || (inWater && vertical <= 0f) || holdMode != 0);
+                    Spec.TurnRate, envelope.LoadRatio, Time.fixedDeltaTime, anchored || (onSurface && vertical <= 0f) || holdMode != 0);
                 // Hold modes steer back to the recorded heading.
-                if ((holdMode != 0 && !anchored && !inWater))
+                if ((holdMode != 0 && !anchored && !onSurface))
                 {
                     // Steers toward the held heading with gain 0.4, capped at the turn rate: 30°
                     // off asks for 12.
@@ -730,7 +730,7 @@ namespace ValheimAirships
                 if (flight != null)
                 {
                     flight.Step(desired + Vector3.up * vertical, acceleration, response, envelope.LoadRatio, payload,
-                        inWater && vertical <= 0f, overWater, AnchorReady, alongRequest, forwardSpeed,
+                        onSurface && vertical <= 0f, overWater, AnchorReady, alongRequest, forwardSpeed,
                         (float)Spec.Speed, (float)Spec.TurnRate, SeaLevel());
                 }
                 // Periodic save every 0.25 s, in addition to the saves after each fuel draw.
@@ -848,13 +848,13 @@ namespace ValheimAirships
                 // another ship are skipped.
                 sum += 80.0 + ((Humanoid)candidate).GetInventory().GetTotalWeight();
             }
-            Vector3 dckCenter = transform.TransformPoint(hullLocal.center + Vector3.up * 1.5f);
-            Vector3 dckHalf = new Vector3(hullLocal.extents.x + 0.2f, 2.5f, hullLocal.extents.z + 0.2f);
-            int overlapCount = Physics.OverlapBoxNonAlloc(dckCenter, dckHalf, overlap, transform.rotation);
+            Vector3 deckCenter = transform.TransformPoint(hullLocal.center + Vector3.up * 1.5f);
+            Vector3 deckHalf = new Vector3(hullLocal.extents.x + 0.2f, 2.5f, hullLocal.extents.z + 0.2f);
+            int overlapCount = Physics.OverlapBoxNonAlloc(deckCenter, deckHalf, overlap, transform.rotation);
             // A full non-allocating buffer may have dropped colliders, so the allocating query is
             // used to weigh everything on deck.
             Collider[] located = overlapCount == overlap.Length
-                ? Physics.OverlapBox(dckCenter, dckHalf, transform.rotation) : overlap;
+                ? Physics.OverlapBox(deckCenter, deckHalf, transform.rotation) : overlap;
             if (!ReferenceEquals(located, overlap)) overlapCount = located.Length; // cannot truncate when full
             // The sets stop a creature or drop with several colliders from being weighed more than
             // once.
