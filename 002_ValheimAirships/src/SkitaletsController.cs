@@ -842,11 +842,11 @@ namespace ValheimAirships
             double sum = cargo.GetInventory().GetTotalWeight() + bunker.Weight + tank.ResidualWeight;
             foreach (Player candidate in Player.GetAllPlayers())
             {
-                Ship standing = ((Character)candidate).GetStandingOnShip();
+                Ship standing = candidate.GetStandingOnShip();
                 if (!IsOnDeck(candidate.transform.position) || (standing && !ReferenceEquals(standing, ship))) continue;
                 // Each player on deck adds 80 plus their inventory weight; players standing on
                 // another ship are skipped.
-                sum += 80.0 + ((Humanoid)candidate).GetInventory().GetTotalWeight();
+                sum += 80.0 + candidate.GetInventory().GetTotalWeight();
             }
             Vector3 deckCenter = transform.TransformPoint(hullLocal.center + Vector3.up * 1.5f);
             Vector3 deckHalf = new Vector3(hullLocal.extents.x + 0.2f, 2.5f, hullLocal.extents.z + 0.2f);
