@@ -146,11 +146,11 @@ internal static class GameAccess
         if (!controls) return false;
         // Going through Call lets GetUser keep working if trailing optional parameters are added.
         // A result of 0 means nobody holds the helm.
-        long white = Convert.ToInt64(Call(controls, "GetUser"));
-        if (white == 0) return false;
+        long userId = Convert.ToInt64(Call(controls, "GetUser"));
+        if (userId == 0) return false;
         // The sender must own the ZDO of the very player the helm names as its user, not just any
         // player.
-        Player player = PlayerForSender(sender, white);
+        Player player = PlayerForSender(sender, userId);
         return AttachedAt(player, controls.m_attachPoint, controls.m_attachAnimation)
             && (player != LocalPlayer || player.GetDoodadController() == controls);
     }
