@@ -62,16 +62,16 @@ internal sealed class AirshipCamera : MonoBehaviour
 
     internal static Frame Begin(GameCamera camera)
     {
-        var player = ForPlayer(Player.m_localPlayer);
+        var shipCamera = ForPlayer(Player.m_localPlayer);
         // The free-fly camera keeps vanilla behaviour, so no ship counts as boarded.
-        if (GameAccess.Read<bool>(camera, "m_freeFly")) player = null;
+        if (GameAccess.Read<bool>(camera, "m_freeFly")) shipCamera = null;
 
         // When the player leaves a ship or changes ship, the old ship's shell is restored before
         // the new one is tracked.
-        if (player != aboard)
+        if (shipCamera != aboard)
         {
             if (aboard) aboard!.ShowShell();
-            aboard = player;
+            aboard = shipCamera;
         }
         // The default Frame has Active false, so End leaves the camera untouched.
         if (!aboard) return default;
@@ -160,10 +160,10 @@ internal sealed class AirshipCamera : MonoBehaviour
         hit = default;
         var best = float.MaxValue;
         var any = false;
-        var count = SphereCastComplete(origin, radius, direction, distance, mask, triggers, out var n);
-        for (var i = 0; i < n; i++)
+        var hits = SphereCastComplete(origin, radius, direction, distance, mask, triggers, out var count);
+        for (var i = 0; i < count; i++)
         {
-            var candidate = count[i];
+            var candidate = hits[i];
             // The strict comparison keeps the first of several equally distant hits.
             if (Own(candidate.collider) || candidate.distance >= best) continue;
             best = candidate.distance;
@@ -180,10 +180,10 @@ internal sealed class AirshipCamera : MonoBehaviour
         hit = default;
         var best = float.MaxValue;
         var any = false;
-        var count = RaycastComplete(origin, direction, distance, mask, triggers, out var n);
-        for (var i = 0; i < n; i++)
+        var hits = RaycastComplete(origin, direction, distance, mask, triggers, out var count);
+        for (var i = 0; i < count; i++)
         {
-            var candidate = count[i];
+            var candidate = hits[i];
             if (Own(candidate.collider) || candidate.distance >= best) continue;
             best = candidate.distance;
             hit = candidate;
