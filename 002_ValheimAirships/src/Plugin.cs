@@ -143,7 +143,7 @@ namespace ValheimAirships
                 placementPiece.m_waterPiece = false; placementPiece.m_noInWater = false;
                 // These fields may be absent in some game builds. Absent ones are skipped, not
                 // treated as errors.
-                FieldInfoIfPresent(placementPiece, "m_primaryTarget", false); FieldInfoIfPresent(placementPiece, "m_randomTarget", false);
+                SetFieldIfPresent(placementPiece, "m_primaryTarget", false); SetFieldIfPresent(placementPiece, "m_randomTarget", false);
             }
             prefab.AddComponent<SkitaletsController>();
             AirshipGeometry.PreparePrefab(prefab, definition);
@@ -197,7 +197,7 @@ namespace ValheimAirships
             if (!legacyPiece) throw new InvalidOperationException("Legacy airship Piece component missing");
             // Where the field exists, the alias is disabled as a build piece but still exists as a
             // prefab for loading saved ships.
-            FieldInfoIfPresent(legacyPiece, "m_enabled", false);
+            SetFieldIfPresent(legacyPiece, "m_enabled", false);
             GameObject forge = PrefabManager.Instance.GetPrefab("forge");
             CraftingStation station = forge ? forge.GetComponent<CraftingStation>() : null;
             if (!station) throw new InvalidOperationException("Legacy airship forge missing");
@@ -287,7 +287,7 @@ namespace ValheimAirships
             AirshipDefinition.Strannik.Apply(skitalets); AirshipDefinition.Caravan.Apply(caravan);
             AnimalMass = mass;
         }
-        private static void FieldInfoIfPresent(object obj, string name, object value)
+        private static void SetFieldIfPresent(object obj, string name, object value)
         {
             if (AccessTools.Field(obj.GetType(), name) != null) GameAccess.Write(obj, name, value);
         }
