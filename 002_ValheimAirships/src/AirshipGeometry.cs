@@ -93,10 +93,10 @@ internal static class AirshipGeometry
         {
             fuelHatch.transform.localPosition = origin + CaravanLayout.FuelHatch;
             fuelHatch.transform.localScale = CaravanLayout.FuelHatchSize;
-            var coldBoxLid = prefab.transform.Find("MA_COL_CargoCrate1");
+            var fuelLid = prefab.transform.Find("MA_COL_CargoCrate1");
             // Find returns null when the lid is absent, so the extra bunker entry is only added
             // where the lid exists.
-            if (coldBoxLid) coldBoxLid.gameObject.AddComponent<AirshipFuelHatch>();
+            if (fuelLid) fuelLid.gameObject.AddComponent<AirshipFuelHatch>();
         }
         else
         {
@@ -148,10 +148,10 @@ internal static class AirshipGeometry
 
         var hatch = new GameObject("MA_CargoHatch");
         hatch.transform.SetParent(root, false);
-        var rightTop = new Vector3(bounds.center.x, bounds.max.y, bounds.center.z);
+        var topCenter = new Vector3(bounds.center.x, bounds.max.y, bounds.center.z);
         // The hatch sits at the top centre of the chest mesh, converted from chest space to prefab
         // space.
-        hatch.transform.localPosition = root.InverseTransformPoint(chest.transform.TransformPoint(rightTop));
+        hatch.transform.localPosition = root.InverseTransformPoint(chest.transform.TransformPoint(topCenter));
         hatch.layer = LayerMask.NameToLayer("piece_nonsolid");
         var collider = hatch.AddComponent<BoxCollider>();
         collider.center = Vector3.up * 0.07f;
@@ -427,12 +427,12 @@ internal static class FuelChestGridDropPatch
         var existing = targetInventory.GetItemAt(__3.x, __3.y);
         // Dropping the whole stack onto a different, unstackable or other-quality item swaps the
         // two, so the displaced item travels back into the source inventory.
-        var stacking = existing != null && existing != __1 && __1.m_stack == __2 &&
+        var swapping = existing != null && existing != __1 && __1.m_stack == __2 &&
             (existing.m_shared.m_name != __1.m_shared.m_name || existing.m_shared.m_maxStackSize == 1 ||
             (__1.m_shared.m_maxQuality > 1 && existing.m_quality != __1.m_quality));
         // On such a swap a fuel-chest source must also accept the displaced item, or the swap
         // would smuggle a disallowed item into it.
-        if (targetOpen && sourceOpen && stacking && source) sourceOpen = source.Allows(existing, existing.m_stack, true);
+        if (targetOpen && sourceOpen && swapping && source) sourceOpen = source.Allows(existing, existing.m_stack, true);
 
         // Any refusal reports false and skips the native drop, so neither inventory changes.
         if (targetOpen && sourceOpen) return true;
