@@ -291,12 +291,12 @@ internal static class AirshipModels
             nearRenderers.Add(renderer);
             var clone = new GameObject("MA_LOD1_" + partName).transform; clone.SetParent(node, false);
             clone.gameObject.AddComponent<MeshFilter>().sharedMesh = lod.Meshes[i];
-            var renderer2 = clone.gameObject.AddComponent<MeshRenderer>();
+            var farRenderer = clone.gameObject.AddComponent<MeshRenderer>();
             // Preserve the exact native glazing as well as structural materials.
-            renderer2.sharedMaterials = renderer.sharedMaterials;
-            renderer2.shadowCastingMode = renderer.shadowCastingMode;
-            renderer2.receiveShadows = renderer.receiveShadows;
-            farRenderers.Add(renderer2);
+            farRenderer.sharedMaterials = renderer.sharedMaterials;
+            farRenderer.shadowCastingMode = renderer.shadowCastingMode;
+            farRenderer.receiveShadows = renderer.receiveShadows;
+            farRenderers.Add(farRenderer);
         }
         var group = holder.gameObject.AddComponent<LODGroup>();
         // The near model is drawn down to 18% of screen height and the far model down to 0.8%.
