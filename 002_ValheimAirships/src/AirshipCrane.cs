@@ -393,12 +393,12 @@ namespace ValheimAirships
             Vector3 center = StowedCenter + Vector3.down * Mathf.Clamp(current, 0f, MaximumTravel);
             // Measure from the player's chest to the nearest point of the crate.
             Vector3 localPlayer = this.transform.InverseTransformPoint(player.transform.position + Vector3.up * 0.7f);
-            Vector3 contacted = new Vector3(
+            Vector3 nearest = new Vector3(
                 Mathf.Clamp(localPlayer.x, center.x - BoxSize.x * 0.5f, center.x + BoxSize.x * 0.5f),
                 Mathf.Clamp(localPlayer.y, center.y - BoxSize.y * 0.5f, center.y + BoxSize.y * 0.5f),
                 Mathf.Clamp(localPlayer.z, center.z - BoxSize.z * 0.5f, center.z + BoxSize.z * 0.5f));
             // Within 3 m of the nearest point of the crate, measured at chest height.
-            return Vector3.Distance(this.transform.TransformPoint(contacted), player.transform.position + Vector3.up * 0.7f) < 3f;
+            return Vector3.Distance(this.transform.TransformPoint(nearest), player.transform.position + Vector3.up * 0.7f) < 3f;
         }
 
         // The crane must rule out every code path before Valheim can even
@@ -809,7 +809,7 @@ namespace ValheimAirships
       internal static int[] RenderIndices(string modelName,ModelPart part) {
         bool large=modelName=="caravan",lod=modelName=="caravan_lod1";
         if((!large&&!lod)||part.Name!="Rigging")return part.Indices;
-        int triangles=part.Indices.Length/3,perimeter=lod?4:6,removedBoxes=lod?578:1370;
+        int triangles=part.Indices.Length/3,perimeter=lod?4:6,expectedBoxTriangles=lod?578:1370;
         if(triangles!=(lod?29516:65136)||part.Vertices.Length!=(lod?55687:139712)
           ||part.X!=0||part.Y!=0||part.Z!=0)
           throw new InvalidDataException("Caravan crane render selection requires its audited source geometry");
@@ -820,9 +820,9 @@ namespace ValheimAirships
           // Runs and ranges count triangles. Full model: perimeter 6 gives a run of 504, with rope
           // from run+372 to run+504 (132) plus 4 tail triangles, so 136 per run and 272 for both. Lod:
           // 88+2 per run, 180 in all.
-          int runIndex=run,runBytes=42*perimeter*2,tail=perimeter-2;
-          for(int index=runIndex+31*perimeter*2;index<runIndex+runBytes;index++)hangingRope.Add(index);
-          for(int index=runIndex+runBytes+tail;index<runIndex+runBytes+2*tail;index++)hangingRope.Add(index);
+          int runIndex=run,runLength=42*perimeter*2,tail=perimeter-2;
+          for(int index=runIndex+31*perimeter*2;index<runIndex+runLength;index++)hangingRope.Add(index);
+          for(int index=runIndex+runLength+tail;index<runIndex+runLength+2*tail;index++)hangingRope.Add(index);
           int[] cap=new int[perimeter];
           for(int index=0;index<perimeter;index++) {
             // Cap vertices are the first vertex of every second triangle in ring 31, each checked to
@@ -837,7 +837,7 @@ namespace ValheimAirships
           // model and 4 in lod.
           for(int index=1;index<perimeter-1;index++){sheaveCap.Add(cap[0]);sheaveCap.Add(cap[index]);sheaveCap.Add(cap[index+1]);}
         }
-        var selected=new List<int>(part.Indices.Length);int removedBoxVertices=0;
+        var selected=new List<int>(part.Indices.Length);int removedBoxTriangles=0;
         for(int triangle=0;triangle<triangles;triangle++) {
           int index=triangle*3;int a=part.Indices[index],b=part.Indices[index+1],c=part.Indices[index+2];
           if(hangingRope.Contains(triangle)) {
@@ -846,21 +846,20 @@ namespace ValheimAirships
             continue;
           }
           // A triangle is dropped only when all three vertices are strictly inside the box.
-          // removedBoxVertices counts triangles.
           if(InOldBox(part.Vertices[a])&&InOldBox(part.Vertices[b])&&InOldBox(part.Vertices[c])) {
             string key=part.Vertices[a].Slot.ToString();
             if(key!="4"&&key!="8"&&key!="10")
               throw new InvalidDataException("Caravan decorative crate selection contains an unexpected material");
-            removedBoxVertices++;continue;
+            removedBoxTriangles++;continue;
           }
           selected.Add(a);selected.Add(b);selected.Add(c);
         }
         selected.AddRange(sheaveCap);
         // Totals must add up: 65136-1370-272+8=63502, and for lod 29516-578-180+4=28762.
-        if(removedBoxVertices!=removedBoxes||hangingRope.Count!=(lod?180:272)||sheaveCap.Count/3!=(lod?4:8)||selected.Count/3!=(lod?28762:63502))
+        if(removedBoxTriangles!=expectedBoxTriangles||hangingRope.Count!=(lod?180:272)||sheaveCap.Count/3!=(lod?4:8)||selected.Count/3!=(lod?28762:63502))
           throw new InvalidDataException("Caravan decorative crate removal did not match its audited bounds and rope islands");
         Plugin.Log.LogInfo("CRANE RENDER FILTER "+modelName+"; part=Rigging; sourceTriangles="+triangles
-          +"; removedBoxTriangles="+removedBoxVertices+"; removedHangingRopeTriangles="+hangingRope.Count
+          +"; removedBoxTriangles="+removedBoxTriangles+"; removedHangingRopeTriangles="+hangingRope.Count
           +"; addedSheaveCapTriangles="+sheaveCap.Count/3+"; renderedTriangles="+(selected.Count/3)
           +"; remaining authored crate triangles=0; fixed winch leg and sheave wrap preserved");
         return selected.ToArray();
