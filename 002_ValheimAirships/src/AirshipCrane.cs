@@ -475,7 +475,7 @@ namespace ValheimAirships
                 BoxSize * 0.5f - new Vector3(0.025f, 0.025f, 0.025f),
                 new Vector3(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z)));
             // Character layers are included so that a player under the crate blocks it.
-            int mask = LayerMask.GetMask("Default", "Default_small", "static_solid", "piece", "terrain", "vehicle", "character", "character_net");
+            int mask = LiftCollisionMask;
             List<Player> riders = this.Passengers();
             foreach (var collider in Physics.OverlapBox(nextCenter, halfExtents, this.transform.rotation, mask, QueryTriggerInteraction.Ignore)) {
                 // Riders standing on the crate overlap it by design and are skipped here.
