@@ -98,11 +98,11 @@ namespace ValheimAirships
                 // The roof is kept, but the floor is raised to at least 0.15 above the hull
                 // bottom. With center y 4, extent 3 and hull bottom 2, the roof is 7 and the floor
                 // 2.15, giving center 4.575 and extent 2.425.
-                float roofAboveGlobalDeck = roomCenter.y + roomExtents.y;
-                float groundBelowLocalDeck = Mathf.Max(roomCenter.y - roomExtents.y,
+                float roof = roomCenter.y + roomExtents.y;
+                float floor = Mathf.Max(roomCenter.y - roomExtents.y,
                     hull.min.y + GroundClearanceTolerance);
-                roomCenter.y = (roofAboveGlobalDeck + groundBelowLocalDeck) * 0.5f;
-                roomExtents.y = (roofAboveGlobalDeck - groundBelowLocalDeck) * 0.5f;
+                roomCenter.y = (roof + floor) * 0.5f;
+                roomExtents.y = (roof - floor) * 0.5f;
             }
             {
             Vector3 roomWorld = tr.TransformPoint(roomCenter);
