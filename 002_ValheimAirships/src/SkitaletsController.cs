@@ -570,7 +570,7 @@ namespace ValheimAirships
                 craneParking = cargoLifting;
                 float previousPayout = anchorPayout;
                 // The winch moves at 2 m/s, so a 10 m cable pays out in 5 s.
-                anchorPayout = Mathf.MoveTowards(anchorPayout, anchorDeployed ? cableLength : 0f, 2f * Time.fixedDeltaTime);
+                anchorPayout = Mathf.MoveTowards(anchorPayout, anchorDeployed ? cableLength : 0f, (float)AnchorRules.WinchSpeed * Time.fixedDeltaTime);
                 // The notice fires only on the step the payout first reaches full length.
                 if (anchorDeployed && previousPayout < cableLength && anchorPayout >= cableLength)
                 {
