@@ -316,8 +316,8 @@ namespace ValheimAirships
         {
             if (!animal) return;
             temporary.Remove(animal);
-            var zdo = animal.GetComponent<ZNetView>();
-            if (zdo && zdo.IsValid()) zdo.Destroy();
+            var netView = animal.GetComponent<ZNetView>();
+            if (netView && netView.IsValid()) netView.Destroy();
             else UnityEngine.Object.Destroy(animal);
         }
         private void PositionAnimalHelm(GameObject boat, AirshipVisualRig rig)
@@ -522,8 +522,8 @@ namespace ValheimAirships
                 // before the destruction above.
                 if (second)
                 {
-                    var zdo = second.GetComponent<ZNetView>();
-                    if (zdo && zdo.IsValid()) zdo.Destroy();
+                    var netView = second.GetComponent<ZNetView>();
+                    if (netView && netView.IsValid()) netView.Destroy();
                     else UnityEngine.Object.Destroy(second);
                     temporary.Remove(second);
                 }
