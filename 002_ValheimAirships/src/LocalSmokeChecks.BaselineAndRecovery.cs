@@ -104,8 +104,8 @@ namespace ValheimAirships
             if (qaBaselineWaitBegan < 0f) qaBaselineWaitBegan = now;
             if (now < qaBaselineNextLog) return;
             qaBaselineNextLog = now + 10f;
-            Player p = Player.m_localPlayer;
-            if (!p)
+            Player localPlayer = Player.m_localPlayer;
+            if (!localPlayer)
             {
                 Plugin.Log.LogInfo("LOCAL QA baseline wait " +
                     (now - qaBaselineWaitBegan).ToString("F1") + " s; stage=" +
@@ -113,29 +113,29 @@ namespace ValheimAirships
                     qaBaselineShips.Count);
                 return;
             }
-            Rigidbody pb=p.GetComponent<Rigidbody>();
+            Rigidbody playerBody=localPlayer.GetComponent<Rigidbody>();
             // The ground body comes from the last ground collider's rigidbody, falling back to the
             // stored ground body when the collider has none.
-            Collider ground = GameAccess.Read<Collider>(p, "m_lastGroundCollider");
+            Collider ground = GameAccess.Read<Collider>(localPlayer, "m_lastGroundCollider");
             Rigidbody groundBody = ground ? ground.attachedRigidbody : null;
-            if (!groundBody) groundBody = GameAccess.Read<Rigidbody>(p, "m_lastGroundBody");
-            Vector3 velocity = pb ? pb.linearVelocity : Vector3.zero;
+            if (!groundBody) groundBody = GameAccess.Read<Rigidbody>(localPlayer, "m_lastGroundBody");
+            Vector3 velocity = playerBody ? playerBody.linearVelocity : Vector3.zero;
             Vector3 groundVelocity = groundBody
-                ? groundBody.GetPointVelocity(p.transform.position) : Vector3.zero;
+                ? groundBody.GetPointVelocity(localPlayer.transform.position) : Vector3.zero;
             RaycastHit realHit;
             // The ray starts 0.12 m above the player and runs 0.35 m, so it only finds this
             // collider between 0.12 m above and 0.23 m below the feet.
             bool realFloorContact = ground && ground.enabled &&
-                ground.Raycast(new Ray(p.transform.position + Vector3.up * .12f,
+                ground.Raycast(new Ray(localPlayer.transform.position + Vector3.up * .12f,
                     Vector3.down), out realHit, .35f);
             Plugin.Log.LogInfo("LOCAL QA baseline wait " +
                 (now - qaBaselineWaitBegan).ToString("F1") + " s; stage=" + stage +
-                "; pos=" + p.transform.position +
-                "; playerBody=" + (pb ? pb.name : "null") +
+                "; pos=" + localPlayer.transform.position +
+                "; playerBody=" + (playerBody ? playerBody.name : "null") +
                 "; velocity=" + velocity +
                 "; speed=" + velocity.magnitude.ToString("F3") +
-                "; onGround=" + p.IsOnGround() +
-                "; teleport=" + p.IsTeleporting() +
+                "; onGround=" + localPlayer.IsOnGround() +
+                "; teleport=" + localPlayer.IsTeleporting() +
                 "; ground=" + (ground ? ground.name : "null") +
                 "; groundEnabled=" + (ground && ground.enabled) +
                 "; realFloorContact=" + realFloorContact +
