@@ -20,9 +20,9 @@ internal sealed partial class LocalSmokeChecks : MonoBehaviour {
         CheckDoorFittings(rig);
         CaravanMovingParts moving = rig.GetComponent<CaravanMovingParts>();
         Transform fold = rig.transform.Find("MA_LadderFoldHandle");
-        AirshipLighting affordance = rig.GetComponent<AirshipLighting>();
+        AirshipLighting lighting = rig.GetComponent<AirshipLighting>();
         AirshipLightSwitch light = rig.GetComponentInChildren<AirshipLightSwitch>(true);
-        yield return AccessHoverProbe(boat, rig, light.transform, affordance.SwitchStandingInModel, "wall-light");
+        yield return AccessHoverProbe(boat, rig, light.transform, lighting.SwitchStandingInModel, "wall-light");
         // The switch is checked in rig-local space, so the 2 cm tolerance holds wherever the ship
         // is placed.
         Check(Vector3.Distance(rig.transform.InverseTransformPoint(light.transform.position), new Vector3(1.55f, 1.25f, -4.64f)) < 0.02f, "Караван light switch is physically mounted beside the cabin doorway rather than on the deck");
