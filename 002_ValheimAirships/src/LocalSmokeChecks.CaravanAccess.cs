@@ -29,13 +29,13 @@ internal sealed partial class LocalSmokeChecks : MonoBehaviour {
         yield return AccessHoverProbe(boat, rig, fold, new Vector3(-3.35f, 0.08f, 1.15f), "ladder-control");
         Check(Vector3.Distance(rig.transform.InverseTransformPoint(fold.position), new Vector3(-4.32f, 0.865f, 1.15f)) < 0.02f, "Караван folding control is beside the actual ladder opening and reachable from deck");
         for (int i = 0; i < 2; ++i) {
-            Transform moving_door = rig.transform.Find(i == 0 ? "MA_CabinDoorBow" : "MA_CabinDoorAft");
-            BoxCollider leaf = moving_door.GetComponentsInChildren<BoxCollider>(true).First(c => c.name.StartsWith("MA_COL_Moving_", StringComparison.Ordinal));
+            Transform movingDoor = rig.transform.Find(i == 0 ? "MA_CabinDoorBow" : "MA_CabinDoorAft");
+            BoxCollider leaf = movingDoor.GetComponentsInChildren<BoxCollider>(true).First(c => c.name.StartsWith("MA_COL_Moving_", StringComparison.Ordinal));
             string key = "ma_v4_door_open" + i;
             bool original = view.GetZDO().GetBool(key, true);
             // The standing point sits 1.4 m beyond the door along the rig's z axis. It is toward
             // +z for the bow door (index 0) and toward -z for the aft door.
-            Vector3 outside = new Vector3(0f, 0.08f, rig.transform.InverseTransformPoint(moving_door.position).z + (i == 0 ? 1.4f : -1.4f));
+            Vector3 outside = new Vector3(0f, 0.08f, rig.transform.InverseTransformPoint(movingDoor.position).z + (i == 0 ? 1.4f : -1.4f));
             Position(rig.transform.TransformPoint(outside), boat.transform.rotation);
             yield return new WaitForSeconds(0.35f);
             // Every pass must start from a closed door. The stored default is open, so an absent
@@ -44,31 +44,31 @@ internal sealed partial class LocalSmokeChecks : MonoBehaviour {
                 moving.Request(player, i + 1);
                 yield return new WaitForSeconds(0.85f);
             }
-            GameObject closed_hover = NativeHoverAt(leaf.bounds.center);
-            CaravanMovingHandle closed_access = closed_hover ? closed_hover.GetComponent<CaravanMovingHandle>() : null;
+            GameObject closedHover = NativeHoverAt(leaf.bounds.center);
+            CaravanMovingHandle closedHandle = closedHover ? closedHover.GetComponent<CaravanMovingHandle>() : null;
             // A door counts as reachable while closed only if all of these hold: the leaf collider
             // is enabled, the stored state is closed, the hovered handle belongs to this door set,
             // and it carries this door's action. The prompt must also already be localized, so a
             // raw "$KEY_Use" token fails the check.
-            bool closed_open_hover = leaf.enabled && !view.GetZDO().GetBool(key, true) && closed_access && ReferenceEquals(closed_access.Owner, moving) && closed_access.Action == i + 1 && !closed_access.GetHoverText().Contains("$KEY_Use");
-            if (closed_open_hover) {
-                GameAccess.Call(player, "Interact", new object[] { closed_hover, false, false });
+            bool closedOpenHover = leaf.enabled && !view.GetZDO().GetBool(key, true) && closedHandle && ReferenceEquals(closedHandle.Owner, moving) && closedHandle.Action == i + 1 && !closedHandle.GetHoverText().Contains("$KEY_Use");
+            if (closedOpenHover) {
+                GameAccess.Call(player, "Interact", new object[] { closedHover, false, false });
             }
             yield return new WaitForSeconds(0.85f);
             bool opened = view.GetZDO().GetBool(key, false) && leaf.enabled;
-            GameObject open_hover = NativeHoverAt(leaf.bounds.center);
-            CaravanMovingHandle open_access = open_hover ? open_hover.GetComponent<CaravanMovingHandle>() : null;
-            bool open_close_hover = open_access && ReferenceEquals(open_access.Owner, moving) && open_access.Action == i + 1;
+            GameObject openHover = NativeHoverAt(leaf.bounds.center);
+            CaravanMovingHandle openHandle = openHover ? openHover.GetComponent<CaravanMovingHandle>() : null;
+            bool openCloseHover = openHandle && ReferenceEquals(openHandle.Owner, moving) && openHandle.Action == i + 1;
             LogDoorAccessState("before-close", i, moving, view, rig, leaf);
-            if (open_close_hover) {
-                GameAccess.Call(player, "Interact", new object[] { open_hover, false, false });
+            if (openCloseHover) {
+                GameAccess.Call(player, "Interact", new object[] { openHover, false, false });
             }
             LogDoorAccessState("after-close-request", i, moving, view, rig, leaf);
             yield return new WaitForSeconds(0.85f);
             bool closed = !view.GetZDO().GetBool(key, true) && leaf.enabled;
             LogDoorAccessState("after-close-wait", i, moving, view, rig, leaf);
-            Plugin.Log.LogInfo("LOCAL QA ACCESS DOOR index=" + i + "; closedNativeHover=" + closed_open_hover + "; openedByNativeInteract=" + opened + "; openNativeHover=" + open_close_hover + "; closedByNativeInteract=" + closed);
-            Check(closed_open_hover && opened && open_close_hover && closed, "Караван door " + i + " is found by native hover on both poses and opens and closes through actual player interaction");
+            Plugin.Log.LogInfo("LOCAL QA ACCESS DOOR index=" + i + "; closedNativeHover=" + closedOpenHover + "; openedByNativeInteract=" + opened + "; openNativeHover=" + openCloseHover + "; closedByNativeInteract=" + closed);
+            Check(closedOpenHover && opened && openCloseHover && closed, "Караван door " + i + " is found by native hover on both poses and opens and closes through actual player interaction");
             if (view.GetZDO().GetBool(key, true) != original) {
                 moving.Request(player, i + 1); yield return new WaitForSeconds(.85f);
             }
