@@ -38,7 +38,7 @@ namespace ValheimAirships
             var camera = GameAccess.Read<AirshipCamera>(typeof(AirshipCamera), "aboard");
             owned = camera && camera == boat.GetComponent<AirshipCamera>()
                 && AirshipCamera.ForPlayer(player) == camera;
-            int mask = (int)gameCamera.m_blockCameraMask;
+            int mask = gameCamera.m_blockCameraMask;
             int layer = -1;
             // Picks the first of Unity's 32 layers that the camera block mask includes, skipping
             // "Ignore Raycast", so the fixture colliders are found by the same mask the camera
