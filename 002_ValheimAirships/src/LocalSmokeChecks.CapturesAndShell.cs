@@ -143,7 +143,7 @@ namespace ValheimAirships
             if (directory == null) yield break;
             var camera = GameCamera.instance ? GameCamera.instance.GetComponent<Camera>() : null;
             if (!camera) { Check(false, "Караван access overview has a native camera"); yield break; }
-            var old = camera.transform.position;
+            var oldPosition = camera.transform.position;
             var oldRotation = camera.transform.rotation;
             var desired = rig.transform.TransformPoint(new Vector3(3.8f, 2.05f, -2.6f));
             var rotation = Quaternion.LookRotation(
@@ -211,7 +211,7 @@ namespace ValheimAirships
                 // player's own camera again.
                 Camera.onPreCull -= Pre;
                 Camera.onPreRender -= Rendered;
-                if (camera) camera.transform.SetPositionAndRotation(old, oldRotation);
+                if (camera) camera.transform.SetPositionAndRotation(oldPosition, oldRotation);
             }
         }
 
