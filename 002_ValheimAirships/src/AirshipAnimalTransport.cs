@@ -28,7 +28,7 @@ namespace ValheimAirships
         private static readonly string[] PlayerKeys = Keys("ma_animal_player_");
         private static string[] Keys(string prefix)
         {
-            string[] result = new string[2];
+            string[] result = new string[AirshipAnimalCageLayout.Count];
             for (int slot = 0; slot < result.Length; slot++) result[slot] = prefix + slot;
             return result;
         }
@@ -50,7 +50,7 @@ namespace ValheimAirships
         private bool registered;
         private float reconcileAt;
         private float lastRequestAt;
-        private readonly float[] retryAt = new float[2];
+        private readonly float[] retryAt = new float[AirshipAnimalCageLayout.Count];
         private readonly HashSet<ZDOID> countedPayloadIds = new HashSet<ZDOID>();
         private ZDOMan subscribed;
         private ZDO Data { get { return view.GetZDO(); } }
@@ -62,7 +62,7 @@ namespace ValheimAirships
         {
             get
             {
-                for (int slot = 0; slot < 2; slot++)
+                for (int slot = 0; slot < AirshipAnimalCageLayout.Count; slot++)
                     if (!Occupant(slot).IsNone()) return true;
                 return false;
             }
@@ -109,7 +109,7 @@ namespace ValheimAirships
             // Only the ship owner reconciles, and at most every 0.25 s.
             if (!Initialize() || !view.IsOwner() || Time.time < reconcileAt) return;
             reconcileAt = Time.time + 0.25f;
-            for (int slot = 0; slot < 2; slot++)
+            for (int slot = 0; slot < AirshipAnimalCageLayout.Count; slot++)
             {
                 ZDOID animal = Occupant(slot);
                 if (animal.IsNone()) continue;
@@ -168,7 +168,7 @@ namespace ValheimAirships
             view.InvokeRPC(RequestRpc, slot, player.GetPlayerID());
             return true;
         }
-        private static bool ValidSlot(int slot) { return slot >= 0 && slot < 2; }
+        private static bool ValidSlot(int slot) { return slot >= 0 && slot < AirshipAnimalCageLayout.Count; }
         private bool NearControl(Player player, int slot)
         {
             if (!player || player.IsDead() || player.IsTeleporting()) return false;
@@ -702,7 +702,7 @@ namespace ValheimAirships
         private void OnZdoDestroyed(ZDO destroyed)
         {
             if (!Live || !view.IsOwner()) return;
-            for (int slot = 0; slot < 2; slot++)
+            for (int slot = 0; slot < AirshipAnimalCageLayout.Count; slot++)
                 if (Occupant(slot) == destroyed.m_uid) ClearSlot(slot);
         }
         private void OnDestroy() { if (subscribed != null) subscribed.m_onZDODestroyed -= OnZdoDestroyed; }
@@ -775,7 +775,7 @@ namespace ValheimAirships
         {
             if (!Live) return 0;
             double total = 0; countedPayloadIds.Clear();
-            for (int slot = 0; slot < 2; slot++)
+            for (int slot = 0; slot < AirshipAnimalCageLayout.Count; slot++)
             {
                 ZDOID id = Occupant(slot); if (id.IsNone() || !countedPayloadIds.Add(id)) continue;
                 ZDO saved = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
