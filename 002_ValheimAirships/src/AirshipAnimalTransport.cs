@@ -625,12 +625,12 @@ namespace ValheimAirships
                 Occupant(slot) != animal.GetZDOID() || Data.GetInt(OperationKey(slot), 0) != nonce) return false;
             action = Data.GetInt(PendingKey(slot), 0);
             if (action != 1 && action != 2) return false;
-            Player owner = GameAccess.PlayerForSender(Data.GetLong(OperatorKey(slot), 0), Data.GetLong(PlayerKey(slot), 0));
-            if (!NearControl(owner, slot)) { reason = "Подойдите к управлению клеткой"; return false; }
+            Player player = GameAccess.PlayerForSender(Data.GetLong(OperatorKey(slot), 0), Data.GetLong(PlayerKey(slot), 0));
+            if (!NearControl(player, slot)) { reason = "Подойдите к управлению клеткой"; return false; }
             if (!Stopped) { reason = "Для работы с клеткой остановите корабль"; return false; }
             if (action == 1)
             {
-                if (Vector3.Distance(animal.transform.position, owner.transform.position) > 12f) { reason = "Животное слишком далеко"; return false; }
+                if (Vector3.Distance(animal.transform.position, player.transform.position) > 12f) { reason = "Животное слишком далеко"; return false; }
                 if (!Eligible(animal, out reason)) return false;
                 if (PlayerInside(slot)) { reason = "Освободите клетку перед посадкой животного"; return false; }
                 if (OtherAnimalInside(slot, animal)) { reason = "Уберите другое животное из клетки"; return false; }
@@ -720,9 +720,9 @@ namespace ValheimAirships
             // behind the hull.
             float sideOffset = 4.9f +
                 Mathf.Max(boundPhysical.extents.x, boundVisible.extents.x);
-            float xLocal = AirshipAnimalCageLayout.Centers[slot].z;
-            Vector3[] samples = { new Vector3(sideOffset, 0, xLocal), new Vector3(-sideOffset, 0, xLocal),
-                new Vector3(sideOffset, 0, xLocal + 3f), new Vector3(-sideOffset, 0, xLocal + 3f),
+            float zLocal = AirshipAnimalCageLayout.Centers[slot].z;
+            Vector3[] samples = { new Vector3(sideOffset, 0, zLocal), new Vector3(-sideOffset, 0, zLocal),
+                new Vector3(sideOffset, 0, zLocal + 3f), new Vector3(-sideOffset, 0, zLocal + 3f),
                 new Vector3(0, 0, 18.3f + boundVisible.extents.z), new Vector3(0, 0, -15.1f - boundVisible.extents.z) };
             int mask = LayerMask.GetMask("terrain", "piece", "static_solid", "Default", "Default_small",
                 "vehicle", "character", "character_net");
@@ -813,13 +813,13 @@ namespace ValheimAirships
         internal static double MassOf(Character animal)
         {
             if (!animal) return 0;
-            string n = animal.name.ToLowerInvariant();
+            string name = animal.name.ToLowerInvariant();
             // The first matching name fragment wins, in this order. Other animals use
             // Plugin.AnimalMass.
-            if (n.Contains("hen") || n.Contains("chicken")) return 10;
-            if (n.Contains("lox")) return 1000;
-            if (n.Contains("boar")) return 100;
-            if (n.Contains("wolf")) return 150;
+            if (name.Contains("hen") || name.Contains("chicken")) return 10;
+            if (name.Contains("lox")) return 1000;
+            if (name.Contains("boar")) return 100;
+            if (name.Contains("wolf")) return 150;
             return Plugin.AnimalMass;
         }
     }
