@@ -29,7 +29,7 @@ internal sealed class AirshipAnimalPassenger : MonoBehaviour
 
     ZDO Data => view.GetZDO();
     internal bool Bound =>
-        (bool)view && view.IsValid() && !Data.GetZDOID("ma_animal_ship").IsNone();
+        view && view.IsValid() && !Data.GetZDOID("ma_animal_ship").IsNone();
     internal ZDOID BoundShip => Bound ? Data.GetZDOID("ma_animal_ship") : ZDOID.None;
     internal int BoundSlot => Bound ? Data.GetInt("ma_animal_slot", -1) : -1;
 

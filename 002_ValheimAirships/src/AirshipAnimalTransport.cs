@@ -276,7 +276,7 @@ namespace ValheimAirships
                 reason = "Это животное не сохраняется в мире; перевозка недоступна";
                 return false;
             }
-            if (animal.HaveRider() || animal.IsRiding() || animal.IsAttached() || (bool)animal.transform.parent)
+            if (animal.HaveRider() || animal.IsRiding() || animal.IsAttached() || animal.transform.parent)
             {
                 reason = "Сначала освободите животное от всадника или крепления";
                 return false;
@@ -385,7 +385,7 @@ namespace ValheimAirships
                         ",transition:" + animator.IsInTransition(0);
                 }
                 Plugin.Log.LogInfo("LOCAL QA ANIMAL FIT ANIMATOR path=" + FitPath(animator.transform, animal.transform) +
-                    "; enabled=" + ((Behaviour)animator).enabled + "; active=" + animator.gameObject.activeInHierarchy +
+                    "; enabled=" + animator.enabled + "; active=" + animator.gameObject.activeInHierarchy +
                     "; initialized=" + animator.isInitialized +
                     "; culling=" + animator.cullingMode + "; updateMode=" + animator.updateMode +
                     "; speed=" + FitNumber(animator.speed) +
