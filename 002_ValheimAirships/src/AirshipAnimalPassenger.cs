@@ -135,17 +135,17 @@ internal sealed class AirshipAnimalPassenger : MonoBehaviour
         }
 
         int authorizedAction;
-        Vector3 model;
+        Vector3 modelPosition;
         string reason;
         if (!transport.AuthorizePassenger(sender, animal, slot, operation,
-                out authorizedAction, out model, out reason))
+                out authorizedAction, out modelPosition, out reason))
         {
             transport.Acknowledge(slot, operation, Data.m_uid, false, reason);
             return;
         }
         if (authorizedAction == 1)
         {
-            Vector3 localPosition = transport.ShipRoot.InverseTransformPoint(transport.Model.TransformPoint(model));
+            Vector3 localPosition = transport.ShipRoot.InverseTransformPoint(transport.Model.TransformPoint(modelPosition));
             Quaternion localRotation = Quaternion.Inverse(transport.ShipRoot.rotation) * transport.Model.rotation;
             // The pose is stored relative to the ship root, so it stays valid as the ship moves.
             // For example, an unrotated root at (10,0,0) and a cage point at (12,1,0) give a local
