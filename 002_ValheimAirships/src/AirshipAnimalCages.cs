@@ -350,11 +350,11 @@ internal sealed class AirshipAnimalCages : MonoBehaviour
     private static bool ShortcutDown()
     {
         if (Plugin.AnimalTransportKey == null) return false;
-        var sc = Plugin.AnimalTransportKey.Value;
+        var shortcut = Plugin.AnimalTransportKey.Value;
         // GetKeyDown fires once per press, while modifiers only need to be held. An empty modifier
         // list means the main key alone.
-        if (sc.MainKey == KeyCode.None || !UnityEngine.Input.GetKeyDown(sc.MainKey)) return false;
-        foreach (var mod in sc.Modifiers) if (!UnityEngine.Input.GetKey(mod)) return false;
+        if (shortcut.MainKey == KeyCode.None || !UnityEngine.Input.GetKeyDown(shortcut.MainKey)) return false;
+        foreach (var mod in shortcut.Modifiers) if (!UnityEngine.Input.GetKey(mod)) return false;
         return true;
     }
 
