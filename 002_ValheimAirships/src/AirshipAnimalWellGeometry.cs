@@ -181,12 +181,12 @@ sealed class AirshipAnimalWellGeometry : MonoBehaviour
     {
         // Physics colliders are enabled only while the ship's ZNetView is valid. Cover and ladder
         // visibility follow opened regardless.
-        bool server = Live();
+        bool live = Live();
         foreach (GameObject cover in covers) if (cover && cover.activeSelf == opened) cover.SetActive(!opened);
-        foreach (Collider solid in outsideSolids) if (solid && solid.enabled != server) solid.enabled = server;
-        foreach (Collider solid in coverSolids) if (solid && solid.enabled != (server && !opened)) solid.enabled = server && !opened;
+        foreach (Collider solid in outsideSolids) if (solid && solid.enabled != live) solid.enabled = live;
+        foreach (Collider solid in coverSolids) if (solid && solid.enabled != (live && !opened)) solid.enabled = live && !opened;
         if (escapeRoot && escapeRoot.activeSelf != opened) escapeRoot.SetActive(opened);
-        if (escapeUse && escapeUse.enabled != (server && opened)) escapeUse.enabled = server && opened;
+        if (escapeUse && escapeUse.enabled != (live && opened)) escapeUse.enabled = live && opened;
         foreach (Collider source in replacedDecks) if (source && source.enabled) source.enabled = false;
         foreach (Collider source in removedBarrels) if (source && source.enabled) source.enabled = false;
     }
@@ -394,14 +394,14 @@ sealed class AirshipAnimalWellGeometry : MonoBehaviour
         // Example: a proxy spanning x -3.5..3.5 and z 0..10 gives port -3.5..-2.9, starboard
         // 2.9..3.5, fore z 7.5..10 and cover -2.9..2.9 by 0..7.5. The aft strip has zero depth and
         // is skipped by PieceOfDeck.
-        float xAftStart=Mathf.Max(original.min.x,MinX),xForeEnd=Mathf.Min(original.max.x,MaxX),zStart=Mathf.Max(original.min.z,MinZ),zEnd=Mathf.Min(original.max.z,MaxZ);
-        if(xForeEnd<=xAftStart || zEnd<=zStart) throw new System.IO.InvalidDataException("Animal well selected deck does not intersect its opening");
+        float xStart=Mathf.Max(original.min.x,MinX),xEnd=Mathf.Min(original.max.x,MaxX),zStart=Mathf.Max(original.min.z,MinZ),zEnd=Mathf.Min(original.max.z,MaxZ);
+        if(xEnd<=xStart || zEnd<=zStart) throw new System.IO.InvalidDataException("Animal well selected deck does not intersect its opening");
         string id="MA_COL_AnimalWell_"+name.Substring("MA_COL_".Length);
-        PieceOfDeck(id+"_Port",original.min.x,xAftStart,original.min.z,original.max.z,original,false,collider.sharedMaterial);
-        PieceOfDeck(id+"_Starboard",xForeEnd,original.max.x,original.min.z,original.max.z,original,false,collider.sharedMaterial);
-        PieceOfDeck(id+"_Aft",xAftStart,xForeEnd,original.min.z,zStart,original,false,collider.sharedMaterial);
-        PieceOfDeck(id+"_Fore",xAftStart,xForeEnd,zEnd,original.max.z,original,false,collider.sharedMaterial);
-        PieceOfDeck(id+"_Cover",xAftStart,xForeEnd,zStart,zEnd,original,true,collider.sharedMaterial);
+        PieceOfDeck(id+"_Port",original.min.x,xStart,original.min.z,original.max.z,original,false,collider.sharedMaterial);
+        PieceOfDeck(id+"_Starboard",xEnd,original.max.x,original.min.z,original.max.z,original,false,collider.sharedMaterial);
+        PieceOfDeck(id+"_Aft",xStart,xEnd,original.min.z,zStart,original,false,collider.sharedMaterial);
+        PieceOfDeck(id+"_Fore",xStart,xEnd,zEnd,original.max.z,original,false,collider.sharedMaterial);
+        PieceOfDeck(id+"_Cover",xStart,xEnd,zStart,zEnd,original,true,collider.sharedMaterial);
         replacedDecks.Add(collider);
     }
     private void PieceOfDeck(string name,float x0,float x1,float z0,float z1,Bounds original,bool cover,PhysicsMaterial material)
