@@ -484,11 +484,11 @@ sealed class AirshipAnimalWellGeometry : MonoBehaviour
         // Sutherland-Hodgman against one edge. The inside=false pass negates distances to keep the
         // opposite side. A vertex exactly on the edge (distance 0) counts as inside in both
         // passes, so both halves share the boundary vertex.
-        float previousDistance = Distance(previous.P, plane) * (inside ? 1 : -1), previousValue = previousDistance;
+        float previousValue = Distance(previous.P, plane) * (inside ? 1 : -1);
         bool previousInside = previousValue >= 0f;
         foreach (Vertex current in input)
         {
-            float currentDistance = Distance(current.P, plane) * (inside ? 1 : -1), currentValue = currentDistance;
+            float currentValue = Distance(current.P, plane) * (inside ? 1 : -1);
             bool currentInside = currentValue >= 0f;
             // The sides differ here, so one value is >= 0 and the other < 0 and the denominator is
             // never zero. With previous 0.3 and current -0.1, t = 0.3/0.4 = 0.75.
