@@ -49,12 +49,12 @@ internal static class AirshipCargoTakeAllPatch {
     private static bool Prefix(Container __instance, Humanoid __0, ref bool __result) {
         var controller = __instance.GetComponentInParent<SkitaletsController>();
         if (!controller) return true;
-        var z = controller!.GetComponent<ZNetView>();
-        if (!z || !z!.IsValid()) {
+        var view = controller!.GetComponent<ZNetView>();
+        if (!view || !view!.IsValid()) {
             __result = false;
             return false;
         }
-        if (z!.IsOwner()) {
+        if (view!.IsOwner()) {
             controller.SaveBeforeOwnerTransfer();
             return true;
         }
