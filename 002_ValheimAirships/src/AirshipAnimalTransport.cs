@@ -28,7 +28,7 @@ namespace ValheimAirships
         private static readonly string[] PlayerKeys = Keys("ma_animal_player_");
         private static string[] Keys(string prefix)
         {
-            string[] result = new string[2];
+            string[] result = new string[AirshipAnimalCageLayout.Count];
             for (int slot = 0; slot < result.Length; slot++) result[slot] = prefix + slot;
             return result;
         }
@@ -50,7 +50,7 @@ namespace ValheimAirships
         private bool registered;
         private float reconcileAt;
         private float lastRequestAt;
-        private readonly float[] retryAt = new float[2];
+        private readonly float[] retryAt = new float[AirshipAnimalCageLayout.Count];
         private readonly HashSet<ZDOID> countedPayloadIds = new HashSet<ZDOID>();
         private ZDOMan subscribed;
         private ZDO Data { get { return view.GetZDO(); } }
@@ -62,7 +62,7 @@ namespace ValheimAirships
         {
             get
             {
-                for (int slot = 0; slot < 2; slot++)
+                for (int slot = 0; slot < AirshipAnimalCageLayout.Count; slot++)
                     if (!Occupant(slot).IsNone()) return true;
                 return false;
             }
@@ -109,7 +109,7 @@ namespace ValheimAirships
             // Only the ship owner reconciles, and at most every 0.25 s.
             if (!Initialize() || !view.IsOwner() || Time.time < reconcileAt) return;
             reconcileAt = Time.time + 0.25f;
-            for (int slot = 0; slot < 2; slot++)
+            for (int slot = 0; slot < AirshipAnimalCageLayout.Count; slot++)
             {
                 ZDOID animal = Occupant(slot);
                 if (animal.IsNone()) continue;
@@ -168,7 +168,7 @@ namespace ValheimAirships
             view.InvokeRPC(RequestRpc, slot, player.GetPlayerID());
             return true;
         }
-        private static bool ValidSlot(int slot) { return slot >= 0 && slot < 2; }
+        private static bool ValidSlot(int slot) { return slot >= 0 && slot < AirshipAnimalCageLayout.Count; }
         private bool NearControl(Player player, int slot)
         {
             if (!player || player.IsDead() || player.IsTeleporting()) return false;
@@ -276,7 +276,7 @@ namespace ValheimAirships
                 reason = "Это животное не сохраняется в мире; перевозка недоступна";
                 return false;
             }
-            if (animal.HaveRider() || animal.IsRiding() || animal.IsAttached() || (bool)animal.transform.parent)
+            if (animal.HaveRider() || animal.IsRiding() || animal.IsAttached() || animal.transform.parent)
             {
                 reason = "Сначала освободите животное от всадника или крепления";
                 return false;
@@ -385,7 +385,7 @@ namespace ValheimAirships
                         ",transition:" + animator.IsInTransition(0);
                 }
                 Plugin.Log.LogInfo("LOCAL QA ANIMAL FIT ANIMATOR path=" + FitPath(animator.transform, animal.transform) +
-                    "; enabled=" + ((Behaviour)animator).enabled + "; active=" + animator.gameObject.activeInHierarchy +
+                    "; enabled=" + animator.enabled + "; active=" + animator.gameObject.activeInHierarchy +
                     "; initialized=" + animator.isInitialized +
                     "; culling=" + animator.cullingMode + "; updateMode=" + animator.updateMode +
                     "; speed=" + FitNumber(animator.speed) +
@@ -625,12 +625,12 @@ namespace ValheimAirships
                 Occupant(slot) != animal.GetZDOID() || Data.GetInt(OperationKey(slot), 0) != nonce) return false;
             action = Data.GetInt(PendingKey(slot), 0);
             if (action != 1 && action != 2) return false;
-            Player owner = GameAccess.PlayerForSender(Data.GetLong(OperatorKey(slot), 0), Data.GetLong(PlayerKey(slot), 0));
-            if (!NearControl(owner, slot)) { reason = "Подойдите к управлению клеткой"; return false; }
+            Player player = GameAccess.PlayerForSender(Data.GetLong(OperatorKey(slot), 0), Data.GetLong(PlayerKey(slot), 0));
+            if (!NearControl(player, slot)) { reason = "Подойдите к управлению клеткой"; return false; }
             if (!Stopped) { reason = "Для работы с клеткой остановите корабль"; return false; }
             if (action == 1)
             {
-                if (Vector3.Distance(animal.transform.position, owner.transform.position) > 12f) { reason = "Животное слишком далеко"; return false; }
+                if (Vector3.Distance(animal.transform.position, player.transform.position) > 12f) { reason = "Животное слишком далеко"; return false; }
                 if (!Eligible(animal, out reason)) return false;
                 if (PlayerInside(slot)) { reason = "Освободите клетку перед посадкой животного"; return false; }
                 if (OtherAnimalInside(slot, animal)) { reason = "Уберите другое животное из клетки"; return false; }
@@ -702,7 +702,7 @@ namespace ValheimAirships
         private void OnZdoDestroyed(ZDO destroyed)
         {
             if (!Live || !view.IsOwner()) return;
-            for (int slot = 0; slot < 2; slot++)
+            for (int slot = 0; slot < AirshipAnimalCageLayout.Count; slot++)
                 if (Occupant(slot) == destroyed.m_uid) ClearSlot(slot);
         }
         private void OnDestroy() { if (subscribed != null) subscribed.m_onZDODestroyed -= OnZdoDestroyed; }
@@ -720,9 +720,9 @@ namespace ValheimAirships
             // behind the hull.
             float sideOffset = 4.9f +
                 Mathf.Max(boundPhysical.extents.x, boundVisible.extents.x);
-            float xLocal = AirshipAnimalCageLayout.Centers[slot].z;
-            Vector3[] samples = { new Vector3(sideOffset, 0, xLocal), new Vector3(-sideOffset, 0, xLocal),
-                new Vector3(sideOffset, 0, xLocal + 3f), new Vector3(-sideOffset, 0, xLocal + 3f),
+            float zLocal = AirshipAnimalCageLayout.Centers[slot].z;
+            Vector3[] samples = { new Vector3(sideOffset, 0, zLocal), new Vector3(-sideOffset, 0, zLocal),
+                new Vector3(sideOffset, 0, zLocal + 3f), new Vector3(-sideOffset, 0, zLocal + 3f),
                 new Vector3(0, 0, 18.3f + boundVisible.extents.z), new Vector3(0, 0, -15.1f - boundVisible.extents.z) };
             int mask = LayerMask.GetMask("terrain", "piece", "static_solid", "Default", "Default_small",
                 "vehicle", "character", "character_net");
@@ -775,7 +775,7 @@ namespace ValheimAirships
         {
             if (!Live) return 0;
             double total = 0; countedPayloadIds.Clear();
-            for (int slot = 0; slot < 2; slot++)
+            for (int slot = 0; slot < AirshipAnimalCageLayout.Count; slot++)
             {
                 ZDOID id = Occupant(slot); if (id.IsNone() || !countedPayloadIds.Add(id)) continue;
                 ZDO saved = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
@@ -813,13 +813,13 @@ namespace ValheimAirships
         internal static double MassOf(Character animal)
         {
             if (!animal) return 0;
-            string n = animal.name.ToLowerInvariant();
+            string name = animal.name.ToLowerInvariant();
             // The first matching name fragment wins, in this order. Other animals use
             // Plugin.AnimalMass.
-            if (n.Contains("hen") || n.Contains("chicken")) return 10;
-            if (n.Contains("lox")) return 1000;
-            if (n.Contains("boar")) return 100;
-            if (n.Contains("wolf")) return 150;
+            if (name.Contains("hen") || name.Contains("chicken")) return 10;
+            if (name.Contains("lox")) return 1000;
+            if (name.Contains("boar")) return 100;
+            if (name.Contains("wolf")) return 150;
             return Plugin.AnimalMass;
         }
     }
