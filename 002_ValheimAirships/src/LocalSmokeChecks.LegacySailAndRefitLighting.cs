@@ -20,7 +20,7 @@ namespace ValheimAirships
         /// </summary>
         private static bool LegacySourceIntact(LocalSmokeChecks.LegacySailState state)
         {
-            if (state == null || !(UnityEngine.Object)state.Source || (bool)(UnityEngine.Object)state.Source.GetComponent<SkitaletsController>())
+            if (state == null || !state.Source || state.Source.GetComponent<SkitaletsController>())
             {
                 return false;
             }
@@ -33,13 +33,13 @@ namespace ValheimAirships
 
             foreach (LocalSmokeChecks.LegacySailEntry entry in state.Entries)
             {
-                if (!(UnityEngine.Object)entry.Source || LegacyComponentEnabled(entry.Source) != entry.SourceEnabled)
+                if (!entry.Source || LegacyComponentEnabled(entry.Source) != entry.SourceEnabled)
                 {
                     return false;
                 }
 
                 Renderer renderer = entry.Source as Renderer;
-                if ((bool)(UnityEngine.Object)renderer && renderer.forceRenderingOff != entry.SourceForcedHidden)
+                if (renderer && renderer.forceRenderingOff != entry.SourceForcedHidden)
                 {
                     return false;
                 }
@@ -59,21 +59,21 @@ namespace ValheimAirships
         /// </summary>
         private static bool LegacyOwnRigVisible(GameObject boat, AirshipVisualRig rig, AirshipDefinition definition)
         {
-            if (!(bool)(UnityEngine.Object)boat || !(bool)(UnityEngine.Object)rig || !((Component)rig).transform.IsChildOf(boat.transform))
+            if (!boat || !rig || !rig.transform.IsChildOf(boat.transform))
             {
                 return false;
             }
 
-            MeshRenderer[] renderers = ((Component)rig).GetComponentsInChildren<MeshRenderer>(true);
-            if (renderers.Length == 0 || renderers.Any(r => ((Renderer)r).forceRenderingOff))
+            MeshRenderer[] renderers = rig.GetComponentsInChildren<MeshRenderer>(true);
+            if (renderers.Length == 0 || renderers.Any(r => r.forceRenderingOff))
             {
                 return false;
             }
 
-            if (!(bool)(UnityEngine.Object)rig.Anchor || ((Renderer)rig.Anchor).forceRenderingOff
-                || !(bool)(UnityEngine.Object)rig.AnchorConnection || !((Behaviour)rig.AnchorConnection).enabled
-                || (UnityEngine.Object)((Component)rig.AnchorConnection).GetComponent<LineRenderer>() != (UnityEngine.Object)rig.Anchor
-                || !((Component)rig.Anchor).transform.IsChildOf(((Component)rig).transform))
+            if (!rig.Anchor || rig.Anchor.forceRenderingOff
+                || !rig.AnchorConnection || !rig.AnchorConnection.enabled
+                || rig.AnchorConnection.GetComponent<LineRenderer>() != rig.Anchor
+                || !rig.Anchor.transform.IsChildOf(rig.transform))
             {
                 return false;
             }
@@ -83,13 +83,13 @@ namespace ValheimAirships
             if (definition.Large)
             {
                 AirshipCrane crane = AirshipCrane.For(boat.transform);
-                if (!(bool)(UnityEngine.Object)crane || !((Behaviour)crane).isActiveAndEnabled || !(bool)(UnityEngine.Object)crane.CargoBox)
+                if (!crane || !crane.isActiveAndEnabled || !crane.CargoBox)
                 {
                     return false;
                 }
 
                 LineRenderer[] lines = GameAccess.Read<LineRenderer[]>(crane, "lines");
-                if (lines == null || lines.Length == 0 || lines.Any(r => !(bool)(UnityEngine.Object)r || ((Renderer)r).forceRenderingOff || !((Component)r).transform.IsChildOf(((Component)rig).transform)))
+                if (lines == null || lines.Length == 0 || lines.Any(r => !r || r.forceRenderingOff || !r.transform.IsChildOf(rig.transform)))
                 {
                     return false;
                 }
@@ -105,19 +105,19 @@ namespace ValheimAirships
         private static bool LegacyComponentEnabled(Component component)
         {
             Renderer renderer = component as Renderer;
-            if ((bool)(UnityEngine.Object)renderer)
+            if (renderer)
             {
                 return renderer.enabled;
             }
 
             LODGroup group = component as LODGroup;
-            if ((bool)(UnityEngine.Object)group)
+            if (group)
             {
                 return group.enabled;
             }
 
             LineConnect link = component as LineConnect;
-            return (bool)(UnityEngine.Object)link && ((Behaviour)link).enabled;
+            return link && link.enabled;
         }
 
         /// <summary>
@@ -131,10 +131,10 @@ namespace ValheimAirships
             List<int> child = new List<int>();
             List<string> names = new List<string>();
             Transform cursor = source;
-            while ((bool)(UnityEngine.Object)cursor && (UnityEngine.Object)cursor != (UnityEngine.Object)sourceRoot)
+            while (cursor && cursor != sourceRoot)
             {
                 child.Add(cursor.GetSiblingIndex());
-                names.Add(((UnityEngine.Object)cursor).name);
+                names.Add(cursor.name);
                 cursor = cursor.parent;
             }
 
@@ -143,7 +143,7 @@ namespace ValheimAirships
             // The path is set even when null is returned, so the caller can log which node failed.
             path = names.Count == 0 ? "<root>" : string.Join("/", names.ToArray());
             // Reaching null instead of sourceRoot means source is not under sourceRoot.
-            if ((UnityEngine.Object)cursor != (UnityEngine.Object)sourceRoot)
+            if (cursor != sourceRoot)
             {
                 return null;
             }
@@ -151,13 +151,13 @@ namespace ValheimAirships
             cursor = cloneRoot;
             for (int i = 0; i < child.Count; ++i)
             {
-                if (!(bool)(UnityEngine.Object)cursor || child[i] >= cursor.childCount)
+                if (!cursor || child[i] >= cursor.childCount)
                 {
                     return null;
                 }
 
                 cursor = cursor.GetChild(child[i]);
-                if (((UnityEngine.Object)cursor).name != names[i])
+                if (cursor.name != names[i])
                 {
                     return null;
                 }
@@ -177,7 +177,7 @@ namespace ValheimAirships
             foreach (LocalSmokeChecks.LegacySailEntry entry in state.Entries)
             {
                 Renderer cloneRenderer = entry.Clone as Renderer;
-                Plugin.Log.LogInfo($"LOCAL QA LEGACY SAIL {name} {stage}: path={entry.Path}; type={(((UnityEngine.Object)entry.Source) ? ((object)entry.Source).GetType().FullName : "missing-source")}; clone={((UnityEngine.Object)entry.Clone ? "present" : "missing")}; enabled={LegacyComponentEnabled(entry.Clone)}; forceRenderingOff={(((UnityEngine.Object)cloneRenderer) ? cloneRenderer.forceRenderingOff.ToString() : "n/a")}; originalEnabled={entry.SourceEnabled}; originalForceRenderingOff={entry.SourceForcedHidden}");
+                Plugin.Log.LogInfo($"LOCAL QA LEGACY SAIL {name} {stage}: path={entry.Path}; type={(entry.Source ? entry.Source.GetType().FullName : "missing-source")}; clone={(entry.Clone ? "present" : "missing")}; enabled={LegacyComponentEnabled(entry.Clone)}; forceRenderingOff={(cloneRenderer ? cloneRenderer.forceRenderingOff.ToString() : "n/a")}; originalEnabled={entry.SourceEnabled}; originalForceRenderingOff={entry.SourceForcedHidden}");
             }
         }
 
@@ -222,15 +222,15 @@ namespace ValheimAirships
                 yield break;
             }
 
-            AirshipLighting lighting = ((Component)rig).GetComponent<AirshipLighting>();
+            AirshipLighting lighting = rig.GetComponent<AirshipLighting>();
             EnvMan env = EnvMan.instance;
             object instanceValue = AccessTools.Field(typeof(GameCamera), "m_instance").GetValue(null);
             GameCamera gameCamera = instanceValue as GameCamera;
-            Camera camera = (bool)(UnityEngine.Object)gameCamera ? ((Component)gameCamera).GetComponent<Camera>() : null;
-            Transform button = ((Component)rig).transform.Find("MA_LightSwitch");
+            Camera camera = gameCamera ? gameCamera.GetComponent<Camera>() : null;
+            Transform button = rig.transform.Find("MA_LightSwitch");
             // Needs a free player who is neither attached nor driving a doodad, the game camera,
             // and the rig's light switch.
-            if (!(bool)(UnityEngine.Object)boat || !(bool)(UnityEngine.Object)lighting || !(bool)(UnityEngine.Object)env || !(bool)(UnityEngine.Object)camera || !(bool)(UnityEngine.Object)button || !(bool)(UnityEngine.Object)player || ((Character)player).IsAttached() || player.GetDoodadController() != null)
+            if (!boat || !lighting || !env || !camera || !button || !player || player.IsAttached() || player.GetDoodadController() != null)
             {
                 Check(false, $"{definition.Name} native night capture has a free player, real camera and switch");
                 yield break;
@@ -241,7 +241,7 @@ namespace ValheimAirships
             Rigidbody body = boat.GetComponent<Rigidbody>();
             // Only the valid owner may take part. The finally block writes the light state back to
             // the ZDO under the same ownership test.
-            if (!(bool)(UnityEngine.Object)view || !view.IsValid() || !view.IsOwner() || !(bool)(UnityEngine.Object)ship || !(bool)(UnityEngine.Object)body)
+            if (!view || !view.IsValid() || !view.IsOwner() || !ship || !body)
             {
                 Check(false, $"{definition.Name} native night capture requires the disposable ship owner");
                 yield break;
@@ -260,14 +260,14 @@ namespace ValheimAirships
                 qualityBefore = LightingCaptureQuality.Read(),
                 measurement = "Actual native postprocessed PNG pixels; center crop is 1:1, no resize. ROI excludes emissive native fixtures. RGB luminance is a visible-image metric, not physical lux.",
             };
-            Vector3 previousPlayerPosition = ((Component)player).transform.position;
-            Vector3 previousCameraPosition = ((Component)camera).transform.position;
-            Quaternion previousPlayerRotation = ((Component)player).transform.rotation;
-            Quaternion previousCameraRotation = ((Component)camera).transform.rotation;
+            Vector3 previousPlayerPosition = player.transform.position;
+            Vector3 previousCameraPosition = camera.transform.position;
+            Quaternion previousPlayerRotation = player.transform.rotation;
+            Quaternion previousCameraRotation = camera.transform.rotation;
             float previousFov = camera.fieldOfView;
-            Vector3 desiredPosition = ((Component)rig).transform.TransformPoint(definition.Large ? new Vector3(0f, 2.1f, -7.8f) : new Vector3(0f, -0.1f, -0.6f));
-            Vector3 focus = ((Component)rig).transform.TransformPoint(definition.Large ? new Vector3(0f, 0.42f, -6.2f) : new Vector3(0f, -1.94f, 0.2f));
-            Quaternion desiredRotation = Quaternion.LookRotation(focus - desiredPosition, ((Component)rig).transform.up);
+            Vector3 desiredPosition = rig.transform.TransformPoint(definition.Large ? new Vector3(0f, 2.1f, -7.8f) : new Vector3(0f, -0.1f, -0.6f));
+            Vector3 focus = rig.transform.TransformPoint(definition.Large ? new Vector3(0f, 0.42f, -6.2f) : new Vector3(0f, -1.94f, 0.2f));
+            Quaternion desiredRotation = Quaternion.LookRotation(focus - desiredPosition, rig.transform.up);
             int renderedFrame = -1;
             Vector3 actualPosition = Vector3.zero;
             Quaternion actualRotation = Quaternion.identity;
@@ -284,7 +284,7 @@ namespace ValheimAirships
             {
                 if (recording && c == camera)
                 {
-                    ((Component)c).transform.SetPositionAndRotation(desiredPosition, desiredRotation);
+                    c.transform.SetPositionAndRotation(desiredPosition, desiredRotation);
                     c.fieldOfView = previousFov;
                 }
             };
@@ -298,8 +298,8 @@ namespace ValheimAirships
                     return;
                 }
                 renderedFrame = Time.frameCount;
-                actualPosition = ((Component)c).transform.position;
-                actualRotation = ((Component)c).transform.rotation;
+                actualPosition = c.transform.position;
+                actualRotation = c.transform.rotation;
                 actualFov = c.fieldOfView;
                 positionError = Vector3.Distance(actualPosition, desiredPosition);
                 angleError = Quaternion.Angle(actualRotation, desiredRotation);
@@ -330,7 +330,7 @@ namespace ValheimAirships
                     // Tolerances are 0.001 units of position and 0.05 degrees of rotation. The
                     // light state must match both at render time and now, so a toggle that lands
                     // after the render is rejected.
-                    if (!(bool)(UnityEngine.Object)boat || !(bool)(UnityEngine.Object)rig || !view.IsValid() || !view.IsOwner() || renderedFrame != Time.frameCount || positionError > 0.001f || angleError > 0.05f || actualState != on || lighting.IsOn != on)
+                    if (!boat || !rig || !view.IsValid() || !view.IsOwner() || renderedFrame != Time.frameCount || positionError > 0.001f || angleError > 0.05f || actualState != on || lighting.IsOn != on)
                     {
                         report.error = "Actual rendered camera/light/ship state did not match the intended A/B state";
                         break;
@@ -351,9 +351,9 @@ namespace ValheimAirships
                         debugTime = env.m_debugTime,
                     };
                     Light sun = RenderSettings.sun;
-                    if ((bool)(UnityEngine.Object)sun)
+                    if (sun)
                     {
-                        captured.sunPosition = ((Component)sun).transform.eulerAngles;
+                        captured.sunPosition = sun.transform.eulerAngles;
                         captured.sunIntensity = sun.intensity;
                         captured.sunShadows = sun.shadows.ToString();
                     }
@@ -431,12 +431,12 @@ namespace ValheimAirships
                         });
                     }
 
-                    foreach (AirshipLampMount mount in ((Component)rig).GetComponentsInChildren<AirshipLampMount>(true))
+                    foreach (AirshipLampMount mount in rig.GetComponentsInChildren<AirshipLampMount>(true))
                     {
                         if (!definition.Large)
                         {
                             // On small ships any lamp whose name lacks "Bow" is treated as stern.
-                            bool bow = ((UnityEngine.Object)mount.Lamp).name.Contains("Bow");
+                            bool bow = mount.Lamp.name.Contains("Bow");
                             string subject = bow ? "bow" : "stern";
                             Vector3 attachment = mount.AttachmentInModel;
                             mountViews.Add(new LightingMountView
@@ -467,7 +467,7 @@ namespace ValheimAirships
                             Vector3 shelf = mount.AttachmentInModel;
                             mountViews.Add(new LightingMountView
                             {
-                                Subject = ((UnityEngine.Object)mount.Lamp).name,
+                                Subject = mount.Lamp.name,
                                 Role = "table-base",
                                 On = false,
                                 Target = shelf + Vector3.up * 0.10f,
@@ -478,7 +478,7 @@ namespace ValheimAirships
                             {
                                 mountViews.Add(new LightingMountView
                                 {
-                                    Subject = ((UnityEngine.Object)mount.Lamp).name,
+                                    Subject = mount.Lamp.name,
                                     Role = "table-appearance",
                                     On = true,
                                     Target = shelf + Vector3.up * 0.22f,
@@ -512,7 +512,7 @@ namespace ValheimAirships
                         }
                         mountViews.Add(new LightingMountView
                         {
-                            Subject = ((UnityEngine.Object)mount.Lamp).name,
+                            Subject = mount.Lamp.name,
                             Role = "support-bridge",
                             On = false,
                             Target = attachmentTarget,
@@ -541,9 +541,9 @@ namespace ValheimAirships
                         // Reassigning the captured pose variables retargets the pre-cull callback
                         // from the next frame on. The waits below let at least one forced frame
                         // render before the pixels are read.
-                        desiredPosition = ((Component)rig).transform.TransformPoint(planned.Eye);
-                        Vector3 mountFocus = ((Component)rig).transform.TransformPoint(planned.Target);
-                        desiredRotation = Quaternion.LookRotation(mountFocus - desiredPosition, ((Component)rig).transform.up);
+                        desiredPosition = rig.transform.TransformPoint(planned.Eye);
+                        Vector3 mountFocus = rig.transform.TransformPoint(planned.Target);
+                        desiredRotation = Quaternion.LookRotation(mountFocus - desiredPosition, rig.transform.up);
                         yield return new WaitForSeconds(0.2f);
                         yield return new WaitForEndOfFrame();
                         LightingCaptureFrame mountFrame = new LightingCaptureFrame
@@ -591,33 +591,33 @@ namespace ValheimAirships
                 }
                 // The light state is restored through the ZDO key and through Apply only while
                 // this client still owns the view.
-                if ((bool)(UnityEngine.Object)view && view.IsValid() && view.IsOwner())
+                if (view && view.IsValid() && view.IsOwner())
                 {
                     view.GetZDO().Set("ma_lights_on", report.originalLightsOn);
-                    if ((bool)(UnityEngine.Object)lighting)
+                    if (lighting)
                     {
                         GameAccess.Call(lighting, "Apply", new object[] { report.originalLightsOn });
                     }
                 }
-                if ((bool)(UnityEngine.Object)env)
+                if (env)
                 {
                     env.m_debugTimeOfDay = report.originalDebugDay;
                     env.m_debugTime = report.originalDebugTime;
                 }
-                if ((bool)(UnityEngine.Object)camera)
+                if (camera)
                 {
-                    ((Component)camera).transform.SetPositionAndRotation(previousCameraPosition, previousCameraRotation);
+                    camera.transform.SetPositionAndRotation(previousCameraPosition, previousCameraRotation);
                     camera.fieldOfView = previousFov;
                 }
-                if ((bool)(UnityEngine.Object)player)
+                if (player)
                 {
                     Position(previousPlayerPosition, previousPlayerRotation);
                 }
                 report.frames = frames.ToArray();
                 report.qualityAfter = LightingCaptureQuality.Read();
-                report.restoredDebugDay = (bool)(UnityEngine.Object)env && env.m_debugTimeOfDay;
-                report.restoredDebugTime = (bool)(UnityEngine.Object)env ? env.m_debugTime : float.NaN;
-                report.restoredLightsOn = (bool)(UnityEngine.Object)lighting && lighting.IsOn;
+                report.restoredDebugDay = env && env.m_debugTimeOfDay;
+                report.restoredDebugTime = env ? env.m_debugTime : float.NaN;
+                report.restoredLightsOn = lighting && lighting.IsOn;
                 bool qualityUnchanged = report.qualityBefore.SameValues(report.qualityAfter);
                 report.qualityUnchanged = qualityUnchanged;
                 // Exact float equality is intended, since the restored values are copied straight
