@@ -18,20 +18,20 @@ namespace ValheimAirships
         /// enabled, or if any was force-hidden. Any later change to enabled or forceRenderingOff
         /// also fails it.
         /// </summary>
-        private static bool LegacySourceIntact(LocalSmokeChecks.LegacySailState state)
+        private static bool LegacySourceIntact(LegacySailState state)
         {
             if (state == null || !state.Source || state.Source.GetComponent<SkitaletsController>())
             {
                 return false;
             }
 
-            LocalSmokeChecks.LegacySailEntry[] renderers = state.Entries.Where(e => e.Source is Renderer).ToArray();
+            LegacySailEntry[] renderers = state.Entries.Where(e => e.Source is Renderer).ToArray();
             if (renderers.Length == 0 || !renderers.Any(e => e.SourceEnabled) || renderers.Any(e => e.SourceForcedHidden))
             {
                 return false;
             }
 
-            foreach (LocalSmokeChecks.LegacySailEntry entry in state.Entries)
+            foreach (LegacySailEntry entry in state.Entries)
             {
                 if (!entry.Source || LegacyComponentEnabled(entry.Source) != entry.SourceEnabled)
                 {
@@ -166,7 +166,7 @@ namespace ValheimAirships
             return cursor;
         }
 
-        private static void LogLegacySailState(LocalSmokeChecks.LegacySailState state, string name, string stage)
+        private static void LogLegacySailState(LegacySailState state, string name, string stage)
         {
             if (state == null)
             {
@@ -174,7 +174,7 @@ namespace ValheimAirships
                 return;
             }
 
-            foreach (LocalSmokeChecks.LegacySailEntry entry in state.Entries)
+            foreach (LegacySailEntry entry in state.Entries)
             {
                 Renderer cloneRenderer = entry.Clone as Renderer;
                 Plugin.Log.LogInfo($"LOCAL QA LEGACY SAIL {name} {stage}: path={entry.Path}; type={(entry.Source ? entry.Source.GetType().FullName : "missing-source")}; clone={(entry.Clone ? "present" : "missing")}; enabled={LegacyComponentEnabled(entry.Clone)}; forceRenderingOff={(cloneRenderer ? cloneRenderer.forceRenderingOff.ToString() : "n/a")}; originalEnabled={entry.SourceEnabled}; originalForceRenderingOff={entry.SourceForcedHidden}");
@@ -224,8 +224,7 @@ namespace ValheimAirships
 
             AirshipLighting lighting = rig.GetComponent<AirshipLighting>();
             EnvMan env = EnvMan.instance;
-            object instanceValue = AccessTools.Field(typeof(GameCamera), "m_instance").GetValue(null);
-            GameCamera gameCamera = instanceValue as GameCamera;
+            GameCamera gameCamera = AccessTools.Field(typeof(GameCamera), "m_instance").GetValue(null) as GameCamera;
             Camera camera = gameCamera ? gameCamera.GetComponent<Camera>() : null;
             Transform button = rig.transform.Find("MA_LightSwitch");
             // Needs a free player who is neither attached nor driving a doodad, the game camera,
