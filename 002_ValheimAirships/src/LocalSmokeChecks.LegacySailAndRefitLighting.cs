@@ -128,17 +128,17 @@ namespace ValheimAirships
         /// </summary>
         private static Transform LegacyCloneTransform(Transform sourceRoot, Transform cloneRoot, Transform source, out string path)
         {
-            List<int> child = new List<int>();
+            List<int> siblingIndices = new List<int>();
             List<string> names = new List<string>();
             Transform cursor = source;
             while (cursor && cursor != sourceRoot)
             {
-                child.Add(cursor.GetSiblingIndex());
+                siblingIndices.Add(cursor.GetSiblingIndex());
                 names.Add(cursor.name);
                 cursor = cursor.parent;
             }
 
-            child.Reverse();
+            siblingIndices.Reverse();
             names.Reverse();
             // The path is set even when null is returned, so the caller can log which node failed.
             path = names.Count == 0 ? "<root>" : string.Join("/", names.ToArray());
@@ -149,14 +149,14 @@ namespace ValheimAirships
             }
 
             cursor = cloneRoot;
-            for (int i = 0; i < child.Count; ++i)
+            for (int i = 0; i < siblingIndices.Count; ++i)
             {
-                if (!cursor || child[i] >= cursor.childCount)
+                if (!cursor || siblingIndices[i] >= cursor.childCount)
                 {
                     return null;
                 }
 
-                cursor = cursor.GetChild(child[i]);
+                cursor = cursor.GetChild(siblingIndices[i]);
                 if (cursor.name != names[i])
                 {
                     return null;
@@ -274,7 +274,7 @@ namespace ValheimAirships
             float positionError = 0f;
             float angleError = 0f;
             bool actualState = false;
-            bool events = false;
+            bool subscribed = false;
             bool recording = false;
             // While recording, this forces the pose and field of view before every cull, so other
             // camera code cannot move the view between frames. It reads desiredPosition and
@@ -314,7 +314,7 @@ namespace ValheimAirships
                 yield return new WaitForSeconds(3f);
                 Camera.onPreCull += beforeCull;
                 Camera.onPreRender += beforeRender;
-                events = true;
+                subscribed = true;
                 recording = true;
                 // The order matters: frames[0] must be off and frames[1] must be on for the
                 // comparison below. Any break leaves fewer than two frames, so the comparison
@@ -583,7 +583,7 @@ namespace ValheimAirships
                 recording = false;
                 // Unsubscribe only if subscribed. The early exits and the first wait happen before
                 // subscription.
-                if (events)
+                if (subscribed)
                 {
                     Camera.onPreCull -= beforeCull;
                     Camera.onPreRender -= beforeRender;
