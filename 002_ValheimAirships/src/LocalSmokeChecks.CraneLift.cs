@@ -255,16 +255,16 @@ namespace ValheimAirships
                     // An empty default keeps Contains false when the status key is missing, so the
                     // check fails rather than throwing.
                     string status = boat.GetComponent<ZNetView>().GetZDO().GetString("ma_crane_status", "");
-                    float leftGap = ceiling.GetComponent<Collider>().bounds.min.y -
+                    float headGap = ceiling.GetComponent<Collider>().bounds.min.y -
                         riderCapsule.bounds.max.y;
                     Plugin.Log.LogInfo(
                         "LOCAL QA CRANE HEAD; raiseDelta=" +
                         LiftNumber(ceilingTravel - crane.Travel) + "; headGap=" +
-                        LiftNumber(leftGap) +
+                        LiftNumber(headGap) +
                         "; stopped=" + (crane.Command == 0) + "; status=" + status);
                     Check(crane.Command == 0 &&
                           ceilingTravel - crane.Travel < 0.25f &&
-                          leftGap >= -0.025f &&
+                          headGap >= -0.025f &&
                           status.Contains("препятствие") && !player.IsAttached(),
                         name + " actual raising lift stops before a stationary ceiling can crush its standing rider");
                     Vector3 boxBeforeBlocked = crane.CargoBox.position;
@@ -273,15 +273,15 @@ namespace ValheimAirships
                     // ceiling is still in place. The pose must be refused, and neither the box nor
                     // the player may shift by 2 mm or more, so a rejected pose never teleports
                     // anything.
-                    bool blockedPose = Convert.ToBoolean(GameAccess.Call(crane, "MoveLiftPose",
+                    bool poseAccepted = Convert.ToBoolean(GameAccess.Call(crane, "MoveLiftPose",
                         new object[] { crane.CargoBox.localPosition + Vector3.up * 2f, true }));
                     float boxDelta = Vector3.Distance(crane.CargoBox.position, boxBeforeBlocked);
                     float playerShift = Vector3.Distance(player.transform.position, playerBeforeBlocked);
                     Plugin.Log.LogInfo(
-                        "LOCAL QA CRANE LARGE POSE; accepted=" + blockedPose +
+                        "LOCAL QA CRANE LARGE POSE; accepted=" + poseAccepted +
                         "; boxDelta=" + LiftNumber(boxDelta) +
                         "; playerDelta=" + LiftNumber(playerShift));
-                    Check(!blockedPose && boxDelta < 0.002f && playerShift < 0.002f && !player.IsAttached(),
+                    Check(!poseAccepted && boxDelta < 0.002f && playerShift < 0.002f && !player.IsAttached(),
                         name + " a large pending lift pose is rejected under a rider ceiling without teleporting box or player");
                     RefitRemoveFixture(ceiling, owned);
                     yield return null;
