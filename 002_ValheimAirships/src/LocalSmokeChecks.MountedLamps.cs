@@ -181,9 +181,9 @@ namespace ValheimAirships
             Vector3 anchorProbe = mount.SourceGeometry.InverseTransformPoint(
                 mount.transform.parent.TransformPoint(mount.HookInModel));
             int hits = 0;
-            float minimumDepth = float.PositiveInfinity;
-            float maximumDepth = 0f;
-            float minimumUnderside = float.PositiveInfinity;
+            float minimumEmbed = float.PositiveInfinity;
+            float maximumEmbed = 0f;
+            float minimumWoodDepth = float.PositiveInfinity;
             for (int dx = -2; dx <= 2; dx++)
             for (int dz = -2; dz <= 2; dz++)
             {
@@ -214,9 +214,9 @@ namespace ValheimAirships
                 // depth 0.042, which exceeds 0.012 + 0.01, so that probe counts.
                 float underside = 0.1f - floorDistance;
                 float depth = ceilingDistance - floorDistance;
-                minimumDepth = Mathf.Min(minimumDepth, underside);
-                maximumDepth = Mathf.Max(maximumDepth, underside);
-                minimumUnderside = Mathf.Min(minimumUnderside, depth);
+                minimumEmbed = Mathf.Min(minimumEmbed, underside);
+                maximumEmbed = Mathf.Max(maximumEmbed, underside);
+                minimumWoodDepth = Mathf.Min(minimumWoodDepth, depth);
                 if (underside >= 0.007f && underside <= 0.017f && depth >= 0.025f && depth > underside + 0.01f) hits++;
             }
             List<Vector3> body = new List<Vector3>();
@@ -273,8 +273,8 @@ namespace ValheimAirships
             Plugin.Log.LogInfo("LOCAL QA PENDANT " + mount.Lamp.name + "; asset=" + file +
                                "; actualHandleVertices=" + handleVertices +
                                "; bodyVertices=" + body.Count +
-                               "; undersideProbes=" + hits + "/25; woodEmbed=" + LampNumber(minimumDepth) + ".." +
-                               LampNumber(maximumDepth) + "; minimumWoodDepth=" + LampNumber(minimumUnderside) +
+                               "; undersideProbes=" + hits + "/25; woodEmbed=" + LampNumber(minimumEmbed) + ".." +
+                               LampNumber(maximumEmbed) + "; minimumWoodDepth=" + LampNumber(minimumWoodDepth) +
                                "; minimumBodyVertexClearance=" + LampNumber(minimumClearance) +
                                "; bodySurfaceCrossing=" + crossesLampSurface);
             return handleVertices == 30 && hits == 25 && Vector3.Distance(hookProbe, anchorProbe) < 0.001f;
