@@ -54,7 +54,7 @@ sealed partial class LocalSmokeChecks : MonoBehaviour
             source = ModelData.Read(stream);
         // Single throws unless exactly one part is named Rigging.
         var rigging = source.Parts.Single(part => part.Name == "Rigging");
-        var hulls = Enumerable.Range(0, 8).Select(_ => new HashSet<ulong>()).ToArray();
+        var decks = Enumerable.Range(0, 8).Select(_ => new HashSet<ulong>()).ToArray();
         int count = 0;
         for (int range = 0; range < ranges.GetLength(0); range++)
             for (int e = ranges[range, 0]; e < ranges[range, 1]; e++)
@@ -66,25 +66,25 @@ sealed partial class LocalSmokeChecks : MonoBehaviour
                 // Y is dropped here and on the deck centers, so decks are matched by horizontal
                 // distance only.
                 var centroid = new Vector3((va.X + vb.X + vc.X) / 3f, 0f, (va.Z + vb.Z + vc.Z) / 3f);
-                int hull = 0; float best = float.PositiveInfinity;
+                int deck = 0; float best = float.PositiveInfinity;
                 // Requires CaravanDeckCenters to hold at least eight entries.
                 for (int i = 0; i < 8; i++)
                 {
                     var center = AirshipLampMount.CaravanDeckCenters[i]; center.y = 0f;
                     float d = (center - centroid).sqrMagnitude;
-                    if (d < best) { hull = i; best = d; }
+                    if (d < best) { deck = i; best = d; }
                 }
                 // A face more than 0.25 units horizontally from every deck center, or the same
                 // ordered triangle twice within one deck, means the source geometry has drifted.
-                if (best > 0.25f * 0.25f || !hulls[hull].Add(TableTriangleKey(a, b, c)))
+                if (best > 0.25f * 0.25f || !decks[deck].Add(TableTriangleKey(a, b, c)))
                     throw new InvalidOperationException("Audited old lantern enclosure identity no longer matches the source");
                 count++;
             }
         // Catches edited ranges whose lengths no longer add up, and any deck that ended up with
         // fewer than 100 faces.
-        if (count != (lod == 0 ? 4144 : 1090) || hulls.Any(set => set.Count < 100))
+        if (count != (lod == 0 ? 4144 : 1090) || decks.Any(set => set.Count < 100))
             throw new InvalidOperationException("Incomplete prior lantern enclosure coverage");
-        return hulls;
+        return decks;
     }
 
     /// <summary>
