@@ -530,18 +530,18 @@ namespace ValheimAirships
                 }
                 // ProbeSurface writes its by-ref outputs back into this array.
                 object[] arguments = new object[] { Vector3.zero, false };
-                float grown = (float)probe.Invoke(controller, arguments);
+                float distance = (float)probe.Invoke(controller, arguments);
                 Vector3 nearest = (Vector3)arguments[0];
-                bool result = (bool)arguments[1];
+                bool water = (bool)arguments[1];
                 RaycastHit[] queryAfterGrowth = (RaycastHit[])hitsField.GetValue(controller);
                 capacity = queryAfterGrowth.Length;
                 grew = capacity > 2;
                 // The expected distance is minimumProbeY - worldHeight - 0.3, which is 3 - 0.3 =
                 // 2.7 m, clamped at 0. The 40 owned boxes lie closer, so a match proves they were
                 // ignored.
-                distanceError = Mathf.Abs(grown - Mathf.Max(0f, minimumProbeY - worldHeight - 0.3f));
+                distanceError = Mathf.Abs(distance - Mathf.Max(0f, minimumProbeY - worldHeight - 0.3f));
                 heightError = Mathf.Abs(nearest.y - worldHeight);
-                distanceIgnoresOwned = !result && distanceError < 0.002f && heightError < 0.002f;
+                distanceIgnoresOwned = !water && distanceError < 0.002f && heightError < 0.002f;
             }
             catch (System.Exception exception)
             {
