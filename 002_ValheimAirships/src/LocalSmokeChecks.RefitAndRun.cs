@@ -104,8 +104,8 @@ internal sealed partial class LocalSmokeChecks : MonoBehaviour
             if (definition.Large)
             {
                 AirshipCrane crane = AirshipCrane.For(boat.transform);
-                AirshipCargoLayout natural = ship.GetComponentInChildren<AirshipCargoLayout>(true);
-                Container nativeCargo = natural.GetComponent<Container>();
+                AirshipCargoLayout cargoLayout = ship.GetComponentInChildren<AirshipCargoLayout>(true);
+                Container nativeCargo = cargoLayout.GetComponent<Container>();
                 // The grid is 5 by 6, which is 30 cells, but only 27 slots are counted as empty
                 // plus filled.
                 Check(crane && crane.NativeCargo == nativeCargo && crane.CargoBox &&
