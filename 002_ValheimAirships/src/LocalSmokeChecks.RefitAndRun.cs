@@ -323,7 +323,7 @@ internal sealed partial class LocalSmokeChecks : MonoBehaviour
             // The deadline is the travel at 1 unit per second plus 1 s of slack, so 3.6 of travel
             // waits up to 4.6 s. Real time is used so a changed timeScale does not move the
             // deadline.
-            float deadline = Time.realtimeSinceStartup + raiseDistance / 1f + 1f;
+            float deadline = Time.realtimeSinceStartup + raiseDistance / AirshipCrane.HoistSpeed + 1f;
             while (crane.Command != 0 && Time.realtimeSinceStartup < deadline)
             {
                 yield return new WaitForSeconds(.1f);
