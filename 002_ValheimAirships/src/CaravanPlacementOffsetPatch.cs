@@ -16,12 +16,12 @@ namespace ValheimAirships {
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) {
       var method = instructions.ToList();
       var closest = AccessTools.Method(typeof(Collider), nameof(Collider.ClosestPoint));
-      int login = method.FindIndex(instruction => instruction.Calls(closest));
+      int closestIndex = method.FindIndex(instruction => instruction.Calls(closest));
       var subtract = AccessTools.Method(typeof(Vector3), "op_Subtraction");
-      int subtraction = login < 0 ? -1 : method.FindIndex(login + 1, instruction => instruction.Calls(subtract));
+      int subtraction = closestIndex < 0 ? -1 : method.FindIndex(closestIndex + 1, instruction => instruction.Calls(subtract));
       var position = AccessTools.PropertyGetter(typeof(Transform), nameof(Transform.position));
-      if (login < 0 || method.Count(instruction => instruction.Calls(closest)) != 1
-          || subtraction < login + 3 || subtraction + 1 >= method.Count
+      if (closestIndex < 0 || method.Count(instruction => instruction.Calls(closest)) != 1
+          || subtraction < closestIndex + 3 || subtraction + 1 >= method.Count
           || !method[subtraction - 2].Calls(position) || !IsLocal(method[subtraction - 1], "ldloc")
           || !IsLocal(method[subtraction + 1], "stloc")) {
         Plugin.Log.LogWarning("Caravan placement: the native collider offset was not found. Keeping the original placement calculation.");
