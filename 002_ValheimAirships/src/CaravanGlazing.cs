@@ -16,8 +16,7 @@ namespace ValheimAirships {
       var prefab = Jotunn.Managers.PrefabManager.Instance.GetPrefab("crystal_wall_1x1");
       if (prefab) {
         foreach (var rendererValue in prefab.GetComponentsInChildren<MeshRenderer>(true)) {
-          foreach (var materialValue in rendererValue.sharedMaterials) {
-            var material = materialValue as Material;
+          foreach (var material in rendererValue.sharedMaterials) {
             if (!material || material.name != "crystal_window" || material.renderQueue < 3000) continue;
             // Tints a copy so the crystal wall's shared material keeps its look.
             var copy = new Material(material) {name = "MA_CaravanCabinGlass"};
