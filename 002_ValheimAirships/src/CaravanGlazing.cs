@@ -15,8 +15,8 @@ namespace ValheimAirships {
     internal static Material CreateMaterial(PrototypeVisualResources owner, Material fallback) {
       var prefab = Jotunn.Managers.PrefabManager.Instance.GetPrefab("crystal_wall_1x1");
       if (prefab) {
-        foreach (var rendererValue in prefab.GetComponentsInChildren<MeshRenderer>(true)) {
-          foreach (var material in rendererValue.sharedMaterials) {
+        foreach (var renderer in prefab.GetComponentsInChildren<MeshRenderer>(true)) {
+          foreach (var material in renderer.sharedMaterials) {
             if (!material || material.name != "crystal_window" || material.renderQueue < 3000) continue;
             // Tints a copy so the crystal wall's shared material keeps its look.
             var copy = new Material(material) {name = "MA_CaravanCabinGlass"};
