@@ -62,87 +62,87 @@ namespace ValheimAirships
                 bool isPedestalMount = !isCabinMount
                     && Mathf.Abs(Mathf.Abs(bulb.x) - 2.94f) < 0.02f
                     && Mathf.Abs(bulb.z + 4.6375f) < 0.02f;
-                bool isStarboardOutriggerMount = !isCabinMount
+                bool isSternOutriggerMount = !isCabinMount
                     && Mathf.Abs(Mathf.Abs(bulb.x) - 3.85f) < 0.02f
                     && Mathf.Abs(bulb.z + 11.2f) < 0.02f;
                 // Mounts at any other position get no support.
-                if (!isCabinMount && !isPedestalMount && !isStarboardOutriggerMount) continue;
-                AirshipAuthoredLampSupport lightPart =
+                if (!isCabinMount && !isPedestalMount && !isSternOutriggerMount) continue;
+                AirshipAuthoredLampSupport support =
                     mount.gameObject.AddComponent<AirshipAuthoredLampSupport>();
-                lightPart.Mount = mount;
-                lightPart.ModelRoot = model;
-                lightPart.OriginalBulbInModel = bulb;
-                lightPart.OriginalGlassCenterInModel = mount.EmissiveBoundsInModel.center;
-                lightPart.ContactEmbedDepth = 0.025f;
-                lightPart.WoodEmbedDepth = 0.03f;
-                lightPart.WoodHalfSize = new Vector2(0.04f, 0.06f);
-                lightPart.ContactHalfSize = new Vector2(0.03f, 0.03f);
+                support.Mount = mount;
+                support.ModelRoot = model;
+                support.OriginalBulbInModel = bulb;
+                support.OriginalGlassCenterInModel = mount.EmissiveBoundsInModel.center;
+                support.ContactEmbedDepth = 0.025f;
+                support.WoodEmbedDepth = 0.03f;
+                support.WoodHalfSize = new Vector2(0.04f, 0.06f);
+                support.ContactHalfSize = new Vector2(0.03f, 0.03f);
                 List<Transform> hardware = new List<Transform>();
 
                 Vector3 woodCenter;
                 Vector3 woodSize;
-                string side_label = side < 0f ? "Port" : "Starboard";
+                string sideLabel = side < 0f ? "Port" : "Starboard";
                 if (isCabinMount)
                 {
-                    lightPart.Kind = "CabinWallSpacer";
-                    lightPart.WoodPart = "Cabin";
-                    lightPart.FixturePart = "Interior";
+                    support.Kind = "CabinWallSpacer";
+                    support.WoodPart = "Cabin";
+                    support.FixturePart = "Interior";
                     // The cabin timber spans side * 2.225 to side * 2.35 across the wall (2.2875 ±
                     // 0.0625), and both the anchor at 2.3 and the contact at 2.2475 fall inside
                     // it.
                     woodCenter = new Vector3(side * 2.2875f, bulb.y - 0.005f, bulb.z);
                     woodSize = new Vector3(0.125f, 0.3f, 0.18f);
-                    lightPart.AnchorInModel = new Vector3(side * 2.3f, woodCenter.y, bulb.z);
-                    lightPart.NormalInModel = Vector3.left * side;
-                    lightPart.WoodAlongInModel = Vector3.up;
-                    lightPart.ContactInModel = new Vector3(side * 2.2475f, woodCenter.y, bulb.z);
-                    lightPart.ContactNormalInModel = Vector3.right * side;
-                    lightPart.ContactAlongInModel = Vector3.up;
-                    lightPart.WoodHalfSize = new Vector2(0.05f, 0.09f);
-                    lightPart.ContactHalfSize = new Vector2(0.05f, 0.09f);
-                    lightPart.ContactEmbedDepth = 0.02f;
+                    support.AnchorInModel = new Vector3(side * 2.3f, woodCenter.y, bulb.z);
+                    support.NormalInModel = Vector3.left * side;
+                    support.WoodAlongInModel = Vector3.up;
+                    support.ContactInModel = new Vector3(side * 2.2475f, woodCenter.y, bulb.z);
+                    support.ContactNormalInModel = Vector3.right * side;
+                    support.ContactAlongInModel = Vector3.up;
+                    support.WoodHalfSize = new Vector2(0.05f, 0.09f);
+                    support.ContactHalfSize = new Vector2(0.05f, 0.09f);
+                    support.ContactEmbedDepth = 0.02f;
                 }
                 else if (isPedestalMount)
                 {
-                    lightPart.Kind = "MidDeckPedestal";
-                    lightPart.WoodPart = "Static";
-                    lightPart.FixturePart = "Rigging";
+                    support.Kind = "MidDeckPedestal";
+                    support.WoodPart = "Static";
+                    support.FixturePart = "Rigging";
                     // The pedestal timber runs from y = -0.06 to 0.36, covering the anchor at y =
                     // 0 and the contact at 0.28.
                     woodCenter = new Vector3(bulb.x, 0.15f, bulb.z);
                     woodSize = new Vector3(0.18f, 0.42f, 0.18f);
-                    lightPart.AnchorInModel = new Vector3(side * 2.9f, 0f, bulb.z);
-                    lightPart.NormalInModel = Vector3.up;
-                    lightPart.WoodAlongInModel = Vector3.forward;
-                    lightPart.ContactInModel = new Vector3(bulb.x, 0.28f, bulb.z);
-                    lightPart.ContactNormalInModel = Vector3.down;
-                    lightPart.ContactAlongInModel = Vector3.forward;
+                    support.AnchorInModel = new Vector3(side * 2.9f, 0f, bulb.z);
+                    support.NormalInModel = Vector3.up;
+                    support.WoodAlongInModel = Vector3.forward;
+                    support.ContactInModel = new Vector3(bulb.x, 0.28f, bulb.z);
+                    support.ContactNormalInModel = Vector3.down;
+                    support.ContactAlongInModel = Vector3.forward;
                 }
                 else
                 {
-                    lightPart.Kind = "SternOutrigger";
-                    lightPart.WoodPart = "Static";
-                    lightPart.FixturePart = "Rigging";
+                    support.Kind = "SternOutrigger";
+                    support.WoodPart = "Static";
+                    support.FixturePart = "Rigging";
                     // The outrigger timber spans side * 3.48 to side * 3.90, which holds the
                     // anchor at 3.556 and both bands at 3.55 and 3.81.
                     woodCenter = new Vector3(side * 3.69f, 0.28f, bulb.z);
                     woodSize = new Vector3(0.42f, 0.16f, 0.18f);
-                    lightPart.AnchorInModel = new Vector3(side * 3.556113f, 0.28f, bulb.z);
-                    lightPart.NormalInModel = Vector3.right * side;
-                    lightPart.WoodAlongInModel = Vector3.up;
-                    lightPart.ContactInModel = new Vector3(bulb.x, 0.28f, bulb.z);
-                    lightPart.ContactNormalInModel = Vector3.down;
-                    lightPart.ContactAlongInModel = Vector3.forward;
+                    support.AnchorInModel = new Vector3(side * 3.556113f, 0.28f, bulb.z);
+                    support.NormalInModel = Vector3.right * side;
+                    support.WoodAlongInModel = Vector3.up;
+                    support.ContactInModel = new Vector3(bulb.x, 0.28f, bulb.z);
+                    support.ContactNormalInModel = Vector3.down;
+                    support.ContactAlongInModel = Vector3.forward;
                 }
-                lightPart.WoodGeometry = nodes[lightPart.WoodPart];
-                lightPart.FixtureGeometry = nodes[lightPart.FixturePart];
+                support.WoodGeometry = nodes[support.WoodPart];
+                support.FixtureGeometry = nodes[support.FixturePart];
                 // This gives names such as MA_AuthoredLantern_MidDeckPedestal_Port. Both bands of
                 // one support share the _Band name.
-                string prefix = "MA_AuthoredLantern_" + lightPart.Kind + "_" + side_label;
-                lightPart.CoreBox = Box(model, prefix + "_Timber",
+                string prefix = "MA_AuthoredLantern_" + support.Kind + "_" + sideLabel;
+                support.CoreBox = Box(model, prefix + "_Timber",
                     woodCenter, woodSize, wood);
                 // The timber is always the first entry of Hardware.
-                hardware.Add(lightPart.CoreBox);
+                hardware.Add(support.CoreBox);
                 // The pedestal gets a metal band at its foot and another at its top.
                 if (isPedestalMount)
                 {
@@ -156,7 +156,7 @@ namespace ValheimAirships
                     }
                 }
                 // Two metal bands around the outrigger timber.
-                if (isStarboardOutriggerMount)
+                if (isSternOutriggerMount)
                 {
                     foreach (float center in new[] { 3.55f, 3.81f })
                     {
@@ -165,14 +165,14 @@ namespace ValheimAirships
                             new Vector3(0.035f, 0.175f, 0.195f), metal));
                     }
                 }
-                lightPart.Hardware = hardware.ToArray();
+                support.Hardware = hardware.ToArray();
 
                 // The command line is read again for every support. The log line only appears with
                 // -airships-smoke-test.
                 if (Array.IndexOf(Environment.GetCommandLineArgs(), "-airships-smoke-test") >= 0)
-                    Plugin.Log.LogInfo("AUTHORED LAMP SUPPORT: " + lightPart.Kind +
-                        "; wood=" + lightPart.WoodPart + "; anchor=" + lightPart.AnchorInModel +
-                        "; fixture=" + lightPart.FixturePart + "; contact=" + lightPart.ContactInModel +
+                    Plugin.Log.LogInfo("AUTHORED LAMP SUPPORT: " + support.Kind +
+                        "; wood=" + support.WoodPart + "; anchor=" + support.AnchorInModel +
+                        "; fixture=" + support.FixturePart + "; contact=" + support.ContactInModel +
                         "; timberCenter=" + woodCenter + "; timberSize=" + woodSize +
                         "; light/glass unchanged=" + bulb);
             }
