@@ -40,37 +40,37 @@ namespace ValheimAirships
 
 		internal static AirshipCabinComfort Create(Transform model, Transform ship, PrototypeVisualResources owner, Airships.Core.ModelData high, Airships.Core.ModelData low)
 		{
-			var c = model.gameObject.AddComponent<AirshipCabinComfort>();
-			c.model = model;
-			c.view = ship.GetComponent<ZNetView>();
+			var comfort = model.gameObject.AddComponent<AirshipCabinComfort>();
+			comfort.model = model;
+			comfort.view = ship.GetComponent<ZNetView>();
 			var root = new GameObject("MA_CabinComfort");
 			// The root stays inactive while components are added, so their Awake is deferred until
 			// the root is activated, after all fields are filled.
 			root.SetActive(false);
 			root.transform.SetParent(model, false);
-			c.DecorRoot = root.transform;
-			c.liveGate = new GameObject("MA_CabinComfortLive");
-			c.liveGate.transform.SetParent(c.DecorRoot, false);
+			comfort.DecorRoot = root.transform;
+			comfort.liveGate = new GameObject("MA_CabinComfortLive");
+			comfort.liveGate.transform.SetParent(comfort.DecorRoot, false);
 			// Every registered Piece points its comfort object at this gate, so comfort only
 			// counts while Apply keeps it active on a live ship.
-			c.liveGate.SetActive(false);
-			c.RemoveBerth(high, false);
-			c.RemoveBerth(low, true);
+			comfort.liveGate.SetActive(false);
+			comfort.RemoveBerth(high, false);
+			comfort.RemoveBerth(low, true);
 			var originalBerth = ship.Find(BerthProxyName);
-			c.berth = originalBerth ? originalBerth.GetComponent<Collider>() : null;
-			if (!c.berth)
+			comfort.berth = originalBerth ? originalBerth.GetComponent<Collider>() : null;
+			if (!comfort.berth)
 				throw new System.IO.InvalidDataException("Caravan's original berth collision is missing");
-			c.berth.enabled = false;
+			comfort.berth.enabled = false;
 
-			c.SeatsTransform = new Transform[2];
-			c.SeatUseTransforms = new Transform[2];
+			comfort.SeatsTransform = new Transform[2];
+			comfort.SeatUseTransforms = new Transform[2];
 			var chairs = new List<Chair>();
 			for (var i = 0; i < 2; i++)
 			{
-				var chair = c.Decor(owner, "piece_chair03", "MA_NativeCabinArmchair" + i,
+				var chair = comfort.Decor(owner, "piece_chair03", "MA_NativeCabinArmchair" + i,
 					new Vector3(1.65f, ChairY, i == 0 ? -6.2f : -7.4f),
 					Quaternion.Euler(0f, -90f, 0f));
-				c.CopyChairSolids(chair, Jotunn.Managers.PrefabManager.Instance.GetPrefab("piece_chair03"));
+				comfort.CopyChairSolids(chair, Jotunn.Managers.PrefabManager.Instance.GetPrefab("piece_chair03"));
 				var prefab = Jotunn.Managers.PrefabManager.Instance.GetPrefab("piece_chair03");
 				var native = prefab.GetComponent<Chair>();
 				if (!native || native.m_attachPoint == null)
@@ -92,14 +92,14 @@ namespace ValheimAirships
 					seat0.Point.SetPositionAndRotation(chair.TransformPoint(prefab.transform.InverseTransformPoint(native.m_attachPoint.position)), chair.rotation);
 					seat0.Animation = native.m_attachAnimation;
 					seat0.DetachOffset = new Vector3(0f, 0.1f, 0.95f);
-					if (c.Live)
+					if (comfort.Live)
 						seat0.gameObject.layer = LayerMask.NameToLayer("piece_nonsolid");
 					var collider = seat0.GetComponent<BoxCollider>();
 					collider.center = Vector3.zero;
 					collider.size = new Vector3(0.65f, 0.55f, 0.65f);
-					c.PrimarySeat = seat0;
-					c.SeatsTransform[i] = seat0.Point;
-					c.SeatUseTransforms[i] = seat0.transform;
+					comfort.PrimarySeat = seat0;
+					comfort.SeatsTransform[i] = seat0.Point;
+					comfort.SeatUseTransforms[i] = seat0.transform;
 				}
 				else
 				{
@@ -122,25 +122,25 @@ namespace ValheimAirships
 					// Chair colliders start disabled. Apply enables them only while the ship is
 					// live.
 					collider.enabled = false;
-					c.solids.Add(collider);
-					c.SeatsTransform[i] = attach;
-					c.SeatUseTransforms[i] = chair;
+					comfort.solids.Add(collider);
+					comfort.SeatsTransform[i] = attach;
+					comfort.SeatUseTransforms[i] = chair;
 				}
 			}
-			c.Chairs = chairs.ToArray();
-			c.Decor(owner, "rug_fur", "MA_NativeCabinLoxRug", new Vector3(0f, 0.3695f, -8f), Quaternion.identity, 0.65f);
-			c.Decor(owner, "piece_banner01", "MA_NativeCabinComfortBanner", new Vector3(-2.25f, 3.6f, -8f), Quaternion.identity, 0.65f);
+			comfort.Chairs = chairs.ToArray();
+			comfort.Decor(owner, "rug_fur", "MA_NativeCabinLoxRug", new Vector3(0f, 0.3695f, -8f), Quaternion.identity, 0.65f);
+			comfort.Decor(owner, "piece_banner01", "MA_NativeCabinComfortBanner", new Vector3(-2.25f, 3.6f, -8f), Quaternion.identity, 0.65f);
 			var table = new GameObject("MA_NativeComfortNavigationTable").transform;
-			table.SetParent(c.DecorRoot, false);
+			table.SetParent(comfort.DecorRoot, false);
 			table.localPosition = new Vector3(-1.65f, 0.9f, -6.5f);
 			// The table is an empty node with no visual that only contributes comfort.
-			c.Register(table, "piece_table");
-			var brazierNode = c.Decor(owner, "piece_brazierceiling01", "MA_NativeCabinBronzeBrazier",
+			comfort.Register(table, "piece_table");
+			var brazierNode = comfort.Decor(owner, "piece_brazierceiling01", "MA_NativeCabinBronzeBrazier",
 				new Vector3(0.75f, 2.42f, -8.15f), Quaternion.identity);
-			c.fireGate = new GameObject("MA_CabinBrazierFlame");
-			c.fireGate.transform.SetParent(brazierNode, false);
-			CopyNativeFlames(Jotunn.Managers.PrefabManager.Instance.GetPrefab("piece_brazierceiling01"), c.fireGate.transform, owner);
-			var fireLight = c.fireGate.AddComponent<Light>();
+			comfort.fireGate = new GameObject("MA_CabinBrazierFlame");
+			comfort.fireGate.transform.SetParent(brazierNode, false);
+			CopyNativeFlames(Jotunn.Managers.PrefabManager.Instance.GetPrefab("piece_brazierceiling01"), comfort.fireGate.transform, owner);
+			var fireLight = comfort.fireGate.AddComponent<Light>();
 			fireLight.type = LightType.Point;
 			fireLight.range = 4f;
 			fireLight.intensity = 0.9f;
@@ -149,16 +149,16 @@ namespace ValheimAirships
 			fireLight.renderMode = LightRenderMode.ForcePixel;
 			// The brazier was the last piece registered, so this entry is its Piece. Its comfort
 			// follows the flame gate and therefore needs the ship both live and lit.
-			c.pieces[c.pieces.Count - 1].m_comfortObject = c.fireGate;
-			c.Pieces = c.pieces.ToArray();
-			c.SourcePrefabs = c.sources.ToArray();
-			c.HeatEffect = c.fireGate.AddComponent<AirshipCabinHeat>();
-			c.HeatEffect.Cabin = c;
-			c.HeatEffect.Model = model;
+			comfort.pieces[comfort.pieces.Count - 1].m_comfortObject = comfort.fireGate;
+			comfort.Pieces = comfort.pieces.ToArray();
+			comfort.SourcePrefabs = comfort.sources.ToArray();
+			comfort.HeatEffect = comfort.fireGate.AddComponent<AirshipCabinHeat>();
+			comfort.HeatEffect.Cabin = comfort;
+			comfort.HeatEffect.Model = model;
 			root.SetActive(true);
 			// Applied right away so the first frame already matches the live and lit state.
-			c.Apply();
-			return c;
+			comfort.Apply();
+			return comfort;
 		}
 
 		private Transform Decor(PrototypeVisualResources owner, string prefab, string name, Vector3 position, Quaternion rotation, float scale = 1f)
@@ -258,16 +258,16 @@ namespace ValheimAirships
 					}
 				if (!active || particle.name.ToLowerInvariant().Contains("smoke"))
 					continue;
-				var parent = false;
+				var nested = false;
 				// Systems nested under another system are skipped. They arrive with their topmost
 				// ancestor's copy.
 				for (var parentTransform = particle.transform.parent; parentTransform && parentTransform != high; parentTransform = parentTransform.parent)
 					if (parentTransform.GetComponent<ParticleSystem>())
 					{
-						parent = true;
+						nested = true;
 						break;
 					}
-				if (parent)
+				if (nested)
 					continue;
 				var leaf = true;
 				// A subtree holding any other component, such as a script or audio, is not copied.
@@ -340,12 +340,12 @@ namespace ValheimAirships
 				// Triangles 5204 through 6337 are the berth, 6338 - 5204 = 1134 triangles. Each of
 				// their vertices must fall inside the berth box and use an allowed slot, or
 				// loading fails.
-				var cabin = triangle >= 5204 && triangle < 6338;
+				var inBerth = triangle >= 5204 && triangle < 6338;
 				for (var j = 0; j < 3; j++)
 				{
 					var index = part.Indices[i + j];
 					var source = part.Vertices[index];
-					if (cabin)
+					if (inBerth)
 					{
 						if (source.X < 1.2469f || source.X > 2.2131f ||
 							source.Y < 0.3774f || source.Y > 1.1196f ||
@@ -358,7 +358,7 @@ namespace ValheimAirships
 					}
 					else lists[source.Slot].Add(index);
 				}
-				if (cabin) removed++;
+				if (inBerth) removed++;
 			}
 			if (removed != RemovedBerthTriangles)
 				throw new System.IO.InvalidDataException("Cabin berth triangle count changed");
