@@ -228,7 +228,7 @@ namespace ValheimAirships
 			if (liveGate && liveGate.activeSelf != live)
 				liveGate.SetActive(live);
 			// A ship without the lights key counts as lit.
-			var burning = live && view.GetZDO().GetBool("ma_lights_on", true);
+			var burning = live && view.GetZDO().GetBool(AirshipLighting.StateKey, true);
 			if (fireGate && fireGate.activeSelf != burning)
 				fireGate.SetActive(burning);
 			// The berth collider is disabled again every frame, so anything that re-enables it is
