@@ -48,9 +48,9 @@ namespace ValheimAirships
         internal static void StartDeployment(Piece piece)
         {
             if (!piece.GetComponent<SkitaletsController>() || !AirshipDefinition.For(piece.gameObject).Large) return;
-            ZNetView parts = piece.GetComponent<ZNetView>();
-            if (!parts || !parts.IsValid() || !parts.IsOwner()) return;
-            ZDO data = parts.GetZDO();
+            ZNetView view = piece.GetComponent<ZNetView>();
+            if (!view || !view.IsValid() || !view.IsOwner()) return;
+            ZDO data = view.GetZDO();
             // A phase of -1 means no phase was ever stored. Only a fresh piece whose fold flag is
             // unset starts from the folded pose, so it visibly unfolds after placement.
             if (data.GetFloat(LadderPhaseKey, -1f) < 0f && !data.GetBool(LadderTargetKey))
@@ -187,11 +187,11 @@ namespace ValheimAirships
         /// </summary>
         private static float FoldAngle(float p, int section)
         {
-            float tiny = 1f + 79f * Mathf.Clamp01(p);
+            float keyTime = 1f + 79f * Mathf.Clamp01(p);
             for (int index = 1; index < foldKeys.GetLength(0); index++)
-                if (tiny <= foldKeys[index, 0])
+                if (keyTime <= foldKeys[index, 0])
                     return Mathf.Lerp(foldKeys[index - 1, section + 1], foldKeys[index, section + 1],
-                        (tiny - foldKeys[index - 1, 0]) / (foldKeys[index, 0] - foldKeys[index - 1, 0]));
+                        (keyTime - foldKeys[index - 1, 0]) / (foldKeys[index, 0] - foldKeys[index - 1, 0]));
             return foldKeys[foldKeys.GetLength(0) - 1, section + 1];
         }
 
@@ -291,8 +291,8 @@ namespace ValheimAirships
             Matrix4x4 matrix = capsule.transform.localToWorldMatrix;
             Vector3 axisX = matrix.MultiplyVector(Vector3.right), axisY = matrix.MultiplyVector(Vector3.up), axisZ = matrix.MultiplyVector(Vector3.forward);
             Vector3 axis = capsule.direction == 0 ? axisX : capsule.direction == 1 ? axisY : axisZ;
-            float scaleX = capsule.direction == 0 ? Mathf.Max(axisY.magnitude, axisZ.magnitude) : capsule.direction == 1 ? Mathf.Max(axisX.magnitude, axisZ.magnitude) : Mathf.Max(axisX.magnitude, axisY.magnitude);
-            float radius = capsule.radius * scaleX, tip = Mathf.Max(0, capsule.height * axis.magnitude * 0.5f - radius);
+            float radiusScale = capsule.direction == 0 ? Mathf.Max(axisY.magnitude, axisZ.magnitude) : capsule.direction == 1 ? Mathf.Max(axisX.magnitude, axisZ.magnitude) : Mathf.Max(axisX.magnitude, axisY.magnitude);
+            float radius = capsule.radius * radiusScale, tip = Mathf.Max(0, capsule.height * axis.magnitude * 0.5f - radius);
             Vector3 vector = axis.normalized * tip, extent = new Vector3(Mathf.Abs(vector.x), Mathf.Abs(vector.y), Mathf.Abs(vector.z)) + Vector3.one * radius;
             return new Bounds(matrix.MultiplyPoint3x4(capsule.center), extent * 2f);
         }
@@ -339,9 +339,9 @@ namespace ValheimAirships
             {
                 if (body && body.linearVelocity.magnitude > 0.5f) return;
                 if (phase > 0.001f && phase < 0.999f) return;
-                bool deployed = data.GetBool(LadderTargetKey);
+                bool folded = data.GetBool(LadderTargetKey);
                 if (BlockedByCrew(0)) return;
-                data.Set(LadderTargetKey, !deployed);
+                data.Set(LadderTargetKey, !folded);
                 // The current phase is stored with the new target so other players start the
                 // motion from the same point.
                 data.Set(LadderPhaseKey, phase);
@@ -350,11 +350,11 @@ namespace ValheimAirships
             {
                 int index = action - 1;
                 if (DoorBusy(index)) return;
-                bool closed = data.GetBool(DoorTargets[index], true);
+                bool open = data.GetBool(DoorTargets[index], true);
                 // Crew are checked only when the stored flag is true, that is, before the door
                 // swings toward phase 0.
-                if (closed && BlockedByCrew(action)) return;
-                data.Set(DoorTargets[index], !closed);
+                if (open && BlockedByCrew(action)) return;
+                data.Set(DoorTargets[index], !open);
                 data.Set(DoorPhases[index], doorPhase[index]);
             }
         }
@@ -363,8 +363,8 @@ namespace ValheimAirships
         {
             if (action == 0) return view && view.IsValid() && view.GetZDO().GetBool(LadderTargetKey, false) ? "Разложить посадочную лестницу" : "Сложить посадочную лестницу";
             int index = action - 1;
-            bool closed = view && view.IsValid() ? view.GetZDO().GetBool(DoorTargets[index], true) : true;
-            return (closed ? "Закрыть" : "Открыть") + " дверь рубки";
+            bool open = view && view.IsValid() ? view.GetZDO().GetBool(DoorTargets[index], true) : true;
+            return (open ? "Закрыть" : "Открыть") + " дверь рубки";
         }
 
         internal bool Request(Player player, int action)
