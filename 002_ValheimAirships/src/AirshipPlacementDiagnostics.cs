@@ -144,16 +144,16 @@ internal static class AirshipPlacementDiagnostics
             Collider[] nearby = Physics.OverlapSphere(__0.transform.position, 10f, ___m_placeRayMask);
             foreach (Collider preview in __0.GetComponentsInChildren<Collider>())
             {
-                Transform pt = preview.transform;
+                Transform previewTransform = preview.transform;
                 foreach (Collider other in nearby)
                 {
-                    Transform ot = other.transform;
+                    Transform otherTransform = other.transform;
                     // Only penetration deeper than the clipping tolerance counts. The first such
                     // pair is recorded, then the search stops.
-                    if (!Physics.ComputePenetration(preview, pt.position, pt.rotation, other, ot.position, ot.rotation,
+                    if (!Physics.ComputePenetration(preview, previewTransform.position, previewTransform.rotation, other, otherTransform.position, otherTransform.rotation,
                         out Vector3 direction, out float distance) || distance <= __1) continue;
                     current.Clipping = Describe(preview) + " (enabled=" + preview.enabled + ") vs " + Describe(other) +
-                        " (samePreview=" + ot.IsChildOf(__0.transform) + "), depth=" +
+                        " (samePreview=" + otherTransform.IsChildOf(__0.transform) + "), depth=" +
                         distance.ToString("F3", CultureInfo.InvariantCulture);
                     return;
                 }
