@@ -171,16 +171,16 @@ namespace ValheimAirships
         private IEnumerator CheckCaravanMoving(GameObject boat, Ship ship, ZNetView view, AirshipVisualRig rig)
         {
             CaravanMovingParts moving = rig.GetComponent<CaravanMovingParts>();
-            Transform firstSection = rig.transform.Find("MA_Ladder0/MA_Ladder1/MA_Ladder2/MA_Ladder3/MA_Ladder4");
+            Transform lowestSection = rig.transform.Find("MA_Ladder0/MA_Ladder1/MA_Ladder2/MA_Ladder3/MA_Ladder4");
             Transform fold = rig.transform.Find("MA_LadderFoldHandle");
             Ladder boarding = boat.transform.Find("MA_BoardingLadder").GetComponent<Ladder>();
             BoxCollider[] sections = rig.GetComponentsInChildren<BoxCollider>(true)
                 .Where(c => c.name.StartsWith("MA_COL_Moving_", System.StringComparison.Ordinal)).ToArray();
             CaravanMovingHandle[] handles = rig.GetComponentsInChildren<CaravanMovingHandle>(true);
-            Check(moving && firstSection && fold && boarding && sections.Length == 7 && handles.Length == 3,
+            Check(moving && lowestSection && fold && boarding && sections.Length == 7 && handles.Length == 3,
                 "Караван has five folding sections, two door leaves and seven moving colliders");
             // Stops before the name lookups and indexing below if the rig is incomplete.
-            if (!moving || !firstSection || !fold || !boarding || sections.Length != 7 || handles.Length != 3)
+            if (!moving || !lowestSection || !fold || !boarding || sections.Length != 7 || handles.Length != 3)
             {
                 yield break;
             }
@@ -189,11 +189,11 @@ namespace ValheimAirships
             Bounds deck = PrototypeVisuals.HullBounds(boat.transform, ship.m_floatCollider);
             // A deck spot, 8 cm above the hull top, from which the owner accepts ladder requests.
             Vector3 handleStanding = new Vector3(-3f, deck.max.y + 0.08f, 0.25f);
-            // Depth of the use point below the first section. The collider height minus 0.3 is
+            // Depth of the use point below the lowest section. The collider height minus 0.3 is
             // floored at 0.2, so a height of 2.0 gives 1.7 and a height of 0.4 gives 0.2.
             float deployedBottom = Mathf.Max(0.2f, sections.Single(c => c.name == "MA_COL_Moving_Ladder4").size.y - 0.3f);
             Check(moving.Deployed && boarding.gameObject.activeInHierarchy && sections.All(c => c.enabled) &&
-                Vector3.Distance(boarding.transform.position, firstSection.TransformPoint(new Vector3(0f, -deployedBottom, 0f))) < 0.03f,
+                Vector3.Distance(boarding.transform.position, lowestSection.TransformPoint(new Vector3(0f, -deployedBottom, 0f))) < 0.03f,
                 "Караван deployed native boarding use point follows the actual lowest ladder section");
             // The player starts 0.8 m beside the use point, so reaching the landing proves that
             // Interact moved them.
