@@ -6,7 +6,7 @@ namespace ValheimAirships
     internal sealed partial class LocalSmokeChecks : MonoBehaviour
     {
         private bool qaBaselineCaptured;
-        private LocalSmokeChecks.QaFoodSnapshot qaFoodSnapshot;
+        private QaFoodSnapshot qaFoodSnapshot;
 
         private const string RecoverStartFlag =
             "-airships-qa-recover-start";
