@@ -57,11 +57,11 @@ sealed partial class LocalSmokeChecks : MonoBehaviour
         var decks = Enumerable.Range(0, 8).Select(_ => new HashSet<ulong>()).ToArray();
         int count = 0;
         for (int range = 0; range < ranges.GetLength(0); range++)
-            for (int e = ranges[range, 0]; e < ranges[range, 1]; e++)
+            for (int triangle = ranges[range, 0]; triangle < ranges[range, 1]; triangle++)
             {
                 // Ranges count triangles, so each one starts at three times its index.
-                int source0 = e * 3;
-                int a = rigging.Indices[source0], b = rigging.Indices[source0 + 1], c = rigging.Indices[source0 + 2];
+                int offset = triangle * 3;
+                int a = rigging.Indices[offset], b = rigging.Indices[offset + 1], c = rigging.Indices[offset + 2];
                 var va = rigging.Vertices[a]; var vb = rigging.Vertices[b]; var vc = rigging.Vertices[c];
                 // Y is dropped here and on the deck centers, so decks are matched by horizontal
                 // distance only.
